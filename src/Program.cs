@@ -1,0 +1,55 @@
+using System.Runtime.InteropServices;
+
+namespace ICQReborn;
+
+static class UINManager
+{
+    private static readonly string UinFilePath = Path.Combine(AppConfig.DataDir, "myuin.txt");
+    /// <summary>
+    /// Keys compare ignoring case, so JIDs that differ only in case share one UIN.
+    /// </summary>
+    private static readonly Dictionary<string, string> _jidToUin = new(StringComparer.OrdinalIgnoreCase);
+
+    public static string? MyUIN { get; private set; }
+
+    public static void LoadMyUIN()
+    {
+        try
+        {
+            // Any read failure is swallowed and leaves MyUIN as it was; Trim drops a trailing
+            // newline.
+            if (File.Exists(UinFilePath))
+                MyUIN = File.ReadAllText(UinFilePath).Trim();
+        }
+        catch { }
+    }
+
+    public static void SaveMyUIN(string uin, string jid)
+    {
+        // Memory is set before the write, so it holds even if saving fails.
+        MyUIN = uin;
+        _jidToUin[jid] = uin;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(UinFilePath)!);
+            File.WriteAllText(UinFilePath, uin);
+        }
+        catch { }
+    }
+
+    public static string? GetUINFromJID(string jid)
+    {
+        if (_jidToUin.TryGetValue(jid, out var uin))
+            return uin;
+
+        // Falls back to the text before the first '@' when numeric: "12345@host" gives "12345",
+        // "bob@host" gives null.
+        var part = jid.Contains('@') ? jid.Split('@')[0] : jid;
+        return long.TryParse(part, out _) ? part : null;
+    }
+
+    public static void RegisterContactUIN(string uin, string jid)
+    {
+        _jidToUin[jid] = uin;
+    }
+}
