@@ -99,12 +99,12 @@ namespace ICQReborn
             SendMessage(rtbHistory.Handle, /*EM_SETRECT*/0xB3, IntPtr.Zero, ref rect);
         }
 
-        public ChatForm(XmppClient client, ContactInfo contact, Action? onUnread = null, Action? onFocused = null)
+        public ChatForm(XmppClient client, ContactInfo contact, Action? onActivity = null, Action? onStopActivity = null)
         {
             _client = client;
             _contact = contact;
-            _onUnread = onUnread;
-            _onFocused = onFocused;
+            _onUnread = onActivity;
+            _onFocused = onStopActivity;
             _fontSize = LoadFontSize();
             BuildUI();
             WireEvents();
@@ -622,6 +622,22 @@ namespace ICQReborn
 
             rtbInput.Clear();
             ApplyFormatToInput();
+        }
+
+        /// <summary>
+        /// XHTML-IM inner markup for the input when bold, italic or a non-default size is active;
+        /// null for plain text.
+        /// </summary>
+        internal string? BuildXhtmlBody()
+        {
+            bool sized = _fontSize != SettingsManager.DefaultFontSize;
+            if (!_boldActive && !_italicActive && !sized) return null;
+            var style = new List<string>();
+            if (_boldActive) style.Add("font-weight:bold");
+            if (_italicActive) style.Add("font-style:italic");
+            if (sized) style.Add("font-size:" + _fontSize.ToString(CultureInfo.InvariantCulture) + "pt");
+            return "<span style='" + string.Join(";", style) + "'>"
+                + System.Security.SecurityElement.Escape(rtbInput.Text.Trim()) + "</span>";
         }
 
         // ── Input key handling ────────────────────────────────────────────────

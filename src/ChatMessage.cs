@@ -1,5 +1,3 @@
-using ICQReborn.Properties;
-
 namespace ICQReborn;
 
 public class ChatMessage

@@ -53,3 +53,28 @@ static class UINManager
         _jidToUin[jid] = uin;
     }
 }
+
+static class Program
+{
+    [STAThread]
+    static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+        // Mono's RichTextBox throws now and then while laying out text; log it and go on.
+        Application.ThreadException += (_, e) => DebugLogger.Log("UI exception: " + e.Exception);
+
+        var client = new XmppClient();
+        var contactList = new ContactListForm(client);
+        // The handle exists before connecting, so the form's handlers marshal the first roster.
+        _ = contactList.Handle;
+        contactList.FormClosed += (_, _) => Application.ExitThread();
+
+        var signIn = new SignInForm(client);
+        bool signedIn = false;
+        signIn.SignedIn += (_, _) => { signedIn = true; contactList.Show(); };
+        signIn.FormClosed += (_, _) => { if (!signedIn) Application.ExitThread(); };
+        signIn.Show();
+        Application.Run();
+    }
+}

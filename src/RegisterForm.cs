@@ -17,7 +17,7 @@ namespace ICQReborn
     public class RegisterForm : Form
     {
         private const string ApiBase    = "https://messenger-api.example/api";
-        private const string XmppDomain = "203.0.113.10";
+        internal const string XmppDomain = "203.0.113.10";
 
         private readonly TextBox  txtUIN      = new TextBox();
         private readonly Label    lblUINHint  = new Label();

@@ -10,6 +10,7 @@ using System.Text;
 using System.Xml;
 using System.Threading;
 using System.Drawing;
+using Timer = System.Threading.Timer;
 
 namespace ICQReborn
 {
