@@ -64,17 +64,24 @@ static class Program
         // Mono's RichTextBox throws now and then while laying out text; log it and go on.
         Application.ThreadException += (_, e) => DebugLogger.Log("UI exception: " + e.Exception);
 
-        var client = new XmppClient();
+        var (signIn, contactList) = Start(new XmppClient());
+        contactList.FormClosed += (_, _) => Application.ExitThread();
+        signIn.FormClosed += (_, _) => { if (!contactList.Visible) Application.ExitThread(); };
+        signIn.Show();
+        Application.Run();
+    }
+
+    /// <summary>
+    /// Creates the contact list before connecting (so its handlers see the first roster) and the
+    /// sign-in window that shows it once signed in.
+    /// </summary>
+    internal static (SignInForm signIn, ContactListForm contactList) Start(XmppClient client)
+    {
         var contactList = new ContactListForm(client);
         // The handle exists before connecting, so the form's handlers marshal the first roster.
         _ = contactList.Handle;
-        contactList.FormClosed += (_, _) => Application.ExitThread();
-
         var signIn = new SignInForm(client);
-        bool signedIn = false;
-        signIn.SignedIn += (_, _) => { signedIn = true; contactList.Show(); };
-        signIn.FormClosed += (_, _) => { if (!signedIn) Application.ExitThread(); };
-        signIn.Show();
-        Application.Run();
+        signIn.SignedIn += (_, _) => contactList.Show();
+        return (signIn, contactList);
     }
 }

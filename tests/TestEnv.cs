@@ -1,0 +1,69 @@
+using System.Runtime.CompilerServices;
+using ICQReborn;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace Messenger.Tests
+{
+    /// <summary>Points the program's data folder at a fresh temp folder, and drives forms.</summary>
+    internal static class TestEnv
+    {
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            AppConfig.DataDir = Path.Combine(Path.GetTempPath(), "messenger-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(AppConfig.DataDir);
+        }
+
+        /// <summary>Pumps the UI until the condition holds; false when the time runs out.</summary>
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 10000)
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until) return false;
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        public static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (var inner in All(c)) yield return inner;
+            }
+        }
+
+        public static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control =>
+            All(root).OfType<T>().First(c => match == null || match(c));
+
+        /// <summary>Runs show (which opens a modal dialog) and hands the dialog of type T to
+        /// inspect, then closes it.</summary>
+        public static T? WithModal<T>(Action show, Action<T>? inspect = null) where T : Form
+        {
+            T? seen = null;
+            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) =>
+            {
+                var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (dialog == null) return;
+                timer.Stop();
+                seen = dialog;
+                inspect?.Invoke(dialog);
+                dialog.Close();
+            };
+            timer.Start();
+            show();
+            return seen;
+        }
+    }
+}
