@@ -19,7 +19,7 @@ public class ChangelogForm : Form
         Controls.Add(new Label { Text = "What's new in version " + Version, Location = new Point(12, 12), AutoSize = true, Font = new Font("Tahoma", 10f, FontStyle.Bold) });
         Controls.Add(new TextBox
         {
-            Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
+            Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, TabStop = false,
             Location = new Point(12, 40), Size = new Size(356, 176),
             Text = string.Join(Environment.NewLine,
                 "• Channels with sub-channels, moderators, timed kicks and ban lists",
