@@ -633,6 +633,7 @@ public class ContactListForm : Form
                         MessageBox.Show(
                             "ICQ Reborn v1.5.1\n\nA retro-style XMPP instant messenger.\n\nmessenger.example\n\nHelp → Send Feedback to report bugs or suggestions.",
                             "About ICQ Reborn", MessageBoxButtons.OK, MessageBoxIcon.Information)),
+                    new ToolStripMenuItem("Debug Log", null, (_, _) => DebugLogForm.ShowOrActivate(this)),
                     new ToolStripSeparator(),
                     new ToolStripMenuItem("Sign Out", null, (_, _) =>
                     {
