@@ -155,7 +155,7 @@ namespace ICQReborn
                 {
                     if (Uri.TryCreate(e.LinkText, UriKind.Absolute, out Uri? link)
                         && (link.Scheme == Uri.UriSchemeHttp || link.Scheme == Uri.UriSchemeHttps))
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true });
+                        Program.OpenLink(link.AbsoluteUri);
                 }
                 catch { }
             };

@@ -286,8 +286,8 @@ public class ContactListForm : Form
             Dock = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleCenter,
         };
-        pnlUpdate.Click += (_, _) => Process.Start(new ProcessStartInfo("https://messenger.example/api/download") { UseShellExecute = true });
-        lblUpdate.Click += (_, _) => Process.Start(new ProcessStartInfo("https://messenger.example/api/download") { UseShellExecute = true });
+        pnlUpdate.Click += (_, _) => Program.OpenLink("https://messenger.example/api/download");
+        lblUpdate.Click += (_, _) => Program.OpenLink("https://messenger.example/api/download");
         pnlUpdate.Controls.Add(lblUpdate);
 
         // --- Tree ---
@@ -620,7 +620,7 @@ public class ContactListForm : Form
                         var result = TaskDialog.ShowDialog(this, dlg, TaskDialogStartupLocation.CenterOwner);
                         // Compared by reference with the first button, "Go to Web Portal".
                         if (result == dlg.Buttons[0])
-                            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                            Program.OpenLink(url);
                     }),
                     new ToolStripSeparator(),
                     new ToolStripMenuItem("Support ICQ Reborn ♥", null, (_, _) =>

@@ -333,8 +333,7 @@ namespace ICQReborn
                             if (!url.Contains("://")) url = "http://" + url;
                             if (Uri.TryCreate(url, UriKind.Absolute, out var uri) &&
                                 (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
-                                System.Diagnostics.Process.Start(
-                                    new System.Diagnostics.ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+                                Program.OpenLink(uri.AbsoluteUri);
                         }
                         catch { }
                     };

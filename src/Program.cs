@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace ICQReborn;
@@ -84,4 +85,13 @@ static class Program
         signIn.SignedIn += (_, _) => contactList.Show();
         return (signIn, contactList);
     }
+
+    /// <summary>
+    /// Opens a web link in the browser. Mono (6.6 and later) finds xdg-open for UseShellExecute
+    /// but never runs it (mono/mono#19836), so on Linux xdg-open is started by name.
+    /// </summary>
+    internal static void OpenLink(string url) =>
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false }
+            : new ProcessStartInfo(url) { UseShellExecute = true });
 }
