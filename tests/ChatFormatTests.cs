@@ -29,5 +29,7 @@ public class ChatFormatTests
         Assert.True(history.SelectionFont.Bold);
         Assert.True(history.SelectionFont.Italic);
         Assert.Equal(14f, history.SelectionFont.Size);
+        // Closed as the user closes it, which stops its spell-check timer; Dispose alone does not.
+        chat.Close();
     }
 }
