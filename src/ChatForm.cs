@@ -155,7 +155,7 @@ namespace ICQReborn
                 {
                     if (Uri.TryCreate(e.LinkText, UriKind.Absolute, out Uri? link)
                         && (link.Scheme == Uri.UriSchemeHttp || link.Scheme == Uri.UriSchemeHttps))
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true });
+                        Program.OpenLink(link.AbsoluteUri);
                 }
                 catch { }
             };
@@ -950,6 +950,7 @@ namespace ICQReborn
                 if (_composingSent) { try { _client.SendTypingState(_contact.BareJID, "gone"); } catch { } }
                 _typingTimer.Dispose();
                 _contactTypingTimer.Dispose();
+                _spellTimer.Dispose();
             };
         }
 
