@@ -340,9 +340,11 @@ namespace ICQReborn
             byte[] buffer = new byte[4096];
             StringBuilder rawBuffer = new StringBuilder();
 
+            // After a reconnect a new read thread owns the stream; an old one still unwinding
+            // from the closed stream must neither read the new one nor report its own end.
             try
             {
-                while (_running)
+                while (_running && _readThread == Thread.CurrentThread)
                 {
                     int bytesRead = _networkStream.Read(buffer, 0, buffer.Length);
                     if (bytesRead == 0) break;
@@ -352,10 +354,10 @@ namespace ICQReborn
             }
             catch (Exception ex)
             {
-                if (_running) OnErrorOccurred("Read error: " + ex.Message);
+                if (_running && _readThread == Thread.CurrentThread) OnErrorOccurred("Read error: " + ex.Message);
             }
 
-            if (_running)
+            if (_running && _readThread == Thread.CurrentThread)
                 OnDisconnected("Connection lost");
         }
 

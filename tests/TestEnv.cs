@@ -19,6 +19,8 @@ namespace Messenger.Tests
         {
             AppConfig.DataDir = Path.Combine(Path.GetTempPath(), "messenger-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(AppConfig.DataDir);
+            // What's New is modal after sign-in until this version is recorded; only its own test shows it.
+            SettingsManager.ChangelogSeenVersion = ChangelogForm.Version;
         }
 
         /// <summary>Pumps the UI until the condition holds; false when the time runs out.</summary>
