@@ -1,7 +1,8 @@
 #!/bin/bash
 # Stand-in setup for the messenger's XMPP server on this machine (run as root; idempotent).
 # Makes a local CA and one server certificate for every host name the program uses, trusts
-# the CA (system and Mono), points those names at 127.0.0.1, starts prosody with
+# the CA (system and Mono), points those names at 127.0.0.1, gives ALSA a null sound device
+# where there is no sound card, starts prosody with
 # stubs/prosody.cfg.lua as the prosody user, then starts stubs/webservices.py if present.
 # Everything generated lives in stubs/run/ (not committed).
 # Needs: prosody prosody-modules openssl ca-certificates-mono.
@@ -54,6 +55,9 @@ fi
 
 # 3. Host names -> 127.0.0.1 (one line, added once).
 grep -q 'messenger-stub' /etc/hosts || echo "127.0.0.1 $(echo $HOSTS) # messenger-stub" >> /etc/hosts
+
+# 3b. No sound card here: a null ALSA default device (stubs/asound.conf), so sounds finish.
+grep -qs '[0-9]' /proc/asound/cards || [ -e /etc/asound.conf ] || cp "$DIR/asound.conf" /etc/asound.conf
 
 # 4. Prosody as the prosody user. A Debian-started system instance would hold our ports: stop it.
 stop_pid() { kill "$(cat "$1")" 2>/dev/null || true; for _ in $(seq 20); do pid_alive "$1" || return 0; sleep 0.5; done; }
