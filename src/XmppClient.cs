@@ -1151,8 +1151,9 @@ namespace ICQReborn
                 return;
             }
 
-            // Ignore unsubscribed/error — don't show contact offline unnecessarily
-            if (type == "unsubscribed" || type == "error") return;
+            // Ignore unsubscribed/error — don't show contact offline unnecessarily; an unsubscribe
+            // request says nothing of availability either
+            if (type == "unsubscribed" || type == "unsubscribe" || type == "error") return;
 
             if (!Roster.ContainsKey(bareJid))
             {
