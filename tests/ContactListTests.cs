@@ -113,7 +113,7 @@ public class ContactListTests
         Assert.True(TestEnv.WaitFor(() => balloons.Count >= 2), string.Join("|", balloons));
         string nick = ((ContactInfo)Node(form, uin)!.Tag).Nickname;
         Assert.Equal(new[] { "ICQ Reborn: " + nick + " is now online.", "⭐  Alert: contact online: " + nick + " just came online!" }, balloons);
-        again.Disconnect();
+        me.Disconnect(); again.Disconnect();
         form.Dispose();
     }
 
@@ -145,7 +145,11 @@ public class ContactListTests
         for (int i = 1; i <= 11; i++) { message.Text = "note " + i; Key(message, Keys.Enter); }
         Assert.Equal(10, message.Items.Count);
         Assert.Equal("note 11", message.Items[0]);
-        message.SelectedIndex = 4;
+        message.Text = "note 5";
+        Key(message, Keys.Enter);
+        Assert.Equal(new[] { "note 5", "note 11", "note 10" }, message.Items.Cast<string>().Take(3));
+        Assert.Equal(10, message.Items.Count);
+        message.SelectedIndex = 5;
         typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", Private)!.Invoke(message, new object[] { EventArgs.Empty });
         Assert.True(TestEnv.WaitFor(() => Me().StatusMessage == "note 7"));
         status.SelectedIndex = 0;
@@ -335,6 +339,7 @@ public class ContactListTests
 
         var help = form.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Help");
         help.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == "Exit").PerformClick();
+        Application.DoEvents(); // takes Exit's quit message off the queue, so later dialogs still run
         Assert.True(TestEnv.WaitFor(() => friend.Roster[Jid(myUin)].Status == PresenceStatus.Offline), "still online");
         Assert.True(form.IsDisposed);
         friend.Disconnect();
