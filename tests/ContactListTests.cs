@@ -152,6 +152,8 @@ public class ContactListTests
         message.SelectedIndex = 5;
         typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", Private)!.Invoke(message, new object[] { EventArgs.Empty });
         Assert.True(TestEnv.WaitFor(() => Me().StatusMessage == "note 7"));
+        status.SelectedIndex = 5;
+        Assert.True(TestEnv.WaitFor(() => Me().Status == PresenceStatus.Offline), "invisible is still seen");
         status.SelectedIndex = 0;
         Assert.True(TestEnv.WaitFor(() => Me().Status == PresenceStatus.Online));
         Assert.Equal("note 7", Me().StatusMessage);
