@@ -21,8 +21,6 @@ public class ContactListTests
     /// <summary>The program's windows signed in as a fresh account.</summary>
     private static ContactListForm Open(out XmppClient client, out string uin)
     {
-        // The changelog would open as a modal dialog on first show.
-        SettingsManager.ChangelogSeenVersion = "1.5.1";
         (uin, string password) = TestServer.NewAccount();
         return TestServer.SignInWindows(uin, password, out client);
     }
