@@ -24,7 +24,8 @@ Endpoints
                             once, when id > the last id it saw, which starts at 0: id 0 = no broadcast)
     GET  /api/download, /portal/...  tiny HTML pages (the program opens them in a browser)
     POST /api/xmpp/bosh     each BOSH <body/> is forwarded to prosody's http-bind and its answer
-                            returned (less the <starttls/> offer prosody 0.12.3 wrongly makes there).
+                            returned (less the <starttls/> offer prosody 0.12.3 wrongly makes there,
+                            and less the xmlns it puts on <stream:features>).
                             TEST SWITCH: while the file $STUB_DATA_DIR/bosh-off exists (looked at on
                             every request) this answers 503, so the client's BOSH tier fails.
     POST /api/xmpp/open     -> {"sessionId"}: a connection to prosody's direct-TLS c2s port; the bridge
@@ -64,6 +65,7 @@ DOMAIN = env("STUB_XMPP_DOMAIN", "203.0.113.10")
 BOSH = urllib.parse.urlsplit(env("STUB_BOSH_URL", "http://127.0.0.1:5280/http-bind"))
 C2S_HOST, _, C2S_PORT = env("STUB_C2S_TLS", "127.0.0.1:5223").rpartition(":")
 STARTTLS = re.compile(rb"<starttls [^>]*urn:ietf:params:xml:ns:xmpp-tls[^>]*(/>|>.*?</starttls>)", re.S)
+FEATURES = re.compile(rb"<stream:features xmlns=['\"]jabber:client['\"]>")
 
 lock = threading.Lock()   # guards reservations, sessions and the .jsonl files
 reservations = {}         # uin -> token
@@ -328,8 +330,10 @@ class Handler(BaseHTTPRequestHandler):
         finally:
             conn.close()
         # prosody 0.12.3 offers <starttls/> on BOSH (its HTTP connections could do it); TLS can't be
-        # negotiated inside BOSH and the client would try, so that offer is removed.
-        self.answer(status, STARTTLS.sub(b"", reply), ctype)
+        # negotiated inside BOSH and the client would try, so that offer is removed. It also gives
+        # <stream:features> the default xmlns='jabber:client', which XEP-0206's examples (and the
+        # client, which looks for the bare tag) do not have: that is removed too.
+        self.answer(status, FEATURES.sub(b"<stream:features>", STARTTLS.sub(b"", reply)), ctype)
 
     def xmpp_open(self):
         self.body()
