@@ -220,11 +220,11 @@ namespace ICQReborn
                 _networkStream = new XmppBoshStream("https://messenger.example/api/xmpp/bosh", _domain);
                 _writer = new StreamWriter(_networkStream, new UTF8Encoding(false));
                 _writer.AutoFlush = true;
+                SendOpenStream(true); // session bootstrap: XmppBoshStream opens the BOSH session, or throws
                 _running = true;
                 _readThread = new Thread(ReadLoop);
                 _readThread.IsBackground = true;
                 _readThread.Start();
-                SendOpenStream(); // session bootstrap: XmppBoshStream detects and opens BOSH session
                 return;
             }
             catch (Exception ex)
@@ -312,14 +312,14 @@ namespace ICQReborn
             Send("<iq type='get' id='keepalive' to='" + _domain + "'><ping xmlns='urn:xmpp:ping'/></iq>");
         }
 
-        private void SendOpenStream()
+        private void SendOpenStream(bool throwOnError = false)
         {
             string stanza = "<?xml version='1.0'?>" +
                 "<stream:stream to='" + _domain + "' " +
                 "xmlns='jabber:client' " +
                 "xmlns:stream='http://etherx.jabber.org/streams' " +
                 "version='1.0'>";
-            Send(stanza);
+            if (throwOnError) _writer.Write(stanza); else Send(stanza);
         }
 
         private void Send(string xml)
@@ -2016,7 +2016,8 @@ namespace ICQReborn
 
             public override void Write(byte[] buffer, int offset, int count)
             {
-                var content = new ByteArrayContent(buffer, offset, count);
+                // A copy: the StreamWriter refills its buffer for another thread's write while this one is sent
+                var content = new ByteArrayContent(buffer.AsSpan(offset, count).ToArray());
                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("text/plain") { CharSet = "utf-8" };
                 var resp = _http.PostAsync(_base + "/xmpp/send/" + _id, content).GetAwaiter().GetResult();
                 if (!resp.IsSuccessStatusCode)
@@ -2036,8 +2037,8 @@ namespace ICQReborn
         /// <summary>XMPP over BOSH, exposed as a Stream.
         /// <para>The first stream header opens the BOSH session, later headers restart the stream.
         /// Every other write is wrapped in a &lt;body/&gt; and POSTed; the inner XML of the reply is queued
-        /// for the reader. When idle, <see cref="Read"/> long-polls the proxy; <see cref="Write"/> cancels
-        /// any in-flight poll and sends immediately.</para>
+        /// for the reader. When idle, <see cref="Read"/> long-polls the proxy; <see cref="Write"/> sends
+        /// alongside the waiting poll (BOSH allows two requests), whose answer may carry its reply.</para>
         /// <para>Stream headers are synthesised locally, since BOSH replies carry none.</para>
         /// </summary>
         private sealed class XmppBoshStream : Stream
@@ -2154,18 +2155,13 @@ namespace ICQReborn
                     return;
                 }
 
-                // Interrupt any long-poll so this request goes out immediately
-                _pollCts.Cancel();
-                _gate.Wait();
-                try
-                {
-                    if (isStreamHeader)
-                        DoStreamRestart();
-                    else
-                        Enqueue(BoshInner(PostBosh($"<body rid='{NextRid()}' sid='{_sid}'" +
-                            " xmlns='http://jabber.org/protocol/httpbind'>" + xml + "</body>", CancellationToken.None)));
-                }
-                finally { _gate.Release(); }
+                // Not serialised: the server holds a write it has nothing to answer for until the next
+                // request (a poll or another write) comes, so writers must not wait for one another.
+                if (isStreamHeader)
+                    DoStreamRestart();
+                else
+                    Enqueue(BoshInner(PostBosh($"<body rid='{NextRid()}' sid='{_sid}'" +
+                        " xmlns='http://jabber.org/protocol/httpbind'>" + xml + "</body>", CancellationToken.None)));
             }
 
             public override int Read(byte[] buffer, int offset, int count)
@@ -2198,7 +2194,6 @@ namespace ICQReborn
                     }
 
                     var cts = _pollCts = new CancellationTokenSource();
-                    if (!_gate.Wait(TimeSpan.FromMilliseconds(500))) continue;
                     try
                     {
                         string reply = PostBosh($"<body rid='{NextRid()}' sid='{_sid}'" +
@@ -2207,9 +2202,8 @@ namespace ICQReborn
                             return 0;
                         Enqueue(BoshInner(reply));
                     }
-                    catch (OperationCanceledException) { }   // poll interrupted by a write
+                    catch (OperationCanceledException) { }   // poll interrupted by Dispose
                     catch { return 0; }
-                    finally { _gate.Release(); }
                 }
                 return 0;
             }
