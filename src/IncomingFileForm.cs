@@ -199,6 +199,8 @@ public class IncomingFileForm : Form
                 wc.DownloadProgressChanged += (_, ev) =>
                     SafeInvoke(() =>
                     {
+                        // Mono can raise a last progress report after the completion: it must not undo the result.
+                        if (_btnCancel.Enabled) return;
                         _progress.Value = ev.ProgressPercentage;
                         SetStatus($"Downloading… {ev.ProgressPercentage}%", System.Drawing.Color.FromArgb(40, 80, 160));
                     });
