@@ -1,0 +1,338 @@
+using System.Net;
+using System.Reflection;
+using ICQReborn;
+
+namespace Messenger.Tests;
+
+/// <summary>
+/// The chat jobs: the program's windows signed in as one account (through the sign-in window),
+/// and Bob, a plain XmppClient, as a contact on the other side.
+/// </summary>
+public class ChatTests : IDisposable
+{
+    private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+    private static readonly List<Exception> UiErrors = new();
+
+    // As Program.Main does: an exception in a window's handler is logged and the program goes on
+    // (without a handler, Mono's Application exits and closes every window).
+    static ChatTests() => Application.ThreadException += (_, e) => UiErrors.Add(e.Exception);
+
+    private readonly ContactListForm _list;
+    private readonly XmppClient _me, _bob;
+    private readonly string _myJid, _bobJid, _bobPassword;
+    private readonly List<XmppClient> _others = new();
+
+    public ChatTests()
+    {
+        SettingsManager.ChangelogSeenVersion = ChangelogForm.Version;
+        string bob;
+        (bob, _bobPassword) = TestServer.NewAccount();
+        _bob = TestServer.SignIn(bob, _bobPassword);
+        _bobJid = bob + "@" + TestServer.Domain;
+        Send(_bob, "<iq type='set' id='vc'><vCard xmlns='vcard-temp'><NICKNAME>Bob</NICKNAME>"
+            + "<EMAIL><USERID>bob@example.org</USERID></EMAIL><ADR><LOCALITY>Leeds</LOCALITY></ADR>"
+            + "<URL>bob.example.org</URL><DESC>Plays the tuba.</DESC></vCard></iq>");
+        var (me, password) = TestServer.NewAccount();
+        _myJid = me + "@" + TestServer.Domain;
+        _list = TestServer.SignInWindows(me, password, out _me);
+        MakeContacts(_bob, _bobJid);
+    }
+
+    public void Dispose()
+    {
+        foreach (var f in Application.OpenForms.OfType<Form>().Where(f => f != _list).ToList()) f.Dispose();
+        _list.Dispose();
+        foreach (var c in _others.Append(_me).Append(_bob)) c.Disconnect();
+        Assert.All(UiErrors, e => Assert.Contains("RecalculateLine", e.StackTrace));
+        UiErrors.Clear();
+    }
+
+    // ── The other side ──────────────────────────────────────────────────────
+
+    private static void Send(XmppClient client, string xml) =>
+        typeof(XmppClient).GetMethod("Send", Hidden)!.Invoke(client, [xml]);
+
+    /// <summary>Adds other from the program's side; other accepts; both then see each other online.</summary>
+    private void MakeContacts(XmppClient other, string jid, string nick = "Bob")
+    {
+        other.SubscribeRequested += (_, from) => other.AcceptSubscribe(from);
+        _me.AddContact(jid, nick, "Contacts");
+        Assert.True(TestEnv.WaitFor(() => _me.Roster.TryGetValue(jid, out var c) && c.Status == PresenceStatus.Online
+            && other.Roster.TryGetValue(_myJid, out var m) && m.Status == PresenceStatus.Online), "not contacts");
+    }
+
+    private static string Upload(XmppClient client, string path)
+    {
+        string? put = null, get = null;
+        client.RequestUploadSlot(Path.GetFileName(path), new FileInfo(path).Length, (p, g) => { put = p; get = g; });
+        Assert.True(TestEnv.WaitFor(() => get != null), "no upload slot");
+        using (var wc = new WebClient()) wc.UploadFile(put!, "PUT", path);
+        return get!;
+    }
+
+    // ── Driving the windows ─────────────────────────────────────────────────
+
+    private TreeNode Node(string jid)
+    {
+        var tree = TestEnv.Find<TreeView>(_list);
+        return tree.Nodes.Cast<TreeNode>().SelectMany(g => g.Nodes.Cast<TreeNode>())
+            .First(n => (n.Tag as ContactInfo)?.BareJID == jid);
+    }
+
+    /// <summary>Right-click on Bob in the contact list, then the menu item.</summary>
+    private void Menu(string text, string? jid = null)
+    {
+        var node = Node(jid ?? _bobJid);
+        node.TreeView.SelectedNode = node;
+        var menu = (ContextMenuStrip)typeof(ContactListForm).GetField("ctxContact", Hidden)!.GetValue(_list);
+        menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text).PerformClick();
+    }
+
+    private static void Raise(Control c, string method, EventArgs e) =>
+        c.GetType().GetMethod(method, Hidden, null, [e.GetType()], null)!.Invoke(c, [e]);
+
+    private static ChatForm? Chat() => Application.OpenForms.OfType<ChatForm>().FirstOrDefault();
+    private static RichTextBox History(Form f) => TestEnv.Find<RichTextBox>(f, r => r.ReadOnly);
+    private static RichTextBox Input(Form f) => TestEnv.Find<RichTextBox>(f, r => !r.ReadOnly);
+
+    private ChatForm OpenChat()
+    {
+        Menu("Send Message");
+        Assert.True(TestEnv.WaitFor(() => Chat() != null));
+        return Chat()!;
+    }
+
+    /// <summary>Types text into the chat's input and presses Enter; true when Enter was taken.</summary>
+    private static bool Type(ChatForm chat, string text, Keys key = Keys.Enter)
+    {
+        var input = Input(chat);
+        input.Text = text;
+        var e = new KeyEventArgs(key);
+        Raise(input, "OnKeyDown", e);
+        return e.SuppressKeyPress;
+    }
+
+    /// <summary>Waits, off the UI thread, for a visible form of the given type name (also one of
+    /// Mono's dialog forms) and runs act on its thread.</summary>
+    private static Task<string?> OnForm(string typeName, Func<Form, string?> act) => Task.Run(() =>
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < until; Thread.Sleep(100))
+        {
+            Form? f;
+            try { f = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(x => x.GetType().Name == typeName && x.Visible); }
+            catch (InvalidOperationException) { continue; }
+            if (f != null) return (string?)f.Invoke(new Func<string?>(() => act(f)));
+        }
+        return null;
+    });
+
+    /// <summary>Answers the next file dialog with path.</summary>
+    private static Task<string?> FileDialog(string path) => OnForm("DialogForm", f =>
+    {
+        TestEnv.All(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        TestEnv.All(f).OfType<Button>().First(b => b.Text is "Open" or "Save").PerformClick();
+        return path;
+    });
+
+    /// <summary>Closes the next message box; returns its text.</summary>
+    private static Task<string?> MessageBoxText() => OnForm("MessageBoxForm", f =>
+    {
+        var text = (string?)f.GetType().GetField("msgbox_text", Hidden)!.GetValue(f);
+        f.Close();
+        return text;
+    });
+
+    private static string TempFile(string ext, byte[]? content = null)
+    {
+        string path = Path.Combine(Path.GetTempPath(), "chat-" + Guid.NewGuid().ToString("N")[..8] + ext);
+        if (content != null) File.WriteAllBytes(path, content);
+        return path;
+    }
+
+    private static byte[] Png(Color color)
+    {
+        using var bmp = new Bitmap(40, 30);
+        using (var g = Graphics.FromImage(bmp)) g.Clear(color);
+        using var ms = new MemoryStream();
+        bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+        return ms.ToArray();
+    }
+
+    // ── 22 ──────────────────────────────────────────────────────────────────
+
+    [Fact]
+    public void ADoubleClickOpensTheChatWithTheLast50StoredMessages()
+    {
+        for (int i = 1; i <= 60; i++)
+            HistoryManager.SaveMessage(new ChatMessage(_bobJid, _myJid, $"stored {i:00}", true));
+        var node = Node(_bobJid);
+        Raise(node.TreeView, "OnNodeMouseDoubleClick", new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0));
+        string text = History(Chat()!).Text;
+        Assert.DoesNotContain("stored 10", text);
+        Assert.Contains("Bob: stored 11", text);
+        Assert.Contains("Bob: stored 60", text);
+    }
+
+    [Fact]
+    public void AnIncomingMessageOpensTheChatAndFlashesTheTrayUntilTheChatIsActive()
+    {
+        var tray = (NotifyIcon)typeof(ContactListForm).GetField("trayIcon", Hidden)!.GetValue(_list);
+        _bob.SendMessage(_myJid, "ping");
+        Assert.True(TestEnv.WaitFor(() => Chat() is { } c && History(c).Text.Contains("Bob: ping")));
+        var chat = Chat()!;
+        Assert.StartsWith("(!) ", chat.Text);
+        var seen = new HashSet<Icon>();
+        Assert.True(TestEnv.WaitFor(() => seen.Add(tray.Icon) && seen.Count > 1, 3000), "the tray does not flash");
+
+        Raise(chat, "OnActivated", EventArgs.Empty); // Xvfb has no window manager to activate it
+        Assert.True(TestEnv.WaitFor(() => !chat.Text.StartsWith("(!) ")), chat.Text);
+        var steady = tray.Icon;
+        Assert.False(TestEnv.WaitFor(() => tray.Icon != steady, 1500), "the tray still flashes");
+    }
+
+    // ── 23 ──────────────────────────────────────────────────────────────────
+
+    [Fact]
+    public void MessagesGoBothWaysWithReceiptsAndTyping()
+    {
+        var got = new List<ChatMessage>();
+        _bob.MessageReceived += (_, m) => got.Add(m);
+        var chat = OpenChat();
+        Assert.False(Type(chat, "line one", Keys.Enter | Keys.Shift));
+        Assert.True(Type(chat, "line one\nline two"));
+        Assert.True(TestEnv.WaitFor(() => got.Count == 1));
+        Assert.Equal("line one\nline two", got[0].Body);
+        Assert.Equal("", Input(chat).Text);
+        Assert.True(TestEnv.WaitFor(() => History(chat).Text.Contains("line two\n ✓")), History(chat).Text);
+
+        _bob.SendTypingState(_myJid, "composing");
+        var typing = TestEnv.Find<Label>(chat, l => l.Dock == DockStyle.Bottom && l.Font.Italic);
+        Assert.True(TestEnv.WaitFor(() => typing.Text == "Bob is typing..."), typing.Text);
+        _bob.SendMessage(_myJid, "hi back");
+        Assert.True(TestEnv.WaitFor(() => History(chat).Text.Contains("Bob: hi back")), History(chat).Text);
+        _bob.SendTypingState(_myJid, "paused");
+        Assert.True(TestEnv.WaitFor(() => typing.Text == ""), typing.Text);
+    }
+
+    [Fact]
+    public void AnOfflineContactGetsTheNoticeOnce()
+    {
+        _bob.Disconnect();
+        Assert.True(TestEnv.WaitFor(() => _me.Roster[_bobJid].Status == PresenceStatus.Offline));
+        var chat = OpenChat();
+        Type(chat, "are you there?");
+        Type(chat, "hello?");
+        string text = History(chat).Text;
+        Assert.Contains("Me: hello?", text);
+        Assert.Single(text.Split('\n'), l => l.Contains("This contact is currently offline."));
+    }
+
+    // ── 13, 14 ──────────────────────────────────────────────────────────────
+
+    [Fact]
+    public void ViewHistoryShowsTheStoredChatAndOpensTheLogInNotepad()
+    {
+        _bob.SendMessage(_myJid, "first <b>");
+        Assert.True(TestEnv.WaitFor(() => Chat() != null));
+        Chat()!.Close();
+        Menu("View History");
+        var view = Application.OpenForms.OfType<HistoryViewForm>().Single();
+        Assert.Contains("Bob: first <b>", TestEnv.Find<RichTextBox>(view).Text);
+
+        string log = TempFile(".log");
+        Environment.SetEnvironmentVariable("STUB_OPEN_LOG", log);
+        TestEnv.Find<Button>(view, b => b.Text == "Open Log in Notepad").PerformClick();
+        Assert.True(TestEnv.WaitFor(() => File.Exists(log)), "notepad was not started");
+        string opened = File.ReadAllText(log).Trim().Replace("notepad.exe: ", "");
+        Assert.Contains("first <b>", File.ReadAllText(opened));
+    }
+
+    [Fact]
+    public void ExportChatLogWritesTextOrHtmlByTheChosenName()
+    {
+        _bob.SendMessage(_myJid, "a < b & c");
+        Assert.True(TestEnv.WaitFor(() => Chat() != null));
+        foreach (string ext in new[] { ".txt", ".html" })
+        {
+            string path = TempFile(ext);
+            var dialog = FileDialog(path);
+            var box = MessageBoxText();
+            Menu("Export Chat Log...");
+            Assert.True(TestEnv.WaitFor(() => box.IsCompleted));
+            Assert.Equal($"Exported 1 messages to:\n{path}", box.Result);
+            string text = File.ReadAllText(path);
+            Assert.Contains(ext == ".txt" ? "] Bob: a < b & c" : "<span class='body'>a &lt; b &amp; c</span>", text);
+        }
+    }
+
+    // ── 16 ──────────────────────────────────────────────────────────────────
+
+    [Fact]
+    public void SendToMultipleReachesEveryCheckedContact()
+    {
+        var carol = TestServer.SignIn(out string c);
+        _others.Add(carol);
+        MakeContacts(carol, c + "@" + TestServer.Domain, "Carol");
+        var got = new List<string>();
+        _bob.MessageReceived += (_, m) => got.Add("Bob: " + m.Body);
+        carol.MessageReceived += (_, m) => got.Add("Carol: " + m.Body);
+
+        Menu("Send to Multiple...");
+        var form = Application.OpenForms.OfType<MultiSendForm>().Single();
+        var list = TestEnv.Find<CheckedListBox>(form);
+        var box = MessageBoxText();
+        TestEnv.Find<Button>(form, b => b.Text == "Send").PerformClick();
+        Assert.Equal("Please type a message before sending.", box.Result);
+
+        TestEnv.Find<RichTextBox>(form).Text = "party at 8";
+        for (int i = 0; i < list.Items.Count; i++) list.SetItemChecked(i, true);
+        box = MessageBoxText();
+        TestEnv.Find<Button>(form, b => b.Text == "Send").PerformClick();
+        Assert.Equal("Message sent to 2 contacts:\nBob, Carol", box.Result);
+        Assert.True(form.IsDisposed);
+        Assert.True(TestEnv.WaitFor(() => got.Count == 2));
+        Assert.Equal(new[] { "Bob: party at 8", "Carol: party at 8" }, got.OrderBy(x => x));
+    }
+
+    // ── 17 ──────────────────────────────────────────────────────────────────
+
+    [Fact]
+    public void SendFileFromTheMenuAndSaveAReceivedOne()
+    {
+        byte[] data = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+        string path = TempFile(".bin", data);
+        FileReceiveInfo? offer = null;
+        _bob.FileReceived += (_, f) => offer = f;
+        var dialog = FileDialog(path);
+        var box = MessageBoxText();
+        Menu("Send File...");
+        Assert.True(TestEnv.WaitFor(() => offer != null && box.IsCompleted, 15000), "no file message");
+        Assert.Equal(Path.GetFileName(path) + " sent.", box.Result);
+        Assert.Equal(Path.GetFileName(path), offer!.FileName);
+        Assert.Equal(data.Length, offer.FileSize);
+        using (var wc = new WebClient()) Assert.Equal(data, wc.DownloadData(offer.Url));
+
+        // Bob sends one back; the program asks where to save it.
+        string back = TempFile(".txt", "from Bob"u8.ToArray());
+        _bob.SendFileMessage(_myJid, Path.GetFileName(back), 8, Upload(_bob, back));
+        string saved = TempFile(".txt");
+        string Labels(Form f) => string.Join("|", TestEnv.All(f).OfType<Label>().Select(l => l.Text));
+        var incoming = Task.Run(() =>
+        {
+            string? seen = OnForm("IncomingFileForm", f =>
+            {
+                FileDialog(saved);
+                TestEnv.Find<Button>(f, b => b.Text == "Save File").PerformClick();
+                return Labels(f);
+            }).Result;
+            for (int i = 0; i < 50 && seen?.Contains("✓") != true; i++)
+                seen = OnForm("IncomingFileForm", Labels).Result;
+            OnForm("IncomingFileForm", f => { f.Close(); return null; }).Wait();
+            return seen;
+        });
+        Assert.True(TestEnv.WaitFor(() => incoming.IsCompleted, 20000));
+        Assert.Contains("From:  Bob", incoming.Result);
+        Assert.Contains("✓ File saved successfully.", incoming.Result);
+        Assert.Equal("from Bob", File.ReadAllText(saved));
+    }
+}
