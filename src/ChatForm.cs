@@ -339,6 +339,7 @@ namespace ICQReborn
 
             Controls.AddRange(new Control[] { rtbHistory, _lblTyping, pnlFormat, panelLine, pnlInput, _pnlContactHeader });
 
+            _ = rtbHistory.Handle;  // Mono drops the formatting of text added before the box has a handle
             LoadHistory();
             // Re-apply the history margin and the saved zoom once the form loads
             Load += (_, _) => { if (rtbHistory.IsHandleCreated) TrimHistoryMargin(); rtbHistory.ZoomFactor = SettingsManager.ChatZoomPercent / 100f; };

@@ -19,6 +19,7 @@ public class HistoryViewForm : Form
         _myJID = myJID;
         _contact = contact;
         BuildUI();
+        _ = rtb.Handle;  // Mono drops the formatting of text added before the box has a handle
         LoadHistory();
     }
 
