@@ -144,7 +144,7 @@ namespace ICQReborn
             rtbHistory.ReadOnly = true;
             rtbHistory.BackColor = Color.White;
             rtbHistory.BorderStyle = BorderStyle.None;
-            rtbHistory.Font = new Font("Tahoma", _fontSize);
+            rtbHistory.Font = new Font(SettingsManager.DefaultFontFace, _fontSize);
             rtbHistory.ScrollBars = RichTextBoxScrollBars.Vertical;
             rtbHistory.HandleCreated += (_, _) => TrimHistoryMargin();
             rtbHistory.Resize += (_, _) => { if (rtbHistory.IsHandleCreated) TrimHistoryMargin(); };
@@ -180,7 +180,7 @@ namespace ICQReborn
             rtbInput.Dock = DockStyle.Fill;
             rtbInput.BackColor = Color.White;
             rtbInput.BorderStyle = BorderStyle.FixedSingle;
-            rtbInput.Font = new Font("Tahoma", _fontSize);
+            rtbInput.Font = new Font(SettingsManager.DefaultFontFace, _fontSize);
             rtbInput.KeyDown += RtbInput_KeyDown;
             rtbInput.KeyPress += RtbInput_KeyPress;
             _spellTimer.Tick += (_, _) => { _spellTimer.Stop(); ApplySpellCheck(); };
@@ -354,7 +354,7 @@ namespace ICQReborn
             FontStyle style = FontStyle.Regular;
             if (_boldActive) style |= FontStyle.Bold;
             if (_italicActive) style |= FontStyle.Italic;
-            rtbInput.SelectionFont = new Font("Tahoma", _fontSize, style);
+            rtbInput.SelectionFont = new Font(SettingsManager.DefaultFontFace, _fontSize, style);
         }
 
         // ── Title ─────────────────────────────────────────────────────────────
@@ -419,13 +419,13 @@ namespace ICQReborn
             if (incoming)
             {
                 rtbHistory.SelectionColor = Color.FromArgb(0, 90, 200);
-                rtbHistory.SelectionFont = new Font("Tahoma", _fontSize, FontStyle.Bold);
+                rtbHistory.SelectionFont = new Font(SettingsManager.DefaultFontFace, _fontSize, FontStyle.Bold);
                 rtbHistory.AppendText($"{_contact.Nickname}: ");
             }
             else
             {
                 rtbHistory.SelectionColor = Color.FromArgb(0, 130, 60);
-                rtbHistory.SelectionFont = new Font("Tahoma", _fontSize, FontStyle.Bold);
+                rtbHistory.SelectionFont = new Font(SettingsManager.DefaultFontFace, _fontSize, FontStyle.Bold);
                 rtbHistory.AppendText("Me: ");
             }
 
@@ -438,7 +438,7 @@ namespace ICQReborn
             else
             {
                 rtbHistory.SelectionColor = Color.FromArgb(20, 20, 40);
-                rtbHistory.SelectionFont = new Font("Tahoma", _fontSize);
+                rtbHistory.SelectionFont = new Font(SettingsManager.DefaultFontFace, _fontSize);
                 string body = SubstituteSmileys(msg.Body);
                 rtbHistory.AppendText(body + "\n");
             }
@@ -490,7 +490,7 @@ namespace ICQReborn
             {
                 // XML unparseable — show the raw text
                 rtbHistory.SelectionColor = Color.FromArgb(20, 20, 40);
-                rtbHistory.SelectionFont = new Font("Tahoma", _fontSize);
+                rtbHistory.SelectionFont = new Font(SettingsManager.DefaultFontFace, _fontSize);
                 rtbHistory.AppendText(new XmlDocument().CreateTextNode(innerXml).Value ?? innerXml);
             }
         }
@@ -503,7 +503,7 @@ namespace ICQReborn
             {
                 if (node.NodeType is XmlNodeType.Text or XmlNodeType.CDATA)
                 {
-                    rtbHistory.SelectionFont = new Font("Tahoma", _fontSize);
+                    rtbHistory.SelectionFont = new Font(SettingsManager.DefaultFontFace, _fontSize);
                     rtbHistory.SelectionColor = fg;
                     rtbHistory.AppendText(SubstituteSmileys(node.Value ?? ""));
                 }
@@ -525,7 +525,7 @@ namespace ICQReborn
                     if (bold) fs |= FontStyle.Bold;
                     if (italic) fs |= FontStyle.Italic;
 
-                    rtbHistory.SelectionFont = new Font("Tahoma", size, fs);
+                    rtbHistory.SelectionFont = new Font(SettingsManager.DefaultFontFace, size, fs);
                     rtbHistory.SelectionColor = fg;
                     rtbHistory.AppendText(SubstituteSmileys(node.InnerText));
                 }
