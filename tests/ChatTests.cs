@@ -31,7 +31,7 @@ public class ChatTests : IDisposable
         _bobJid = bob + "@" + TestServer.Domain;
         Send(_bob, "<iq type='set' id='vc'><vCard xmlns='vcard-temp'><NICKNAME>Bob</NICKNAME>"
             + "<EMAIL><USERID>bob@example.org</USERID></EMAIL><ADR><LOCALITY>Leeds</LOCALITY></ADR>"
-            + "<URL>bob.example.org</URL><DESC>Plays the tuba.</DESC></vCard></iq>");
+            + "<URL>bob.example.org</URL></vCard></iq>");
         var (me, password) = TestServer.NewAccount();
         _myJid = me + "@" + TestServer.Domain;
         _list = TestServer.SignInWindows(me, password, out _me);
@@ -238,6 +238,7 @@ public class ChatTests : IDisposable
         Menu("View History");
         var view = Application.OpenForms.OfType<HistoryViewForm>().Single();
         Assert.Contains("Bob: first <b>", TestEnv.Find<RichTextBox>(view).Text);
+        Assert.True(FontOf(TestEnv.Find<RichTextBox>(view), "Bob:").Bold);
 
         string log = TempFile(".log");
         Environment.SetEnvironmentVariable("STUB_OPEN_LOG", log);
@@ -325,7 +326,7 @@ public class ChatTests : IDisposable
                 TestEnv.Find<Button>(f, b => b.Text == "Save File").PerformClick();
                 return Labels(f);
             }).Result;
-            for (int i = 0; i < 50 && seen?.Contains("✓") != true; i++)
+            for (int i = 0; i < 50 && seen?.Contains("✓") != true; i++, Thread.Sleep(100))
                 seen = OnForm("IncomingFileForm", Labels).Result;
             OnForm("IncomingFileForm", f => { f.Close(); return null; }).Wait();
             return seen;
@@ -334,5 +335,150 @@ public class ChatTests : IDisposable
         Assert.Contains("From:  Bob", incoming.Result);
         Assert.Contains("✓ File saved successfully.", incoming.Result);
         Assert.Equal("from Bob", File.ReadAllText(saved));
+    }
+
+    // ── 24, 25 ──────────────────────────────────────────────────────────────
+
+    private static Font FontOf(RichTextBox box, string text)
+    {
+        int at = box.Text.LastIndexOf(text, StringComparison.Ordinal);
+        Assert.True(at >= 0, box.Text);
+        box.Select(at, text.Length);
+        return box.SelectionFont;
+    }
+
+    [Fact]
+    public void FormattingIsSentAsXhtmlShownOnBothSidesAndKept()
+    {
+        var got = new List<ChatMessage>();
+        _bob.MessageReceived += (_, m) => got.Add(m);
+        var chat = OpenChat();
+        TestEnv.Find<BevelButton>(chat, b => b.Text == "B").PerformClick();
+        TestEnv.Find<BevelButton>(chat, b => b.Text == "I").PerformClick();
+        TestEnv.Find<ComboBox>(chat).SelectedItem = "14";
+        Type(chat, "big & bold");
+        Assert.True(TestEnv.WaitFor(() => got.Count == 1));
+        Assert.Equal("<span style=\"font-weight:bold;font-style:italic;font-size:14pt\" xmlns=\"http://www.w3.org/1999/xhtml\">big &amp; bold</span>", got[0].HtmlBody);
+        _bob.SendMessageFormatted(_myJid, "loud", "<span style='font-weight:bold;font-size:16pt'>loud</span>");
+        Assert.True(TestEnv.WaitFor(() => History(chat).Text.Contains("Bob: loud")));
+        Assert.Equal((true, 16f), (FontOf(History(chat), "loud").Bold, FontOf(History(chat), "loud").Size));
+
+        chat.Close();
+        SettingsManager.ChatZoomPercent = 150;
+        try
+        {
+            chat = OpenChat();
+            Assert.Equal("14", TestEnv.Find<ComboBox>(chat).Text);
+            Assert.Equal(1.5f, History(chat).ZoomFactor);
+            var mine = FontOf(History(chat), "big & bold");
+            Assert.Equal((true, true, 14f), (mine.Bold, mine.Italic, mine.Size));
+            Assert.Equal((true, 16f), (FontOf(History(chat), "loud").Bold, FontOf(History(chat), "loud").Size));
+        }
+        finally { SettingsManager.ChatZoomPercent = 100; }
+    }
+
+    [Fact]
+    public void SmileysBecomeEmojiAndThePickerInsertsThem()
+    {
+        Assert.True(TestEnv.WaitFor(() => EmojiManager.Entries.Count > 0
+            && EmojiManager.Entries.All(e => EmojiManager.GetImage(e.File) != null)), "no emoji from emoji-service.example");
+        var got = new List<ChatMessage>();
+        _bob.MessageReceived += (_, m) => got.Add(m);
+        var chat = OpenChat();
+        TestEnv.Find<BevelButton>(chat, b => b.Text == "☺").PerformClick();
+        var picker = Application.OpenForms.OfType<Form>().Single(f => f.Owner == chat);
+        var buttons = TestEnv.All(picker).OfType<Button>().ToList();
+        Assert.Equal(EmojiManager.Entries.Count, buttons.Count);
+        Assert.All(buttons, b => Assert.NotNull(b.Image));
+        buttons[0].PerformClick();
+        Assert.Equal(EmojiManager.Entries[0].Codes[0] + " ", Input(chat).Text);
+        Type(chat, Input(chat).Text + "B-)");
+        Assert.True(TestEnv.WaitFor(() => got.Count == 1));
+        Assert.Equal(EmojiManager.Entries[0].Codes[0] + " B-)", got[0].Body);
+        Assert.Contains("Me: " + EmojiManager.Entries[0].Unicode + " 😎", History(chat).Text);
+
+        _bob.SendMessage(_myJid, "hi ;-) :D <3");
+        Assert.True(TestEnv.WaitFor(() => History(chat).Text.Contains("Bob: hi 😉 😀 ❤\uFE0F")), History(chat).Text);
+    }
+
+    // ── 29 ──────────────────────────────────────────────────────────────────
+
+    [Fact]
+    public void ClickingTheChatHeaderShowsTheContactsProfile()
+    {
+        Assert.True(TestEnv.WaitFor(() => _me.Roster[_bobJid].Email != ""), "no vCard");
+        var chat = OpenChat();
+        var profile = OnForm("ContactProfileForm", f =>
+        {
+            string text = string.Join("|", TestEnv.All(f).Where(c => c is Label).Select(c => c.Text));
+            f.Close();
+            return text;
+        });
+        Raise(TestEnv.Find<Label>(chat, l => l.Text == "Bob"), "OnClick", EventArgs.Empty);
+        Assert.True(TestEnv.WaitFor(() => profile.IsCompleted));
+        Assert.Contains("Email|bob@example.org|City|Leeds|Homepage|bob.example.org", profile.Result);
+        Assert.Contains("Bob|ICQ# " + _bobJid.Split('@')[0] + "|Online", profile.Result);
+    }
+
+    // ── 18 ──────────────────────────────────────────────────────────────────
+
+    [Fact]
+    public void SettingsAreSavedPublishedAsVCardAndUsedByTheChat()
+    {
+        string photo = TempFile(".png", Png(Color.Red));
+        Image? before = null;
+        var settings = Task.Run(() =>
+        {
+            OnForm("SettingsForm", f =>
+            {
+                TestEnv.All(f).OfType<TextBox>().Single().Text = "Alice";
+                var combos = TestEnv.All(f).OfType<ComboBox>().ToList();
+                combos[0].SelectedItem = "12";
+                combos[1].SelectedItem = "Courier New";
+                foreach (var c in TestEnv.All(f).OfType<CheckBox>())
+                    c.Checked = c.Text is "Keep contact list always on top" or "Contact comes online" or "Contact goes offline";
+                before = TestEnv.All(f).OfType<PictureBox>().Single().Image;
+                FileDialog(photo);
+                TestEnv.Find<BevelButton>(f, b => b.Text == "Set Photo...").PerformClick();
+                return null;
+            }).Wait();
+            for (int i = 0; i < 50 && OnForm("SettingsForm", f => TestEnv.All(f).OfType<PictureBox>().Single().Image == before ? "" : "set").Result == ""; i++)
+                Thread.Sleep(100);
+            var box = MessageBoxText();
+            OnForm("SettingsForm", f => { TestEnv.Find<BevelButton>(f, b => b.Text == "Save").PerformClick(); return null; }).Wait();
+            return box.Result;
+        });
+        try
+        {
+            TestEnv.Find<Button>(_list, b => b.Text == "Settings").PerformClick();
+            Assert.True(TestEnv.WaitFor(() => settings.IsCompleted));
+            Assert.Equal("Settings saved.", settings.Result);
+            Assert.Equal("Alice - ICQ Reborn", _list.Text);
+            Assert.True(_list.TopMost);
+            Assert.Equal((false, false, false, true), (SettingsManager.ShowTimestamps, SettingsManager.CloseToTray,
+                SettingsManager.SoundMessageSent || SettingsManager.SoundMessageReceived, SettingsManager.SoundContactOnline));
+
+            var bob2 = TestServer.SignIn(_bobJid.Split('@')[0], _bobPassword);
+            _others.Add(bob2);
+            Assert.True(TestEnv.WaitFor(() => bob2.Roster[_myJid].Nickname == "Alice" && bob2.Roster[_myJid].Avatar?.Width == 40),
+                "Bob does not see the new vCard");
+            Assert.True(TestEnv.WaitFor(() => _me.Roster[_bobJid].Status == PresenceStatus.Online)); // bob2 took over Bob's resource
+
+            var chat = OpenChat();
+            Assert.Equal("12", TestEnv.Find<ComboBox>(chat).Text);
+            Type(chat, "in courier");
+            Assert.Equal(new Font("Courier New", 12f).Name, FontOf(History(chat), "in courier").Name);
+            Assert.StartsWith("Me: in courier", History(chat).Text);
+        }
+        finally
+        {
+            SettingsManager.DefaultFontSize = 10;
+            SettingsManager.DefaultFontFace = "Tahoma";
+            SettingsManager.ShowTimestamps = SettingsManager.CloseToTray = true;
+            SettingsManager.SoundMessageSent = SettingsManager.SoundMessageReceived = true;
+            SettingsManager.ContactListAlwaysOnTop = false;
+            EditProfileForm.SaveNickname("");
+            File.Delete(Path.Combine(AppConfig.DataDir, "my_avatar.jpg"));
+        }
     }
 }
