@@ -950,6 +950,7 @@ namespace ICQReborn
 
                 if (_composingSent) { try { _client.SendTypingState(_contact.BareJID, "gone"); } catch { } }
                 _typingTimer.Dispose();
+                _spellTimer.Dispose();
                 _contactTypingTimer.Dispose();
                 _spellTimer.Dispose();
             };
