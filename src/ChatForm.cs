@@ -940,6 +940,7 @@ namespace ICQReborn
             _client.TypingReceived += OnTypingReceivedHandler;
             _client.MessageDelivered += OnMessageDeliveredHandler;
             _client.InlineImageReceived += OnInlineImageReceivedHandler;
+            Disposed += (_, _) => _spellTimer.Dispose();
 
             FormClosed += (_, _) =>
             {
@@ -950,7 +951,6 @@ namespace ICQReborn
 
                 if (_composingSent) { try { _client.SendTypingState(_contact.BareJID, "gone"); } catch { } }
                 _typingTimer.Dispose();
-                _spellTimer.Dispose();
                 _contactTypingTimer.Dispose();
                 _spellTimer.Dispose();
             };
