@@ -151,8 +151,8 @@ namespace ICQReborn
         }
 
         /// <summary>
-        /// The file dialog and the image work run on a new thread, so the form stays responsive
-        /// while the dialog is open. Only the preview assignment is sent back to the UI thread.
+        /// The file dialog and the image work run on a new thread, and the form waits for it while
+        /// the dialog is open. Only the preview assignment is sent back to the UI thread.
         /// </summary>
         private void BtnSetPhoto_Click(object? sender, EventArgs e)
         {
@@ -201,8 +201,8 @@ namespace ICQReborn
                     using var previewMs = new System.IO.MemoryStream(_pendingAvatarBytes!);
                     var previewImg = Image.FromStream(previewMs);
                     // The PictureBox belongs to the UI thread, so the worker thread must go
-                    // through Invoke.
-                    _pbAvatar.Invoke(() => _pbAvatar.Image = previewImg);
+                    // through BeginInvoke (the UI thread waits in Join until this thread ends).
+                    _pbAvatar.BeginInvoke(new Action(() => _pbAvatar.Image = previewImg));
                 }
                 catch (Exception ex)
                 {
@@ -213,6 +213,7 @@ namespace ICQReborn
             // longer be changed. OpenFileDialog needs an STA thread.
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
+            t.Join();  // as the other dialogs do: two threads drawing at once crash Mono's X11 driver
         }
 
         private TabPage BuildChatTab()
