@@ -199,6 +199,7 @@ public class IncomingFileForm : Form
                 wc.DownloadProgressChanged += (_, ev) =>
                     SafeInvoke(() =>
                     {
+                        if (_btnCancel.Enabled) return;  // a late report must not cover the final status
                         _progress.Value = ev.ProgressPercentage;
                         SetStatus($"Downloading… {ev.ProgressPercentage}%", System.Drawing.Color.FromArgb(40, 80, 160));
                     });
