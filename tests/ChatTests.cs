@@ -52,13 +52,20 @@ public class ChatTests : IDisposable
     private static void Send(XmppClient client, string xml) =>
         typeof(XmppClient).GetMethod("Send", Hidden)!.Invoke(client, [xml]);
 
+    /// <summary>Reads a client's roster, which its reader thread fills meanwhile.</summary>
+    private static bool Try(Func<bool> condition)
+    {
+        try { return condition(); }
+        catch (Exception) { return false; }
+    }
+
     /// <summary>Adds other from the program's side; other accepts; both then see each other online.</summary>
     private void MakeContacts(XmppClient other, string jid, string nick = "Bob")
     {
         other.SubscribeRequested += (_, from) => other.AcceptSubscribe(from);
         _me.AddContact(jid, nick, "Contacts");
-        Assert.True(TestEnv.WaitFor(() => _me.Roster.TryGetValue(jid, out var c) && c.Status == PresenceStatus.Online
-            && other.Roster.TryGetValue(_myJid, out var m) && m.Status == PresenceStatus.Online), "not contacts");
+        Assert.True(TestEnv.WaitFor(() => Try(() => _me.Roster.TryGetValue(jid, out var c) && c.Status == PresenceStatus.Online
+            && other.Roster.TryGetValue(_myJid, out var m) && m.Status == PresenceStatus.Online)), "not contacts");
     }
 
     private static string Upload(XmppClient client, string path)
@@ -226,7 +233,7 @@ public class ChatTests : IDisposable
     public void AnOfflineContactGetsTheNoticeOnce()
     {
         _bob.Disconnect();
-        Assert.True(TestEnv.WaitFor(() => _me.Roster[_bobJid].Status == PresenceStatus.Offline));
+        Assert.True(TestEnv.WaitFor(() => Try(() => _me.Roster[_bobJid].Status == PresenceStatus.Offline)));
         var chat = OpenChat();
         Type(chat, "are you there?");
         Type(chat, "hello?");
@@ -334,14 +341,14 @@ public class ChatTests : IDisposable
                 TestEnv.Find<Button>(f, b => b.Text == "Save File").PerformClick();
                 return Labels(f);
             }).Result;
-            for (int i = 0; i < 50 && seen?.Contains("✓") != true; i++, Thread.Sleep(100))
+            for (int i = 0; i < 100 && seen?.Contains("✓") != true && seen?.Contains("✗") != true; i++, Thread.Sleep(100))
                 seen = OnForm("IncomingFileForm", Labels).Result;
             OnForm("IncomingFileForm", f => { f.Close(); return null; }).Wait();
             return seen;
         });
         Assert.True(TestEnv.WaitFor(() => incoming.IsCompleted, 20000));
         Assert.Contains("From:  Bob", incoming.Result);
-        Assert.Contains("✓ File saved successfully.", incoming.Result);
+        Assert.True(incoming.Result!.Contains("✓ File saved successfully."), incoming.Result);
         Assert.Equal("from Bob", File.ReadAllText(saved));
     }
 
@@ -414,7 +421,7 @@ public class ChatTests : IDisposable
     [Fact]
     public void ClickingTheChatHeaderShowsTheContactsProfile()
     {
-        Assert.True(TestEnv.WaitFor(() => _me.Roster[_bobJid].Email != ""), "no vCard");
+        Assert.True(TestEnv.WaitFor(() => Try(() => _me.Roster[_bobJid].Email != "")), "no vCard");
         var chat = OpenChat();
         var profile = OnForm("ContactProfileForm", f =>
         {
@@ -468,9 +475,9 @@ public class ChatTests : IDisposable
 
             var bob2 = TestServer.SignIn(_bobJid.Split('@')[0], _bobPassword);
             _others.Add(bob2);
-            Assert.True(TestEnv.WaitFor(() => bob2.Roster[_myJid].Nickname == "Alice" && bob2.Roster[_myJid].Avatar?.Width == 40),
+            Assert.True(TestEnv.WaitFor(() => Try(() => bob2.Roster[_myJid].Nickname == "Alice" && bob2.Roster[_myJid].Avatar?.Width == 40)),
                 "Bob does not see the new vCard");
-            Assert.True(TestEnv.WaitFor(() => _me.Roster[_bobJid].Status == PresenceStatus.Online)); // bob2 took over Bob's resource
+            Assert.True(TestEnv.WaitFor(() => Try(() => _me.Roster[_bobJid].Status == PresenceStatus.Online))); // bob2 took over Bob's resource
 
             var chat = OpenChat();
             Assert.Equal("12", TestEnv.Find<ComboBox>(chat).Text);
