@@ -940,7 +940,6 @@ namespace ICQReborn
             _client.TypingReceived += OnTypingReceivedHandler;
             _client.MessageDelivered += OnMessageDeliveredHandler;
             _client.InlineImageReceived += OnInlineImageReceivedHandler;
-            Disposed += (_, _) => _spellTimer.Dispose();
 
             FormClosed += (_, _) =>
             {

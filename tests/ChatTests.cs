@@ -24,7 +24,6 @@ public class ChatTests : IDisposable
 
     public ChatTests()
     {
-        SettingsManager.ChangelogSeenVersion = ChangelogForm.Version;
         string bob;
         (bob, _bobPassword) = TestServer.NewAccount();
         _bob = TestServer.SignIn(bob, _bobPassword);
