@@ -18,6 +18,8 @@ public class ChannelForm : Form
     private readonly ListBox lstParticipants = new() { Dock = DockStyle.Right, Width = 140, IntegralHeight = false, Font = new Font("Tahoma", 8.25f) };
     private readonly TextBox txtInput = new() { Dock = DockStyle.Fill, Multiline = true, Font = new Font("Tahoma", 9f) };
     private readonly Label lblStatus = new() { Dock = DockStyle.Top, Height = 20, Visible = false, ForeColor = Color.White, BackColor = Color.FromArgb(190, 50, 50), TextAlign = ContentAlignment.MiddleLeft };
+    private readonly ContextMenuStrip ctxParticipants = new();
+    private readonly ToolStripMenuItem mnuSubChannels = new("Sub-channels");
 
     /// <summary>True once the server has echoed our own presence in the room.</summary>
     public bool JoinedSuccessfully { get; private set; }
@@ -53,6 +55,25 @@ public class ChannelForm : Form
             if (e.KeyCode == Keys.Enter && !e.Shift) { e.SuppressKeyPress = true; SendInput(); }
         };
         Controls.AddRange(new Control[] { rtbHistory, lstParticipants, lblStatus, pnlInput });
+        BuildModerationMenu();
+
+        // Sub-channels are "parent__sub" rooms; only a main channel's window lists and creates them.
+        string local = roomJid.Split('@')[0];
+        if (!local.Contains("__"))
+        {
+            mnuSubChannels.DropDownItems.Add("New Sub-channel...", null, (_, _) =>
+            {
+                string? sub = Prompt("New Sub-channel", "Sub-channel name:", "");
+                if (!string.IsNullOrEmpty(sub) && XmppClient.SanitizeRoomName(sub).Length > 0)
+                    _onSubChannelCreated?.Invoke(_client.CreateRoom(local + "__" + sub, Array.Empty<string>()));
+            });
+            mnuSubChannels.DropDownItems.Add(new ToolStripSeparator());
+            mnuSubChannels.DropDownOpening += (_, _) => _client.RequestRoomList();
+            Controls.Add(new MenuStrip { Items = { mnuSubChannels } });
+            _client.RoomListReceived += OnRoomList;
+            FormClosed += (_, _) => _client.RoomListReceived -= OnRoomList;
+            Load += (_, _) => _client.RequestRoomList();
+        }
 
         _client.GroupMessageReceived += OnGroupMessage;
         _client.RoomPresenceChanged += OnRoomPresence;
@@ -111,6 +132,144 @@ public class ChannelForm : Form
             lblStatus.Text = "  Could not join the channel: " + reason;
             lblStatus.Visible = true;
         });
+    }
+
+    /// <summary>Lists this channel's sub-channels below "New Sub-channel..." and its separator.</summary>
+    private void OnRoomList(List<(string jid, string name)> rooms)
+    {
+        string prefix = _roomJid.Split('@')[0] + "__";
+        OnUi(() =>
+        {
+            while (mnuSubChannels.DropDownItems.Count > 2) mnuSubChannels.DropDownItems.RemoveAt(2);
+            foreach (var (jid, name) in rooms.Where(r => r.jid.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
+            {
+                string subJid = jid;
+                string text = name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? name.Substring(prefix.Length) : name;
+                mnuSubChannels.DropDownItems.Add("#" + text, null, (_, _) => _onSubChannelCreated?.Invoke(subJid));
+            }
+        });
+    }
+
+    /// <summary>
+    /// The participant list's menu, offered only while our own nick is a moderator: kick, ban and
+    /// timed kick (by real JID), moderator role, the ban list and the topic.
+    /// </summary>
+    private void BuildModerationMenu()
+    {
+        string? Selected() => lstParticipants.SelectedItem is string s ? (s.StartsWith("@") ? s.Substring(1) : s) : null;
+        var mnuModerator = new ToolStripMenuItem("Make Moderator");
+        var forNick = new ToolStripItem[]
+        {
+            new ToolStripMenuItem("Kick...", null, (_, _) =>
+            {
+                string? reason = Prompt("Kick " + Selected(), "Reason (optional):", "");
+                if (reason != null) _client.KickMember(_roomJid, Selected()!, reason);
+            }),
+            new ToolStripMenuItem("Ban", null, (_, _) =>
+            {
+                if (RealJid(Selected()!) is { } jid) _client.BanUser(_roomJid, jid);
+            }),
+            new ToolStripMenuItem("Timed Kick...", null, (_, _) =>
+            {
+                string nick = Selected()!;
+                if (!int.TryParse(Prompt("Timed Kick " + nick, "Minutes:", "10"), out int minutes) || minutes <= 0) return;
+                if (RealJid(nick) is not { } jid) return;
+                _client.BanUser(_roomJid, jid, $"Kicked for {minutes} minutes");
+                var unbanAt = DateTimeOffset.UtcNow.AddMinutes(minutes);
+                lock (UnbanTimers)
+                {
+                    Directory.CreateDirectory(AppConfig.DataDir);
+                    File.AppendAllText(TimedKicksPath, jid + "\t" + _roomJid + "\t" + unbanAt.ToUnixTimeSeconds() + Environment.NewLine);
+                }
+                ScheduleUnban(_client, jid, _roomJid, unbanAt);
+            }),
+            mnuModerator,
+        };
+        mnuModerator.Click += (_, _) =>
+        {
+            if (_client.IsModerator(_roomJid, Selected()!)) _client.RevokeModerator(_roomJid, Selected()!);
+            else _client.GrantModerator(_roomJid, Selected()!);
+        };
+        ctxParticipants.Items.AddRange(forNick);
+        ctxParticipants.Items.Add(new ToolStripSeparator());
+        ctxParticipants.Items.Add("Ban List...", null, (_, _) => ShowBanList());
+        ctxParticipants.Items.Add("Set Topic...", null, (_, _) =>
+        {
+            string? topic = Prompt("Set Topic", "Topic:", "");
+            if (topic != null) _client.SetRoomSubject(_roomJid, topic);
+        });
+        ctxParticipants.Opening += (_, e) =>
+        {
+            e.Cancel = !_client.IsModerator(_roomJid, _client.EffectiveMucNick);
+            string? nick = Selected();
+            bool other = nick != null && !string.Equals(nick, _client.EffectiveMucNick, StringComparison.OrdinalIgnoreCase);
+            foreach (var item in forNick) item.Enabled = other;
+            mnuModerator.Text = other && _client.IsModerator(_roomJid, nick!) ? "Remove Moderator" : "Make Moderator";
+        };
+        // A right click selects the participant under the mouse before the menu opens.
+        lstParticipants.MouseDown += (_, e) =>
+        {
+            if (e.Button == MouseButtons.Right) lstParticipants.SelectedIndex = lstParticipants.IndexFromPoint(e.Location);
+        };
+        lstParticipants.ContextMenuStrip = ctxParticipants;
+    }
+
+    /// <summary>The participant's real bare JID, which bans need; null (and said so) when the room has not told us.</summary>
+    private string? RealJid(string nick)
+    {
+        string jid = _client.GetParticipantJid(_roomJid, nick);
+        if (jid == null)
+            MessageBox.Show(this, "The channel has not shown " + nick + "'s address, so they cannot be banned.", Text,
+                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        return jid;
+    }
+
+    /// <summary>The room's banned JIDs (RequestBanList), each of which can be unbanned.</summary>
+    private void ShowBanList()
+    {
+        using var f = new Form
+        {
+            Text = "Ban List — " + Text, Size = new(320, 260), FormBorderStyle = FormBorderStyle.FixedDialog,
+            StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false, Font = Font
+        };
+        var lst = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
+        var btnUnban = new Button { Text = "Unban", Dock = DockStyle.Bottom, Height = 28 };
+        btnUnban.Click += (_, _) =>
+        {
+            if (lst.SelectedItem is not string jid) return;
+            _client.UnbanUser(_roomJid, jid);
+            lst.Items.Remove(jid);
+        };
+        f.Controls.AddRange(new Control[] { lst, btnUnban });
+        Action<string, List<(string jid, string reason)>> onList = (roomJid, banned) =>
+        {
+            if (!IsThisRoom(roomJid) || !f.IsHandleCreated) return;
+            f.BeginInvoke(new Action(() =>
+            {
+                lst.Items.Clear();
+                foreach (var (jid, _) in banned) lst.Items.Add(jid);
+            }));
+        };
+        _client.BanListReceived += onList;
+        f.Shown += (_, _) => _client.RequestBanList(_roomJid);
+        f.ShowDialog(this);
+        _client.BanListReceived -= onList;
+    }
+
+    /// <summary>Asks for one line of text; null when cancelled.</summary>
+    private string? Prompt(string title, string label, string text)
+    {
+        using var f = new Form
+        {
+            Text = title, Size = new(290, 140), FormBorderStyle = FormBorderStyle.FixedDialog,
+            StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false, Font = Font
+        };
+        var txt = new TextBox { Location = new(10, 34), Size = new(256, 22), Text = text };
+        var btnOk = new Button { Text = "OK", Location = new(10, 68), Size = new(80, 26), DialogResult = DialogResult.OK };
+        var btnCan = new Button { Text = "Cancel", Location = new(98, 68), Size = new(70, 26), DialogResult = DialogResult.Cancel };
+        f.Controls.AddRange(new Control[] { new Label { Text = label, Location = new(10, 14), AutoSize = true }, txt, btnOk, btnCan });
+        f.AcceptButton = btnOk; f.CancelButton = btnCan;
+        return f.ShowDialog(this) == DialogResult.OK ? txt.Text.Trim() : null;
     }
 
     private void RefreshParticipants()

@@ -326,6 +326,7 @@ public class ContactListForm : Form
         _channelGroup = new TreeNode("Channels (0)") { Tag = "group_channels" };
         tvContacts.Nodes.Add(_onlineGroup);
         tvContacts.Nodes.Add(_offlineGroup);
+        tvContacts.Nodes.Add(_channelGroup);
         _onlineGroup.Expand();
 
         ToolStripMenuItem NewMenuItem(string text, Action action)
@@ -741,7 +742,7 @@ public class ContactListForm : Form
                 if (unbanUnix <= now)
                 {
                     // Expired while we were away — unban now
-                    _client.UnbanUser(userJid, roomJid);
+                    _client.UnbanUser(roomJid, userJid);
                 }
                 else
                 {
