@@ -1543,6 +1543,13 @@ namespace ICQReborn
                 // MUC join failed — surface the error to UI via event
                 string errorCode   = FindChild(presence, "error")?.Attributes?["code"]?.Value ?? "";
                 string errorString = FindChild(presence, "error")?.OuterXml ?? "(no error element)";
+                // Servers that send no legacy code (prosody) give only the condition element.
+                if (errorCode == "")
+                    errorCode = FindChild(presence, "error")?.FirstChild?.LocalName switch
+                    {
+                        "not-authorized" => "401", "forbidden" => "403", "item-not-found" => "404", "not-allowed" => "405",
+                        "not-acceptable" => "406", "registration-required" => "407", "conflict" => "409", _ => "",
+                    };
 
                 // Human-readable error for the UI
                 string reason = errorCode switch

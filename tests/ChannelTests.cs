@@ -15,8 +15,9 @@ public class ChannelTests
     public ChannelTests() => SettingsManager.ChangelogSeenVersion = "1.5.1";
 
     /// <summary>While the returned timer runs, each modal dialog that opens (a message box or a
-    /// prompt) goes to answer with its text; answer fills it in and names the button to click.</summary>
-    private static IDisposable Answer(Func<Form, string, string> answer)
+    /// prompt) goes to answer with its text; answer fills it in and names the button to click
+    /// (null closes the dialog).</summary>
+    private static IDisposable Answer(Func<Form, string, string?> answer)
     {
         var handled = new HashSet<Form>();
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -25,8 +26,9 @@ public class ChannelTests
             foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && handled.Add(f)).ToList())
             {
                 string text = f.GetType().GetField("msgbox_text", Hidden)?.GetValue(f) as string ?? f.Text;
-                string button = answer(f, text);
-                TestEnv.All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
+                string? button = answer(f, text);
+                if (button == null) f.Close();
+                else TestEnv.All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
             }
         };
         timer.Start();
@@ -141,5 +143,170 @@ public class ChannelTests
             Assert.True(TestEnv.WaitFor(() => TestEnv.Find<RichTextBox>(form).Text.Contains(bUin + ": hello from bee")));
         }
         finally { list.Dispose(); b.Disconnect(); c.Disconnect(); }
+    }
+
+    [Fact]
+    public void BlockedSendersAreDroppedAndUnreadActivityFlashes()
+    {
+        var (uin, password) = TestServer.NewAccount();
+        var b = TestServer.SignIn(out string bUin);
+        var c = TestServer.SignIn(out string cUin);
+        File.AppendAllText(Path.Combine(AppConfig.DataDir, "blocked.txt"), Jid(cUin) + Environment.NewLine);
+        var list = TestServer.SignInWindows(uin, password, out var client);
+        try
+        {
+            string name = NewRoomName();
+            string roomJid = client.CreateRoom(name, Array.Empty<string>());
+            var form = Window(name);
+            b.JoinRoom(roomJid);
+            c.JoinRoom(roomJid);
+            Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Count == 3));
+
+            c.SendGroupMessage(roomJid, "from the blocked one");
+            b.SendGroupMessage(roomJid, "from bee");
+            var history = TestEnv.Find<RichTextBox>(form);
+            Assert.True(TestEnv.WaitFor(() => history.Text.Contains(bUin + ": from bee")), history.Text);
+            Assert.DoesNotContain("from the blocked one", history.Text);
+
+            var unread = typeof(ContactListForm).GetField("_unreadCount", Hidden)!;
+            Assert.Equal(1, unread.GetValue(list));
+            // Xvfb has no window manager to activate windows, so the activation is raised here.
+            typeof(Form).GetMethod("OnActivated", Hidden)!.Invoke(form, new object[] { EventArgs.Empty });
+            Assert.Equal(0, unread.GetValue(list));
+        }
+        finally { list.Dispose(); b.Disconnect(); c.Disconnect(); }
+    }
+
+    [Fact]
+    public void JoinErrorsShowInTheChannelWindow()
+    {
+        var (uin, password) = TestServer.NewAccount();
+        var b = TestServer.SignIn(out _);
+        var list = TestServer.SignInWindows(uin, password, out var client);
+        try
+        {
+            var created = new List<string>();
+            b.RoomCreated += (_, jid) => created.Add(jid);
+            // Bee takes our nick in one room and makes another members-only, then invites us to both.
+            b.MucNick = client.EffectiveMucNick;
+            string taken = b.CreateRoom(NewRoomName(), Array.Empty<string>());
+            Assert.True(TestEnv.WaitFor(() => created.Count == 1));
+            b.MucNick = "";
+            string closed = b.CreateRoom(NewRoomName(), Array.Empty<string>());
+            Assert.True(TestEnv.WaitFor(() => created.Count == 2));
+            typeof(XmppClient).GetMethod("Send", Hidden)!.Invoke(b, new object[] {
+                "<iq to='" + closed + "' type='set' id='membersonly'><query xmlns='http://jabber.org/protocol/muc#owner'>" +
+                "<x xmlns='jabber:x:data' type='submit'><field var='FORM_TYPE'><value>http://jabber.org/protocol/muc#roomconfig</value></field>" +
+                "<field var='muc#roomconfig_membersonly'><value>1</value></field></x></query></iq>" });
+
+            using (Answer((_, _) => "Yes"))
+                foreach (var (room, error) in new[] { (taken, "(409)"), (closed, "(407)") })
+                {
+                    b.InviteToRoom(room, Jid(uin));
+                    ChannelForm? form = null;
+                    Assert.True(TestEnv.WaitFor(() => (form = Application.OpenForms.OfType<ChannelForm>()
+                        .FirstOrDefault(f => f.Text == "#" + room.Split('@')[0])) != null));
+                    var status = TestEnv.Find<Label>(form!, l => l.BackColor.R == 190);
+                    Assert.True(TestEnv.WaitFor(() => status.Visible), room);
+                    Assert.StartsWith("  Could not join the channel: ", status.Text);
+                    Assert.EndsWith(error, status.Text);
+                    Assert.False(form!.JoinedSuccessfully);
+                }
+        }
+        finally { list.Dispose(); b.Disconnect(); }
+    }
+
+    [Fact]
+    public void InvitedMemberJoinsAndIsToldOfKickAndBan()
+    {
+        var (uin, password) = TestServer.NewAccount();
+        var b = TestServer.SignIn(out string bUin);
+        var list = TestServer.SignInWindows(uin, password, out var client);
+        var boxes = new List<string>();
+        using var answers = Answer((f, text) => { boxes.Add(f.Text + ": " + text); return f.Text == "Channel Invitation" ? "Yes" : "OK"; });
+        try
+        {
+            string name = NewRoomName();
+            string roomJid = b.CreateRoom(name, new[] { Jid(uin) });
+            string local = roomJid.Split('@')[0];
+            ChannelForm? form = null;
+            Assert.True(TestEnv.WaitFor(() => (form = Application.OpenForms.OfType<ChannelForm>()
+                .FirstOrDefault(f => f.Text == "#" + local && f.JoinedSuccessfully)) != null));
+            Assert.Equal("Channel Invitation: " + bUin + " has invited you to join #" + local + "." +
+                "\n\nReason: You have been invited to join this channel!\n\nDo you want to join this channel?", boxes[0]);
+            string me = client.EffectiveMucNick;
+            Assert.True(TestEnv.WaitFor(() => Participants(form!).Items.Contains("@" + bUin)));
+            Assert.Null(ParticipantMenu(form!, bUin));   // not a moderator here
+
+            b.KickMember(roomJid, me, "too loud");
+            Assert.True(TestEnv.WaitFor(() => boxes.Count == 2));
+            Assert.Equal("Kicked from Channel: You have been kicked from #" + local + ".\n\nReason: too loud", boxes[1]);
+
+            // Back in through the list (the window is closed and opened again), then banned.
+            form!.Close();
+            typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", Hidden)!.Invoke(TestEnv.Find<TreeView>(list),
+                new object[] { new TreeNodeMouseClickEventArgs(Node(list, roomJid), MouseButtons.Left, 2, 5, 5) });
+            Assert.True(TestEnv.WaitFor(() => Application.OpenForms.OfType<ChannelForm>().Any(f => f.Text == "#" + local && f.JoinedSuccessfully)));
+            Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[roomJid].Contains(me)));
+            b.BanUser(roomJid, Jid(uin));
+            Assert.True(TestEnv.WaitFor(() => boxes.Count == 3));
+            Assert.Equal("Banned from Channel: You have been banned from #" + local + ".", boxes[2]);
+        }
+        finally { list.Dispose(); b.Disconnect(); }
+    }
+
+    [Fact]
+    public void ModeratorGrantsKicksBansUnbansAndSetsTheTopic()
+    {
+        var (uin, password) = TestServer.NewAccount();
+        var b = TestServer.SignIn(out string bUin);
+        var list = TestServer.SignInWindows(uin, password, out var client);
+        var removed = new List<string>();
+        b.LocalUserRemovedFromRoom += (_, reason, kind) => removed.Add(kind + ": " + reason);
+        using var answers = Answer((f, _) => f.Text == "Set Topic" ? Fill(f, "Welcome to the room")
+            : f.Text.StartsWith("Kick") ? Fill(f, "too loud") : UnbanFirst(f));
+        try
+        {
+            string name = NewRoomName();
+            string roomJid = client.CreateRoom(name, Array.Empty<string>());
+            var form = Window(name);
+            b.JoinRoom(roomJid);
+            Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains(bUin)));
+
+            Item(ParticipantMenu(form, bUin)!, "Make Moderator").PerformClick();
+            Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains("@" + bUin) && b.IsModerator(roomJid, bUin)));
+            Item(ParticipantMenu(form, bUin)!, "Remove Moderator").PerformClick();
+            Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains(bUin) && !b.IsModerator(roomJid, bUin)));
+
+            Item(ParticipantMenu(form, bUin)!, "Set Topic...").PerformClick();
+            string saved = Path.Combine(TestServer.RepoRoot, "stubs", "run", "prosody", "conference%2exmpp%2emessenger%2eexample",
+                "config", roomJid.Split('@')[0].Replace("-", "%2d") + ".dat");
+            Assert.True(TestEnv.WaitFor(() => File.Exists(saved) && File.ReadAllText(saved).Contains("Welcome to the room")));
+
+            Item(ParticipantMenu(form, bUin)!, "Kick...").PerformClick();
+            Assert.True(TestEnv.WaitFor(() => removed.Contains("kick: too loud")));
+            Assert.True(TestEnv.WaitFor(() => !Participants(form).Items.Contains(bUin)));
+
+            b.JoinRoom(roomJid);
+            Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains(bUin)));
+            Item(ParticipantMenu(form, bUin)!, "Ban").PerformClick();
+            Assert.True(TestEnv.WaitFor(() => removed.Contains("ban: ")));
+
+            // Ban List shows Bee, whose Unban lets Bee back in.
+            Item(ParticipantMenu(form, client.EffectiveMucNick)!, "Ban List...").PerformClick();
+            b.JoinRoom(roomJid);
+            Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains(bUin)));
+        }
+        finally { list.Dispose(); b.Disconnect(); }
+
+        string? UnbanFirst(Form banList)
+        {
+            var lst = TestEnv.Find<ListBox>(banList);
+            Assert.True(TestEnv.WaitFor(() => lst.Items.Contains(Jid(bUin))));
+            lst.SelectedItem = Jid(bUin);
+            TestEnv.Find<Button>(banList, x => x.Text == "Unban").PerformClick();
+            Assert.Empty(lst.Items);
+            return null;
+        }
     }
 }
