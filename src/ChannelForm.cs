@@ -174,7 +174,7 @@ public class ChannelForm : Form
                 string nick = Selected()!;
                 if (!int.TryParse(Prompt("Timed Kick " + nick, "Minutes:", "10"), out int minutes) || minutes <= 0) return;
                 if (RealJid(nick) is not { } jid) return;
-                _client.BanUser(_roomJid, jid, $"Kicked for {minutes} minutes");
+                _client.BanUser(_roomJid, jid, $"Timed kick: {minutes} min");
                 var unbanAt = DateTimeOffset.UtcNow.AddMinutes(minutes);
                 lock (UnbanTimers)
                 {

@@ -326,8 +326,10 @@ namespace ICQReborn
         {
             try
             {
+                // The reader thread answers stanzas (room config, pings) while the UI thread sends,
+                // and Mono's SslStream refuses a second write in progress ("Invalid nested call").
                 if (_writer != null)
-                    _writer.Write(xml);
+                    lock (_writer) _writer.Write(xml);
             }
             catch (Exception ex)
             {

@@ -47,6 +47,8 @@ VirtualHost "203.0.113.10"
 -- Channels (XmppClient.MucDomain); any local user may create rooms.
 Component "conference.xmpp.messenger.example" "muc"
 	restrict_room_creation = false
+	-- rooms are listed (disco#items) unless configured hidden: sub-channels are found that way
+	muc_room_default_public = true
 
 -- XEP-0363 uploads (mod_http_upload from prosody-modules; it accepts the program's plain PUT).
 Component "upload.xmpp.messenger.example" "http_upload"

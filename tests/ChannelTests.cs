@@ -64,12 +64,14 @@ public class ChannelTests
     private static ToolStripItem Item(ToolStrip menu, string text) =>
         menu.Items.Cast<ToolStripItem>().First(i => i.Text == text);
 
-    /// <summary>The open window of the channel whose title is #name, once it has joined.</summary>
-    private static ChannelForm Window(string name)
+    /// <summary>The open window titled #name (or #local, while the room's name is not yet known),
+    /// once it has joined unless joined is false.</summary>
+    private static ChannelForm Window(string name, string? local = null, bool joined = true)
     {
         ChannelForm? form = null;
         Assert.True(TestEnv.WaitFor(() => (form = Application.OpenForms.OfType<ChannelForm>()
-            .FirstOrDefault(f => f.Text == "#" + name && !f.IsDisposed)) is { JoinedSuccessfully: true }), "#" + name + " did not join");
+            .FirstOrDefault(f => (f.Text == "#" + name || f.Text == "#" + local) && !f.IsDisposed)) != null
+            && (form.JoinedSuccessfully || !joined)), "#" + name + " did not open");
         return form!;
     }
 
@@ -82,6 +84,18 @@ public class ChannelTests
         lst.SelectedIndex = lst.Items.Cast<string>().ToList().FindIndex(s => s.TrimStart('@') == nick);
         lst.ContextMenuStrip.Show(lst, new Point(5, 5));
         return lst.ContextMenuStrip.Visible ? lst.ContextMenuStrip : null;
+    }
+
+    /// <summary>The room's banned JIDs; the server answers after any ban or unban the owner sent before.</summary>
+    private static List<string> BanList(XmppClient owner, string roomJid)
+    {
+        List<string>? banned = null;
+        Action<string, List<(string jid, string reason)>> handler = (_, list) => banned = list.Select(x => x.jid).ToList();
+        owner.BanListReceived += handler;
+        owner.RequestBanList(roomJid);
+        Assert.True(TestEnv.WaitFor(() => banned != null));
+        owner.BanListReceived -= handler;
+        return banned!;
     }
 
     private static string Jid(string uin) => uin + "@" + TestServer.Domain;
@@ -189,10 +203,11 @@ public class ChannelTests
             b.RoomCreated += (_, jid) => created.Add(jid);
             // Bee takes our nick in one room and makes another members-only, then invites us to both.
             b.MucNick = client.EffectiveMucNick;
-            string taken = b.CreateRoom(NewRoomName(), Array.Empty<string>());
+            string takenName = NewRoomName(), closedName = NewRoomName();
+            string taken = b.CreateRoom(takenName, Array.Empty<string>());
             Assert.True(TestEnv.WaitFor(() => created.Count == 1));
             b.MucNick = "";
-            string closed = b.CreateRoom(NewRoomName(), Array.Empty<string>());
+            string closed = b.CreateRoom(closedName, Array.Empty<string>());
             Assert.True(TestEnv.WaitFor(() => created.Count == 2));
             typeof(XmppClient).GetMethod("Send", Hidden)!.Invoke(b, new object[] {
                 "<iq to='" + closed + "' type='set' id='membersonly'><query xmlns='http://jabber.org/protocol/muc#owner'>" +
@@ -200,17 +215,15 @@ public class ChannelTests
                 "<field var='muc#roomconfig_membersonly'><value>1</value></field></x></query></iq>" });
 
             using (Answer((_, _) => "Yes"))
-                foreach (var (room, error) in new[] { (taken, "(409)"), (closed, "(407)") })
+                foreach (var (room, name, error) in new[] { (taken, takenName, "(409)"), (closed, closedName, "(407)") })
                 {
                     b.InviteToRoom(room, Jid(uin));
-                    ChannelForm? form = null;
-                    Assert.True(TestEnv.WaitFor(() => (form = Application.OpenForms.OfType<ChannelForm>()
-                        .FirstOrDefault(f => f.Text == "#" + room.Split('@')[0])) != null));
-                    var status = TestEnv.Find<Label>(form!, l => l.BackColor.R == 190);
+                    var form = Window(name, room.Split('@')[0], joined: false);
+                    var status = TestEnv.Find<Label>(form, l => l.BackColor.R == 190);
                     Assert.True(TestEnv.WaitFor(() => status.Visible), room);
                     Assert.StartsWith("  Could not join the channel: ", status.Text);
                     Assert.EndsWith(error, status.Text);
-                    Assert.False(form!.JoinedSuccessfully);
+                    Assert.False(form.JoinedSuccessfully);
                 }
         }
         finally { list.Dispose(); b.Disconnect(); }
@@ -229,28 +242,27 @@ public class ChannelTests
             string name = NewRoomName();
             string roomJid = b.CreateRoom(name, new[] { Jid(uin) });
             string local = roomJid.Split('@')[0];
-            ChannelForm? form = null;
-            Assert.True(TestEnv.WaitFor(() => (form = Application.OpenForms.OfType<ChannelForm>()
-                .FirstOrDefault(f => f.Text == "#" + local && f.JoinedSuccessfully)) != null));
+            var form = Window(name, local);
             Assert.Equal("Channel Invitation: " + bUin + " has invited you to join #" + local + "." +
                 "\n\nReason: You have been invited to join this channel!\n\nDo you want to join this channel?", boxes[0]);
             string me = client.EffectiveMucNick;
-            Assert.True(TestEnv.WaitFor(() => Participants(form!).Items.Contains("@" + bUin)));
-            Assert.Null(ParticipantMenu(form!, bUin));   // not a moderator here
+            Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains("@" + bUin)));
+            Assert.Null(ParticipantMenu(form, bUin));   // not a moderator here
 
+            Assert.True(TestEnv.WaitFor(() => client.RoomDisplayNames.ContainsKey(roomJid)));   // the window asks for the room list
             b.KickMember(roomJid, me, "too loud");
             Assert.True(TestEnv.WaitFor(() => boxes.Count == 2));
-            Assert.Equal("Kicked from Channel: You have been kicked from #" + local + ".\n\nReason: too loud", boxes[1]);
+            Assert.Equal("Kicked from Channel: You have been kicked from #" + name + ".\n\nReason: too loud", boxes[1]);
 
             // Back in through the list (the window is closed and opened again), then banned.
-            form!.Close();
+            form.Close();
             typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", Hidden)!.Invoke(TestEnv.Find<TreeView>(list),
                 new object[] { new TreeNodeMouseClickEventArgs(Node(list, roomJid), MouseButtons.Left, 2, 5, 5) });
-            Assert.True(TestEnv.WaitFor(() => Application.OpenForms.OfType<ChannelForm>().Any(f => f.Text == "#" + local && f.JoinedSuccessfully)));
+            Window(name);
             Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[roomJid].Contains(me)));
             b.BanUser(roomJid, Jid(uin));
             Assert.True(TestEnv.WaitFor(() => boxes.Count == 3));
-            Assert.Equal("Banned from Channel: You have been banned from #" + local + ".", boxes[2]);
+            Assert.Equal("Banned from Channel: You have been banned from #" + name + ".", boxes[2]);
         }
         finally { list.Dispose(); b.Disconnect(); }
     }
@@ -294,6 +306,7 @@ public class ChannelTests
 
             // Ban List shows Bee, whose Unban lets Bee back in.
             Item(ParticipantMenu(form, client.EffectiveMucNick)!, "Ban List...").PerformClick();
+            Assert.Empty(BanList(client, roomJid));
             b.JoinRoom(roomJid);
             Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains(bUin)));
         }
@@ -308,5 +321,156 @@ public class ChannelTests
             Assert.Empty(lst.Items);
             return null;
         }
+    }
+
+    [Fact]
+    public void TimedKickBansAndIsUndoneOnTime()
+    {
+        var (uin, password) = TestServer.NewAccount();
+        var b = TestServer.SignIn(out string bUin);
+        var list = TestServer.SignInWindows(uin, password, out var client);
+        var removed = new List<string>();
+        b.LocalUserRemovedFromRoom += (_, reason, kind) => removed.Add(kind + ": " + reason);
+        using var answers = Answer((f, _) => Fill(f, "1"));
+        try
+        {
+            string name = NewRoomName();
+            string roomJid = client.CreateRoom(name, Array.Empty<string>());
+            var form = Window(name);
+            b.JoinRoom(roomJid);
+            Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains(bUin)));
+
+            Item(ParticipantMenu(form, bUin)!, "Timed Kick...").PerformClick();
+            Assert.True(TestEnv.WaitFor(() => removed.Contains("ban: Timed kick: 1 min")));
+            string prefix = Jid(bUin) + "\t" + roomJid + "\t";
+            string line = File.ReadAllLines(ChannelForm.TimedKicksPath).Single(l => l.StartsWith(prefix));
+            Assert.InRange(long.Parse(line.Substring(prefix.Length)) - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 55, 60);
+
+            // The same unban, due a second from now instead of a minute.
+            ChannelForm.ScheduleUnban(client, Jid(bUin), roomJid, DateTimeOffset.UtcNow.AddSeconds(1));
+            Assert.True(TestEnv.WaitFor(() => !File.ReadAllText(ChannelForm.TimedKicksPath).Contains(prefix)));
+            Assert.Empty(BanList(client, roomJid));
+            b.JoinRoom(roomJid);
+            Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains(bUin)));
+        }
+        finally { list.Dispose(); client.Disconnect(); b.Disconnect(); }
+    }
+
+    [Fact]
+    public void TimedKickThatRanOutWhileClosedIsUndoneAtSignIn()
+    {
+        var (uin, password) = TestServer.NewAccount();
+        var owner = TestServer.SignIn(uin, password);
+        var b = TestServer.SignIn(out string bUin);
+        string? error = null;
+        b.RoomJoinError += (_, reason) => error = reason;
+        string roomJid = owner.CreateRoom(NewRoomName(), Array.Empty<string>());
+        Assert.True(TestEnv.WaitFor(() => owner.IsModerator(roomJid, uin)));
+        owner.BanUser(roomJid, Jid(bUin));
+        Assert.Equal(new[] { Jid(bUin) }, BanList(owner, roomJid));
+        b.JoinRoom(roomJid);
+        Assert.True(TestEnv.WaitFor(() => error != null));
+        Assert.Equal("Forbidden — you may be banned (403)", error);
+        owner.Disconnect();
+
+        File.AppendAllText(ChannelForm.TimedKicksPath,
+            Jid(bUin) + "\t" + roomJid + "\t" + (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60) + Environment.NewLine);
+        var list = TestServer.SignInWindows(uin, password, out var client);
+        try
+        {
+            Assert.True(TestEnv.WaitFor(() => !File.ReadAllText(ChannelForm.TimedKicksPath).Contains(roomJid)));
+            Assert.Empty(BanList(client, roomJid));
+            b.JoinRoom(roomJid);
+            Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[roomJid].Contains(bUin)), error);
+        }
+        finally { list.Dispose(); client.Disconnect(); b.Disconnect(); }
+    }
+
+    [Fact]
+    public void SubChannelsAreMadeReopenedFromTheParentAndDeletedWithIt()
+    {
+        var (uin, password) = TestServer.NewAccount();
+        var b = TestServer.SignIn(out _);
+        var list = TestServer.SignInWindows(uin, password, out var client);
+        var boxes = new List<string>();
+        using var answers = Answer((f, text) =>
+        {
+            boxes.Add(f.Text);
+            return f.Text == "New Sub-channel" ? Fill(f, "Games") : f.Text == "Channel Deleted" ? "OK" : "Yes";
+        });
+        try
+        {
+            string name = NewRoomName();
+            string parentJid = client.CreateRoom(name, Array.Empty<string>());
+            string local = parentJid.Split('@')[0];
+            var parent = Window(name);
+            var subChannels = (ToolStripMenuItem)TestEnv.Find<MenuStrip>(parent).Items[0];
+            Assert.Equal("Sub-channels", subChannels.Text);
+
+            subChannels.DropDownItems[0].PerformClick();   // New Sub-channel...
+            string subJid = local + "__games@" + XmppClient.MucDomain;
+            Window(local + "__Games");
+            Assert.Equal(local, Node(list, subJid)!.Parent.Name);
+            Assert.Equal(name, Node(list, subJid)!.Parent.Text);
+
+            // Remove Sub-channel takes it off the list; the parent's window opens it again.
+            Item(RightClick(list, Node(list, subJid)!), "Remove Sub-channel").PerformClick();
+            Assert.Null(Node(list, subJid));
+            subChannels.ShowDropDown();
+            Assert.True(TestEnv.WaitFor(() => subChannels.DropDownItems.Count == 3), string.Join("|", DebugLogger.GetHistory().Where(l => l.Contains("ROOM") || l.Contains("IQ"))));
+            subChannels.HideDropDown();
+            Assert.Equal("#Games", subChannels.DropDownItems[2].Text);
+            subChannels.DropDownItems[2].PerformClick();
+            Window(local + "__Games");
+            Assert.NotNull(Node(list, subJid));
+
+            // Delete Channel destroys the sub-channel and the parent; a member of both sees it.
+            var destroyed = new List<string>();
+            b.RoomDestroyed += destroyed.Add;
+            b.JoinRoom(parentJid);
+            b.JoinRoom(subJid);
+            Assert.True(TestEnv.WaitFor(() => Participants(parent).Items.Count == 2));
+            Item(RightClick(list, Node(list, parentJid)!), "Delete Channel").PerformClick();
+            Assert.True(TestEnv.WaitFor(() => destroyed.Count == 2));
+            Assert.Equal(new[] { subJid, parentJid }, destroyed);
+            Assert.True(TestEnv.WaitFor(() => boxes.Count(t => t == "Channel Deleted") == 2));
+            Assert.Null(Node(list, parentJid));
+            Assert.DoesNotContain(Application.OpenForms.OfType<ChannelForm>(), f => f.Text.StartsWith("#" + local) || f.Text == "#" + name);
+        }
+        finally { list.Dispose(); client.Disconnect(); b.Disconnect(); }
+    }
+
+    [Fact]
+    public void LeftChannelsStayGoneAndJoinedOnesComeBackAtTheNextSignIn()
+    {
+        var (uin, password) = TestServer.NewAccount();
+        var b = TestServer.SignIn(out _);
+        var list = TestServer.SignInWindows(uin, password, out var client);
+        using var answers = Answer((_, _) => "Yes");
+        string me = client.EffectiveMucNick;
+        string keptName = NewRoomName(), leftName = NewRoomName();
+        string kept = client.CreateRoom(keptName, Array.Empty<string>());
+        string left = client.CreateRoom(leftName, Array.Empty<string>());
+        Window(leftName);
+        Window(keptName).Close();
+        b.JoinRoom(kept);
+        b.JoinRoom(left);
+        Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[left].Contains(me)));
+
+        Item(RightClick(list, Node(list, left)!), "Leave Channel").PerformClick();
+        Assert.True(TestEnv.WaitFor(() => !b.RoomParticipants[left].Contains(me)));
+        Assert.Null(Node(list, left));
+        list.Dispose();
+        client.Disconnect();
+        Assert.True(TestEnv.WaitFor(() => !b.RoomParticipants[kept].Contains(me)));
+
+        list = TestServer.SignInWindows(uin, password, out client);
+        try
+        {
+            Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[kept].Contains(me)));
+            Assert.NotNull(Node(list, kept));
+            Assert.Null(Node(list, left));
+        }
+        finally { list.Dispose(); client.Disconnect(); b.Disconnect(); }
     }
 }
