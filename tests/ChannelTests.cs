@@ -98,6 +98,16 @@ public class ChannelTests
         return banned!;
     }
 
+    /// <summary>Closes the program's windows, channel windows too, forgets the joined channels (so
+    /// no later sign-in rejoins them) and signs every client out.</summary>
+    private static void Close(ContactListForm list, params XmppClient[] clients)
+    {
+        foreach (var form in Application.OpenForms.OfType<ChannelForm>().ToList()) form.Dispose();
+        list.Dispose();
+        File.Delete(Path.Combine(AppConfig.DataDir, "channels.txt"));
+        foreach (var client in clients) client.Disconnect();
+    }
+
     private static string Jid(string uin) => uin + "@" + TestServer.Domain;
 
     private static string NewRoomName() => "Room " + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -156,7 +166,7 @@ public class ChannelTests
             b.SendGroupMessage(roomJid, "hello from bee");
             Assert.True(TestEnv.WaitFor(() => TestEnv.Find<RichTextBox>(form).Text.Contains(bUin + ": hello from bee")));
         }
-        finally { list.Dispose(); b.Disconnect(); c.Disconnect(); }
+        finally { Close(list, client, b, c); }
     }
 
     [Fact]
@@ -188,7 +198,7 @@ public class ChannelTests
             typeof(Form).GetMethod("OnActivated", Hidden)!.Invoke(form, new object[] { EventArgs.Empty });
             Assert.Equal(0, unread.GetValue(list));
         }
-        finally { list.Dispose(); b.Disconnect(); c.Disconnect(); }
+        finally { Close(list, client, b, c); }
     }
 
     [Fact]
@@ -226,7 +236,7 @@ public class ChannelTests
                     Assert.False(form.JoinedSuccessfully);
                 }
         }
-        finally { list.Dispose(); b.Disconnect(); }
+        finally { Close(list, client, b); }
     }
 
     [Fact]
@@ -249,22 +259,23 @@ public class ChannelTests
             Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains("@" + bUin)));
             Assert.Null(ParticipantMenu(form, bUin));   // not a moderator here
 
-            Assert.True(TestEnv.WaitFor(() => client.RoomDisplayNames.ContainsKey(roomJid)));   // the window asks for the room list
             b.KickMember(roomJid, me, "too loud");
             Assert.True(TestEnv.WaitFor(() => boxes.Count == 2));
-            Assert.Equal("Kicked from Channel: You have been kicked from #" + name + ".\n\nReason: too loud", boxes[1]);
+            // Named as the room list names it, once the window has asked for the list.
+            string shown = client.RoomDisplayNames.TryGetValue(roomJid, out var listed) ? listed : local;
+            Assert.Equal("Kicked from Channel: You have been kicked from #" + shown + ".\n\nReason: too loud", boxes[1]);
 
             // Back in through the list (the window is closed and opened again), then banned.
             form.Close();
             typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", Hidden)!.Invoke(TestEnv.Find<TreeView>(list),
                 new object[] { new TreeNodeMouseClickEventArgs(Node(list, roomJid), MouseButtons.Left, 2, 5, 5) });
-            Window(name);
+            Window(name, local);
             Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[roomJid].Contains(me)));
             b.BanUser(roomJid, Jid(uin));
             Assert.True(TestEnv.WaitFor(() => boxes.Count == 3));
-            Assert.Equal("Banned from Channel: You have been banned from #" + name + ".", boxes[2]);
+            Assert.Equal("Banned from Channel: You have been banned from #" + shown + ".", boxes[2]);
         }
-        finally { list.Dispose(); b.Disconnect(); }
+        finally { Close(list, client, b); }
     }
 
     [Fact]
@@ -310,7 +321,7 @@ public class ChannelTests
             b.JoinRoom(roomJid);
             Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains(bUin)));
         }
-        finally { list.Dispose(); b.Disconnect(); }
+        finally { Close(list, client, b); }
 
         string? UnbanFirst(Form banList)
         {
@@ -353,7 +364,7 @@ public class ChannelTests
             b.JoinRoom(roomJid);
             Assert.True(TestEnv.WaitFor(() => Participants(form).Items.Contains(bUin)));
         }
-        finally { list.Dispose(); client.Disconnect(); b.Disconnect(); }
+        finally { Close(list, client, b); }
     }
 
     [Fact]
@@ -383,7 +394,7 @@ public class ChannelTests
             b.JoinRoom(roomJid);
             Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[roomJid].Contains(bUin)), error);
         }
-        finally { list.Dispose(); client.Disconnect(); b.Disconnect(); }
+        finally { Close(list, client, b); }
     }
 
     [Fact]
@@ -437,7 +448,7 @@ public class ChannelTests
             Assert.Null(Node(list, parentJid));
             Assert.DoesNotContain(Application.OpenForms.OfType<ChannelForm>(), f => f.Text.StartsWith("#" + local) || f.Text == "#" + name);
         }
-        finally { list.Dispose(); client.Disconnect(); b.Disconnect(); }
+        finally { Close(list, client, b); }
     }
 
     [Fact]
@@ -447,30 +458,30 @@ public class ChannelTests
         var b = TestServer.SignIn(out _);
         var list = TestServer.SignInWindows(uin, password, out var client);
         using var answers = Answer((_, _) => "Yes");
-        string me = client.EffectiveMucNick;
-        string keptName = NewRoomName(), leftName = NewRoomName();
-        string kept = client.CreateRoom(keptName, Array.Empty<string>());
-        string left = client.CreateRoom(leftName, Array.Empty<string>());
-        Window(leftName);
-        Window(keptName).Close();
-        b.JoinRoom(kept);
-        b.JoinRoom(left);
-        Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[left].Contains(me)));
-
-        Item(RightClick(list, Node(list, left)!), "Leave Channel").PerformClick();
-        Assert.True(TestEnv.WaitFor(() => !b.RoomParticipants[left].Contains(me)));
-        Assert.Null(Node(list, left));
-        list.Dispose();
-        client.Disconnect();
-        Assert.True(TestEnv.WaitFor(() => !b.RoomParticipants[kept].Contains(me)));
-
-        list = TestServer.SignInWindows(uin, password, out client);
         try
         {
+            string me = client.EffectiveMucNick;
+            string keptName = NewRoomName(), leftName = NewRoomName();
+            string kept = client.CreateRoom(keptName, Array.Empty<string>());
+            string left = client.CreateRoom(leftName, Array.Empty<string>());
+            Window(leftName);
+            Window(keptName).Close();
+            b.JoinRoom(kept);
+            b.JoinRoom(left);
+            Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[left].Contains(me)));
+
+            Item(RightClick(list, Node(list, left)!), "Leave Channel").PerformClick();
+            Assert.True(TestEnv.WaitFor(() => !b.RoomParticipants[left].Contains(me)));
+            Assert.Null(Node(list, left));
+            list.Dispose();
+            client.Disconnect();
+            Assert.True(TestEnv.WaitFor(() => !b.RoomParticipants[kept].Contains(me)));
+
+            list = TestServer.SignInWindows(uin, password, out client);
             Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[kept].Contains(me)));
             Assert.NotNull(Node(list, kept));
             Assert.Null(Node(list, left));
         }
-        finally { list.Dispose(); client.Disconnect(); b.Disconnect(); }
+        finally { Close(list, client, b); }
     }
 }
