@@ -118,22 +118,8 @@ public class ChatTests : IDisposable
         return e.SuppressKeyPress;
     }
 
-    /// <summary>Waits, off the UI thread, for a visible form of the given type name (also one of
-    /// Mono's dialog forms) and runs act on its thread.</summary>
-    private static Task<string?> OnForm(string typeName, Func<Form, string?> act) => Task.Run(() =>
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < until; Thread.Sleep(100))
-        {
-            Form? f;
-            try { f = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(x => x.GetType().Name == typeName && x.Visible); }
-            catch (InvalidOperationException) { continue; }
-            if (f != null) return (string?)f.Invoke(new Func<string?>(() => act(f)));
-        }
-        return null;
-    });
-
     /// <summary>Answers the next file dialog with path.</summary>
-    private static Task<string?> FileDialog(string path) => OnForm("DialogForm", f =>
+    private static Task<string?> FileDialog(string path) => TestEnv.OnForm("DialogForm", f =>
     {
         TestEnv.All(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
         TestEnv.All(f).OfType<Button>().First(b => b.Text is "Open" or "Save").PerformClick();
@@ -141,7 +127,7 @@ public class ChatTests : IDisposable
     });
 
     /// <summary>Closes the next message box; returns its text.</summary>
-    private static Task<string?> MessageBoxText() => OnForm("MessageBoxForm", f =>
+    private static Task<string?> MessageBoxText() => TestEnv.OnForm("MessageBoxForm", f =>
     {
         var text = (string?)f.GetType().GetField("msgbox_text", Hidden)!.GetValue(f);
         f.Close();
@@ -334,15 +320,15 @@ public class ChatTests : IDisposable
         string Labels(Form f) => string.Join("|", TestEnv.All(f).OfType<Label>().Select(l => l.Text));
         var incoming = Task.Run(() =>
         {
-            string? seen = OnForm("IncomingFileForm", f =>
+            string? seen = TestEnv.OnForm("IncomingFileForm", f =>
             {
                 FileDialog(saved);
                 TestEnv.Find<Button>(f, b => b.Text == "Save File").PerformClick();
                 return Labels(f);
             }).Result;
             for (int i = 0; i < 100 && seen?.Contains("✓") != true && seen?.Contains("✗") != true; i++, Thread.Sleep(100))
-                seen = OnForm("IncomingFileForm", Labels).Result;
-            OnForm("IncomingFileForm", f => { f.Close(); return null; }).Wait();
+                seen = TestEnv.OnForm("IncomingFileForm", Labels).Result;
+            TestEnv.OnForm("IncomingFileForm", f => { f.Close(); return null; }).Wait();
             return seen;
         });
         Assert.True(TestEnv.WaitFor(() => incoming.IsCompleted, 20000));
@@ -422,7 +408,7 @@ public class ChatTests : IDisposable
     {
         Assert.True(TestEnv.WaitFor(() => Try(() => _me.Roster[_bobJid].Email != "")), "no vCard");
         var chat = OpenChat();
-        var profile = OnForm("ContactProfileForm", f =>
+        var profile = TestEnv.OnForm("ContactProfileForm", f =>
         {
             string text = string.Join("|", TestEnv.All(f).Where(c => c is Label).Select(c => c.Text));
             f.Close();
@@ -443,7 +429,7 @@ public class ChatTests : IDisposable
         Image? before = null;
         var settings = Task.Run(() =>
         {
-            OnForm("SettingsForm", f =>
+            TestEnv.OnForm("SettingsForm", f =>
             {
                 TestEnv.All(f).OfType<TextBox>().Single().Text = "Alice";
                 var combos = TestEnv.All(f).OfType<ComboBox>().ToList();
@@ -456,10 +442,10 @@ public class ChatTests : IDisposable
                 TestEnv.Find<BevelButton>(f, b => b.Text == "Set Photo...").PerformClick();
                 return null;
             }).Wait();
-            for (int i = 0; i < 50 && OnForm("SettingsForm", f => TestEnv.All(f).OfType<PictureBox>().Single().Image == before ? "" : "set").Result == ""; i++)
+            for (int i = 0; i < 50 && TestEnv.OnForm("SettingsForm", f => TestEnv.All(f).OfType<PictureBox>().Single().Image == before ? "" : "set").Result == ""; i++)
                 Thread.Sleep(100);
             var box = MessageBoxText();
-            OnForm("SettingsForm", f => { TestEnv.Find<BevelButton>(f, b => b.Text == "Save").PerformClick(); return null; }).Wait();
+            TestEnv.OnForm("SettingsForm", f => { TestEnv.Find<BevelButton>(f, b => b.Text == "Save").PerformClick(); return null; }).Wait();
             return box.Result;
         });
         try

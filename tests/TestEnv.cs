@@ -67,5 +67,20 @@ namespace Messenger.Tests
             show();
             return seen;
         }
+
+        /// <summary>Waits, on a thread of its own (not the pool's, which has few threads and which the
+        /// program's downloads need), for a visible form of that type name (also Mono's dialog forms) and
+        /// runs act on the form's thread.</summary>
+        public static Task<string?> OnForm(string typeName, Func<Form, string?> act) => Task.Factory.StartNew(() =>
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < until; Thread.Sleep(100))
+            {
+                Form? f;
+                try { f = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(x => x.GetType().Name == typeName && x.Visible); }
+                catch (InvalidOperationException) { continue; }
+                if (f != null) return (string?)f.Invoke(new Func<string?>(() => act(f)));
+            }
+            return null;
+        }, TaskCreationOptions.LongRunning);
     }
 }

@@ -66,23 +66,8 @@ public class WebServicesTests
         return timer;
     }
 
-    /// <summary>Waits, on a thread of its own (not the pool's, which has few threads and which the
-    /// program's downloads need), for a visible form of that type name (also Mono's dialog forms) and
-    /// runs act on the form's thread.</summary>
-    private static Task<string?> OnForm(string typeName, Func<Form, string?> act) => Task.Factory.StartNew(() =>
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < until; Thread.Sleep(100))
-        {
-            Form? f;
-            try { f = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(x => x.GetType().Name == typeName && x.Visible); }
-            catch (InvalidOperationException) { continue; }
-            if (f != null) return (string?)f.Invoke(new Func<string?>(() => act(f)));
-        }
-        return null;
-    }, TaskCreationOptions.LongRunning);
-
     /// <summary>Answers the next open or save dialog with path.</summary>
-    private static Task<string?> FileDialog(string path) => OnForm("DialogForm", f =>
+    private static Task<string?> FileDialog(string path) => TestEnv.OnForm("DialogForm", f =>
     {
         TestEnv.All(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
         TestEnv.All(f).OfType<Button>().First(b => b.Text is "Open" or "Save").PerformClick();
@@ -324,10 +309,10 @@ public class WebServicesTests
         string? status = null;
         var incoming = Task.Factory.StartNew(() =>
         {
-            OnForm("IncomingFileForm", f => { FileDialog(saved); TestEnv.Find<Button>(f, b => b.Text == "Save File").PerformClick(); return null; }).Wait();
+            TestEnv.OnForm("IncomingFileForm", f => { FileDialog(saved); TestEnv.Find<Button>(f, b => b.Text == "Save File").PerformClick(); return null; }).Wait();
             for (int i = 0; i < 50 && status?.StartsWith("✓") != true; i++, Thread.Sleep(100))
-                status = OnForm("IncomingFileForm", f => Field<Label>(f, "_lblStatus").Text).Result;
-            OnForm("IncomingFileForm", f => { f.Close(); return null; }).Wait();
+                status = TestEnv.OnForm("IncomingFileForm", f => Field<Label>(f, "_lblStatus").Text).Result;
+            TestEnv.OnForm("IncomingFileForm", f => { f.Close(); return null; }).Wait();
         }, TaskCreationOptions.LongRunning);
         bob.SendFileMessage(Jid(uin), offer.FileName, offer.FileSize, offer.Url);
         Assert.True(TestEnv.WaitFor(() => incoming.IsCompleted, 20000));
