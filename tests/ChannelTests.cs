@@ -125,8 +125,9 @@ public class ChannelTests
             client.AddContact(Jid(cUin), "Cee", "Friends");
             Assert.True(TestEnv.WaitFor(() => client.Roster.ContainsKey(Jid(bUin)) && client.Roster.ContainsKey(Jid(cUin))));
             var invites = new List<(string from, string room)>();
-            b.RoomInviteReceived += (_, from, room, _) => invites.Add((from, room));
-            c.RoomInviteReceived += (_, from, room, _) => invites.Add((from, room));
+            // Two reader threads add to it.
+            b.RoomInviteReceived += (_, from, room, _) => { lock (invites) invites.Add((from, room)); };
+            c.RoomInviteReceived += (_, from, room, _) => { lock (invites) invites.Add((from, room)); };
 
             // Create Channel (the Channels menu stays hidden) with Bee ticked.
             string name = NewRoomName(), roomJid = "";
