@@ -484,8 +484,31 @@ public class ChatTests : IDisposable
 
     // ── 27 ──────────────────────────────────────────────────────────────────
 
-    // Under Mono the sending half cannot run: Clipboard.GetImage() gives null after SetImage, and
-    // RichTextBox.Paste() ignores bitmaps. The receiving chat still fetches the uploaded image.
+    [Fact]
+    public void APastedImageIsUploadedAndSentInline()
+    {
+        var chat = OpenChat();
+        string? url = null;
+        _bob.InlineImageReceived += (_, e) => url = e.Url;
+        // As a screenshot tool leaves it: a PNG on the X clipboard, held by xclip until another owner takes it.
+        using var owner = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip",
+            "-quiet -selection clipboard -t image/png -i " + TempFile(".png", Png(Color.Red))) { UseShellExecute = false, RedirectStandardError = true });
+        try
+        {
+            Input(chat).Focus();
+            Assert.True(TestEnv.WaitFor(() => Input(chat).Focused));
+            object[] args = [new Message(), Keys.Control | Keys.V];
+            // Ctrl+V is taken once xclip holds the clipboard.
+            Assert.True(TestEnv.WaitFor(() => (bool)typeof(ChatForm).GetMethod("ProcessCmdKey", Hidden)!.Invoke(chat, args)!));
+            Assert.True(TestEnv.WaitFor(() => url != null && History(chat).Text.Contains("✓ Image sent."), 20000), History(chat).Text);
+            using var wc = new WebClient();
+            using var sent = new Bitmap(new MemoryStream(wc.DownloadData(url!)));
+            Assert.Equal((40, 30, Color.Red.ToArgb()), (sent.Width, sent.Height, sent.GetPixel(5, 5).ToArgb()));
+        }
+        finally { if (!owner.HasExited) owner.Kill(); }
+    }
+
+    // Mono's RichTextBox never draws a picture, so the fetched image adds only its line; the fetch is what is checked.
     [Fact]
     public void AnInlineImageFromTheContactIsFetchedIntoTheChat()
     {
