@@ -495,11 +495,14 @@ public class ChatTests : IDisposable
             "-quiet -selection clipboard -t image/png -i " + TempFile(".png", Png(Color.Red))) { UseShellExecute = false, RedirectStandardError = true });
         try
         {
-            Input(chat).Focus();
-            Assert.True(TestEnv.WaitFor(() => Input(chat).Focused));
             object[] args = [new Message(), Keys.Control | Keys.V];
-            // Ctrl+V is taken once xclip holds the clipboard.
-            Assert.True(TestEnv.WaitFor(() => (bool)typeof(ChatForm).GetMethod("ProcessCmdKey", Hidden)!.Invoke(chat, args)!));
+            // The input is clicked and Ctrl+V pressed; it is taken once xclip holds the clipboard.
+            Assert.True(TestEnv.WaitFor(() =>
+            {
+                chat.Activate();
+                Input(chat).Focus();
+                return (bool)typeof(ChatForm).GetMethod("ProcessCmdKey", Hidden)!.Invoke(chat, args)!;
+            }), $"focused: {Input(chat).Focused}");
             Assert.True(TestEnv.WaitFor(() => url != null && History(chat).Text.Contains("✓ Image sent."), 20000), History(chat).Text);
             using var wc = new WebClient();
             using var sent = new Bitmap(new MemoryStream(wc.DownloadData(url!)));
