@@ -261,7 +261,7 @@ public class ContactListTests
         Assert.NotNull(rename);
         Assert.Equal("Best Friend", ((ContactInfo)Node(form, uin)!.Tag).Nickname);
         var second = TestServer.SignIn(myUin, "pw" + myUin);
-        Assert.Equal("Best Friend", second.Roster[Jid(uin)].Nickname);
+        Assert.True(TestEnv.WaitFor(() => second.Roster.TryGetValue(Jid(uin), out var c) && c.Nickname == "Best Friend"), "not renamed on the server");
 
         var seen = new List<string>();
         using (AnswerBoxes("Yes", seen)) Menu(form, uin, "Remove Contact");
