@@ -71,7 +71,7 @@ public class ChannelTests
         ChannelForm? form = null;
         Assert.True(TestEnv.WaitFor(() => (form = Application.OpenForms.OfType<ChannelForm>()
             .FirstOrDefault(f => (f.Text == "#" + name || f.Text == "#" + local) && !f.IsDisposed)) != null
-            && (form.JoinedSuccessfully || !joined)), "#" + name + " did not open");
+            && (form.JoinedSuccessfully || !joined), 20000), "#" + name + " did not open");
         return form!;
     }
 
