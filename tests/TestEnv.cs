@@ -48,15 +48,15 @@ namespace Messenger.Tests
         public static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control =>
             All(root).OfType<T>().First(c => match == null || match(c));
 
-        /// <summary>Runs show (which opens a modal dialog) and hands the dialog of type T to
-        /// inspect, then closes it.</summary>
-        public static T? WithModal<T>(Action show, Action<T>? inspect = null) where T : Form
+        /// <summary>Runs show (which opens a modal dialog) and hands the dialog of type T (and
+        /// matching match, if given) to inspect, then closes it.</summary>
+        public static T? WithModal<T>(Action show, Action<T>? inspect = null, Func<T, bool>? match = null) where T : Form
         {
             T? seen = null;
             using var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) =>
             {
-                var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (match == null || match(f)));
                 if (dialog == null) return;
                 timer.Stop();
                 seen = dialog;

@@ -49,15 +49,15 @@ public class WindowsOnlyTests
         ToolStripMenuItem Item(string text) => ((ToolStripMenuItem)list.MainMenuStrip!.Items[1]).DropDownItems
             .OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(text, StringComparison.Ordinal));
 
-        Assert.NotNull(WithDialog(f => f.Text.StartsWith("Change Password", StringComparison.Ordinal),
-            () => Item("Change Password").PerformClick(),
-            f => TestEnv.Find<Button>(f, b => b.Text == "Go to Web Portal").PerformClick()));
+        Assert.NotNull(TestEnv.WithModal<Form>(() => Item("Change Password").PerformClick(),
+            f => TestEnv.Find<Button>(f, b => b.Text == "Go to Web Portal").PerformClick(),
+            f => f.Text.StartsWith("Change Password", StringComparison.Ordinal)));
         Assert.True(TestEnv.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("xdg-open: https://messenger.example/portal/")),
             "the web portal did not reach xdg-open");
 
         Assert.NotNull(TestEnv.WithModal<DonateForm>(() => Item("Support").PerformClick()));
         Assert.NotNull(TestEnv.WithModal<ChangelogForm>(() => Item("What's New").PerformClick()));
-        Assert.NotNull(WithDialog(f => f.Text == "About ICQ Reborn", () => Item("About").PerformClick()));
+        Assert.NotNull(TestEnv.WithModal<Form>(() => Item("About").PerformClick(), match: f => f.Text == "About ICQ Reborn"));
 
         Item("Debug Log").PerformClick();
         var debugLog = Application.OpenForms.OfType<DebugLogForm>().Single();
@@ -102,24 +102,4 @@ public class WindowsOnlyTests
 
     private static void Click(Control control) =>
         typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, new object[] { EventArgs.Empty });
-
-    /// <summary>Runs show, which opens a modal dialog matching match; hands it to act (if any),
-    /// then closes it.</summary>
-    private static Form? WithDialog(Func<Form, bool> match, Action show, Action<Form>? act = null)
-    {
-        Form? seen = null;
-        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        timer.Tick += (_, _) =>
-        {
-            var dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Visible && match(f));
-            if (dialog == null) return;
-            timer.Stop();
-            seen = dialog;
-            act?.Invoke(dialog);
-            dialog.Close();
-        };
-        timer.Start();
-        show();
-        return seen;
-    }
 }
