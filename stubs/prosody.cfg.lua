@@ -1,6 +1,6 @@
 -- Prosody configuration for the messenger's stand-in XMPP server on this machine.
 -- Used by stubs/setup-server.sh; its files live in run/ beside this file.
--- Accounts: prosodyctl --config <this file> register <number> 203.0.113.10 <password>
+-- Accounts: prosodyctl --config <absolute path of this file> register <number> 203.0.113.10 <password>
 
 local run = CFG_CONFIGDIR .. "/run"   -- CFG_CONFIGDIR is the folder of this file
 

@@ -253,9 +253,9 @@ class Handler(BaseHTTPRequestHandler):
             except (ValueError, AttributeError):
                 return self.error(400, "The request is not a JSON object.")
             if not re.fullmatch(r"[0-9]{5,10}", uin):
-                return self.error(400, "An ICQ number has 5 to 10 digits.")
+                return self.error(400, "A number has 5 to 10 digits.")
             if account_exists(uin):
-                return self.error(409, "ICQ number %s is already taken." % uin)
+                return self.error(409, "Number %s is already taken." % uin)
         else:
             for _ in range(1000):
                 digits = random.randint(5, 10)
@@ -263,7 +263,7 @@ class Handler(BaseHTTPRequestHandler):
                 if uin not in reservations and not account_exists(uin):
                     break
             else:
-                return self.error(503, "No free ICQ number was found.")
+                return self.error(503, "No free number was found.")
         token = secrets.token_hex(16)
         with lock:
             reservations[uin] = token
@@ -282,7 +282,7 @@ class Handler(BaseHTTPRequestHandler):
                                        "A new number was reserved: click Register again.")
             del reservations[uin]
         if account_exists(uin):
-            return self.error(409, "ICQ number %s is already taken." % uin)
+            return self.error(409, "Number %s is already taken." % uin)
         r = prosodyctl("register", uin, DOMAIN, password)
         if r.returncode != 0 or not account_exists(uin):
             return self.error(500, "Could not create the account: " + (r.stdout + r.stderr).strip()[-300:])
@@ -310,7 +310,7 @@ class Handler(BaseHTTPRequestHandler):
             title, text = "Download", "The latest version is %s." % read_data("latest-version.json")["version"]
         else:
             title, text = "Web portal", "Sign in to manage your account."
-        self.answer(200, "<!doctype html><title>ICQ Reborn %s</title><h1>%s</h1><p>%s</p>\n"
+        self.answer(200, "<!doctype html><title>Messenger: %s</title><h1>%s</h1><p>%s</p>\n"
                     % (title, title, text), "text/html; charset=utf-8")
 
     def bosh(self):

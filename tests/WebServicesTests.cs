@@ -127,7 +127,7 @@ public class WebServicesTests
             done = status.Text;
         });
         Assert.Matches(@"^\d{5,10}$", reserved);
-        Assert.Equal($"ICQ number {taken} is already taken.", refused);
+        Assert.Equal($"Number {taken} is already taken.", refused);
         Assert.Equal("✓ Account created! Your ICQ number is " + free, done);
 
         // The sign-in window now holds the new account.
