@@ -844,7 +844,10 @@ namespace ICQReborn
                     Roster[jid] = new ContactInfo(jid, name, group);
                 else
                 {
-                    Roster[jid].Nickname = string.IsNullOrEmpty(name) ? jid : name;
+                    // A push without a name may have left the server before this session's
+                    // rename: it does not undo the rename, as the vCard does not (HandleVCard).
+                    if (!string.IsNullOrEmpty(name) || !_renamedJIDs.Contains(jid))
+                        Roster[jid].Nickname = string.IsNullOrEmpty(name) ? jid : name;
                     Roster[jid].Group = group;
                     // On a full roster load start every contact as Offline —
                     // presence stanzas will update confirmed-online ones.

@@ -5,10 +5,12 @@ namespace Messenger.Tests;
 
 /// <summary>
 /// The contact list (jobs 3, 4, 6 to 12), signed in through the sign-in window; the other side is
-/// a plain XmppClient.
+/// a plain XmppClient. Each test's windows and clients are closed after it, failed or not.
 /// </summary>
-public class ContactListTests
+public class ContactListTests : IDisposable
 {
+    public void Dispose() => TestServer.CleanUp();
+
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
     private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Private)!.GetValue(o)!;
@@ -25,7 +27,8 @@ public class ContactListTests
         return TestServer.SignInWindows(uin, password, out client);
     }
 
-    /// <summary>The list's account adds a fresh account, which accepts; both see each other online.</summary>
+    /// <summary>The list's account adds a fresh account, which accepts; both see each other online,
+    /// and the subscription handshake has ended on both sides (each has its last roster push).</summary>
     private static XmppClient Befriend(XmppClient me, string myUin, out string uin)
     {
         var friend = TestServer.SignIn(out uin);
@@ -33,8 +36,8 @@ public class ContactListTests
         me.AddContact(Jid(uin), "", "Contacts");
         string friendUin = uin;
         Assert.True(TestEnv.WaitFor(() =>
-            me.Roster.TryGetValue(Jid(friendUin), out var c) && c.Status == PresenceStatus.Online &&
-            friend.Roster.TryGetValue(Jid(myUin), out var m) && m.Status == PresenceStatus.Online), "not befriended");
+            me.Roster.TryGetValue(Jid(friendUin), out var c) && c.Status == PresenceStatus.Online && c.Subscription == "both" &&
+            friend.Roster.TryGetValue(Jid(myUin), out var m) && m.Status == PresenceStatus.Online && m.Subscription == "both"), "not befriended");
         return friend;
     }
 
@@ -111,8 +114,6 @@ public class ContactListTests
         Assert.True(TestEnv.WaitFor(() => balloons.Count >= 2), string.Join("|", balloons));
         string nick = ((ContactInfo)Node(form, uin)!.Tag).Nickname;
         Assert.Equal(new[] { "ICQ Reborn: " + nick + " is now online.", "⭐  Alert: contact online: " + nick + " just came online!" }, balloons);
-        me.Disconnect(); again.Disconnect();
-        form.Dispose();
     }
 
     [Fact]
@@ -136,7 +137,8 @@ public class ContactListTests
         friend.MessageReceived += (_, m) => replies.Add(m.Body);
         friend.SendMessage(Jid(myUin), "are you there?");
         friend.SendMessage(Jid(myUin), "hello?");
-        Assert.True(TestEnv.WaitFor(() => replies.Count > 0));
+        // The reply follows the chat window that the first message opens, which takes longest under load.
+        Assert.True(TestEnv.WaitFor(() => replies.Count > 0, 20000));
         TestEnv.WaitFor(() => replies.Count > 1, 1500);
         Assert.Equal(new[] { myUin + " is Away — back at two" }, replies);
 
@@ -155,8 +157,6 @@ public class ContactListTests
         status.SelectedIndex = 0;
         Assert.True(TestEnv.WaitFor(() => Me().Status == PresenceStatus.Online));
         Assert.Equal("note 7", Me().StatusMessage);
-        me.Disconnect(); friend.Disconnect();
-        form.Dispose();
     }
 
     [Fact]
@@ -183,8 +183,6 @@ public class ContactListTests
         Assert.NotNull(Node(form, bob));
         Assert.NotNull(Node(form, carol));
         Assert.Equal("Offline (2/2)", Group(form, "Offline").Text);
-        me.Disconnect();
-        form.Dispose();
     }
 
     [Fact]
@@ -206,8 +204,6 @@ public class ContactListTests
         Assert.Equal(Jid(myUin), asked);
         Assert.Equal("Online (1/1)", Group(form, "Online").Text);
         Assert.True(TestEnv.WaitFor(() => friend.Roster.TryGetValue(Jid(myUin), out var c) && c.Status == PresenceStatus.Online));
-        me.Disconnect(); friend.Disconnect();
-        form.Dispose();
     }
 
     [Fact]
@@ -234,8 +230,6 @@ public class ContactListTests
         TestEnv.WaitFor(() => false, 1000);
         Assert.Null(Node(form, no));
         Assert.Equal(PresenceStatus.Offline, declined.Roster[Jid(myUin)].Status);
-        me.Disconnect(); accepted.Disconnect(); declined.Disconnect();
-        form.Dispose();
     }
 
     [Fact]
@@ -260,6 +254,11 @@ public class ContactListTests
         }
         Assert.NotNull(rename);
         Assert.Equal("Best Friend", ((ContactInfo)Node(form, uin)!.Tag).Nickname);
+        // A roster push without a name that left the server before the rename came in (as the
+        // last push of the subscription handshake can) does not undo it.
+        typeof(XmppClient).GetMethod("ProcessStanza", Private)!.Invoke(me, new object[] { "<iq type='set' id='late'>" +
+            "<query xmlns='jabber:iq:roster'><item jid='" + Jid(uin) + "' subscription='both'/></query></iq>" });
+        Assert.Equal("Best Friend", ((ContactInfo)Node(form, uin)!.Tag).Nickname);
         var second = TestServer.SignIn(myUin, "pw" + myUin);
         Assert.True(TestEnv.WaitFor(() => second.Roster.TryGetValue(Jid(uin), out var c) && c.Nickname == "Best Friend"), "not renamed on the server");
 
@@ -270,8 +269,6 @@ public class ContactListTests
         Assert.Equal("Online (0/0)", Group(form, "Online").Text);
         Assert.True(TestEnv.WaitFor(() => !second.Roster.ContainsKey(Jid(uin))), "still on the server");
         Assert.True(TestEnv.WaitFor(() => friend.Roster[Jid(myUin)].Status == PresenceStatus.Offline), "friend still sees " + friend.Roster[Jid(myUin)].Status);
-        me.Disconnect(); friend.Disconnect(); second.Disconnect();
-        form.Dispose();
     }
 
     private static ChatForm? Chat(string uin) =>
@@ -300,8 +297,6 @@ public class ContactListTests
         Assert.Contains("has been blocked", seen[0]);
         Assert.Contains("has been unblocked", seen[1]);
         Chat(uin)!.Close();
-        me.Disconnect(); friend.Disconnect();
-        form.Dispose();
     }
 
     [Fact]
@@ -322,8 +317,6 @@ public class ContactListTests
         notes = Application.OpenForms.OfType<ContactNotesForm>().Single(n => n.Visible);
         Assert.Equal("likes tea", TestEnv.Find<RichTextBox>(notes).Text);
         notes.Close();
-        me.Disconnect();
-        form.Dispose();
     }
 
     [Fact]
@@ -342,7 +335,6 @@ public class ContactListTests
         Application.DoEvents(); // takes Exit's quit message off the queue, so later dialogs still run
         Assert.True(TestEnv.WaitFor(() => friend.Roster[Jid(myUin)].Status == PresenceStatus.Offline), "still online");
         Assert.True(form.IsDisposed);
-        friend.Disconnect();
     }
 
     [Fact]
@@ -373,7 +365,5 @@ public class ContactListTests
         button.Visible = true; // as once the automatic attempt has failed
         button.PerformClick();
         Assert.True(TestEnv.WaitFor(() => !banner.Visible && Online(), 4000), "the Reconnect button did not reconnect");
-        me.Disconnect(); friend.Disconnect();
-        form.Dispose();
     }
 }

@@ -2,8 +2,10 @@ using ICQReborn;
 
 namespace Messenger.Tests;
 
-public class StartTests
+public class StartTests : IDisposable
 {
+    public void Dispose() => TestServer.CleanUp();
+
     [Fact]
     public void SignInRefusesAnEmptyField()
     {

@@ -11,6 +11,7 @@ internal static class TestServer
 {
     public const string Domain = "203.0.113.10";
     private static readonly Random Rng = new();
+    private static readonly List<XmppClient> Clients = new();
 
     public static string RepoRoot
     {
@@ -47,6 +48,7 @@ internal static class TestServer
     public static XmppClient SignIn(string uin, string password)
     {
         var client = new XmppClient();
+        lock (Clients) Clients.Add(client);
         bool roster = false;
         string? error = null;
         client.RosterReceived += (_, _) => roster = true;
@@ -55,13 +57,26 @@ internal static class TestServer
         Task.Run(() => client.Connect(SignInForm.ServerHost, SignInForm.ServerPort, uin, password, "test", Domain));
         Assert.True(TestEnv.WaitFor(() => roster || error != null, 20000), "no roster from the server");
         Assert.Null(error);
+        Settle(client);
         return client;
+    }
+
+    /// <summary>Waits until the server has taken the client's initial presence. A subscription
+    /// request that reaches the server before it can be lost; the server takes a client's stanzas
+    /// in order, so once it answers a later request the presence has been taken.</summary>
+    private static void Settle(XmppClient client)
+    {
+        bool answered = false;
+        client.RoomListReceived += _ => answered = true;
+        client.RequestRoomList();
+        Assert.True(TestEnv.WaitFor(() => answered), "no answer from the server");
     }
 
     /// <summary>The program's windows, signed in through the sign-in window.</summary>
     public static ContactListForm SignInWindows(string uin, string password, out XmppClient client)
     {
         client = new XmppClient();
+        lock (Clients) Clients.Add(client);
         var (signIn, contactList) = Program.Start(client);
         signIn.Show();
         var fields = TestEnv.All(signIn).OfType<TextBox>().ToList();
@@ -69,6 +84,19 @@ internal static class TestServer
         fields[1].Text = password;
         TestEnv.Find<Button>(signIn, b => b.Text == "Sign In").PerformClick();
         Assert.True(TestEnv.WaitFor(() => contactList.Visible, 20000), "the contact list did not open");
+        Settle(client);
         return contactList;
+    }
+
+    /// <summary>Closes every window and signs out every client signed in here, so that a test
+    /// that failed leaves none of them to the next.</summary>
+    public static void CleanUp()
+    {
+        foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+        lock (Clients)
+        {
+            foreach (var client in Clients) client.Disconnect();
+            Clients.Clear();
+        }
     }
 }

@@ -11,8 +11,10 @@ namespace Messenger.Tests;
 /// The program's own web services (jobs 2, 5, 15, 19's Send Feedback, 20, 21, 26), served by
 /// stubs/webservices.py, which stubs/setup-server.sh starts.
 /// </summary>
-public class WebServicesTests
+public class WebServicesTests : IDisposable
 {
+    public void Dispose() => TestServer.CleanUp();
+
     private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
 
     // The running stand-in's data and run folders, as it printed them when it started.

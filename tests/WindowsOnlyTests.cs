@@ -7,8 +7,10 @@ namespace Messenger.Tests;
 /// The jobs that rest on Windows-only calls: spell checking (28), the Help menu (19) and the
 /// links handed to the browser (stubs/xdg-open, logging to STUB_OPEN_LOG).
 /// </summary>
-public class WindowsOnlyTests
+public class WindowsOnlyTests : IDisposable
 {
+    public void Dispose() => TestServer.CleanUp();
+
     [Fact]
     public void SpellCheckerReportsTheMisspelledWords()
     {
