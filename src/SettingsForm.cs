@@ -54,7 +54,7 @@ namespace ICQReborn
             StartPosition   = FormStartPosition.CenterParent;
             Font            = new Font("Tahoma", 8.25f);
             BackColor       = Color.FromArgb(240, 242, 248);
-            ClientSize      = new Size(370, 420);
+            ClientSize      = new Size(370, 450);
 
             // A missing or unreadable icon is ignored, and the form keeps its default icon.
             try

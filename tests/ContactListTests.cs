@@ -338,6 +338,16 @@ public class ContactListTests : IDisposable
     }
 
     [Fact]
+    public void TheCloseToTrayBoxShowsWholeOnTheChatTab()
+    {
+        using var settings = new SettingsForm(new XmppClient());
+        settings.Show();
+        TestEnv.Find<TabControl>(settings).SelectedIndex = 1;
+        var box = TestEnv.Find<CheckBox>(settings, c => c.Text == "Minimize to tray when closing the main window");
+        Assert.True(box.Parent.ClientRectangle.Contains(box.Bounds), box.Bounds + " lies outside " + box.Parent.ClientRectangle);
+    }
+
+    [Fact]
     public void LostConnectionShowsTheBannerAndReconnects()
     {
         var form = Open(out var me, out string myUin);
