@@ -406,6 +406,9 @@ namespace ICQReborn
             bool incoming = msg.IsIncoming;
 
             rtbHistory.SuspendLayout();
+            // The styles below apply at the caret, so it goes to the end first: a selection or a
+            // caret put back elsewhere would take the new line's styles instead.
+            rtbHistory.Select(rtbHistory.TextLength, 0);
             if (SettingsManager.ShowTimestamps)
             {
                 string ts = msg.Timestamp.Date < DateTime.Today
@@ -584,6 +587,7 @@ namespace ICQReborn
 
         private void AppendSystemNotice(string text)
         {
+            rtbHistory.Select(rtbHistory.TextLength, 0);
             rtbHistory.SelectionColor = Color.FromArgb(180, 110, 40);
             rtbHistory.SelectionFont = new Font("Tahoma", 7.5f, FontStyle.Italic);
             rtbHistory.AppendText("  ⚠ " + text + "\n");

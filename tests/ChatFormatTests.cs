@@ -29,6 +29,14 @@ public class ChatFormatTests
         Assert.True(history.SelectionFont.Bold);
         Assert.True(history.SelectionFont.Italic);
         Assert.Equal(14f, history.SelectionFont.Size);
+
+        // A new line takes its own styles, not the selected text's, and leaves that text as it was.
+        history.SelectAll();
+        chat.AppendMessage(new ChatMessage("888@203.0.113.10", "me", "plain", true), playSound: false);
+        history.Select(at, 9);
+        Assert.Equal((true, true, 14f), (history.SelectionFont.Bold, history.SelectionFont.Italic, history.SelectionFont.Size));
+        history.Select(history.Text.LastIndexOf("plain", StringComparison.Ordinal), 5);
+        Assert.Equal((false, false, 14f), (history.SelectionFont.Bold, history.SelectionFont.Italic, history.SelectionFont.Size));
         // Closed as the user closes it, which stops its spell-check timer; Dispose alone does not.
         chat.Close();
     }

@@ -201,6 +201,9 @@ public class ChatTests : IDisposable
         Assert.True(TestEnv.WaitFor(() => typing.Text == "Bob is typing..."), typing.Text);
         _bob.SendMessage(_myJid, "hi back");
         Assert.True(TestEnv.WaitFor(() => History(chat).Text.Contains("Bob: hi back")), History(chat).Text);
+        // The line after the check mark has its own grey timestamp, not the check mark's green.
+        History(chat).Select(History(chat).Text.LastIndexOf("Bob: hi back", StringComparison.Ordinal) - 8, 7);
+        Assert.Equal((Color.FromArgb(150, 150, 175), 7f), (History(chat).SelectionColor, History(chat).SelectionFont.Size));
         _bob.SendTypingState(_myJid, "paused");
         Assert.True(TestEnv.WaitFor(() => typing.Text == ""), typing.Text);
     }
