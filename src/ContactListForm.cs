@@ -695,6 +695,10 @@ public class ContactListForm : Form
     {
         if (_channels.TryGetValue(roomJid, out var existing) && !existing.IsDisposed)
         {
+            // A window left open after a kick or ban is out of the room: opening it joins again.
+            if (!_client.RoomParticipants.TryGetValue(roomJid, out var nicks) ||
+                !nicks.Contains(_client.EffectiveMucNick, StringComparer.OrdinalIgnoreCase))
+                _client.JoinRoom(roomJid);
             existing.Show(); existing.BringToFront();
             existing.WindowState = FormWindowState.Normal; return;
         }
@@ -920,7 +924,8 @@ public class ContactListForm : Form
     /// </summary>
     private void RemoveChannelLocally(string roomJid)
     {
-        if (_channels.TryGetValue(roomJid, out var form) && !form.IsDisposed) form.Close();
+        // Mono ignores Close on a window that a modal box has disabled, so it is enabled first.
+        if (_channels.TryGetValue(roomJid, out var form) && !form.IsDisposed) { form.Enabled = true; form.Close(); }
         _channels.Remove(roomJid);
         if (_nodes.TryGetValue(roomJid, out var node))
         {
@@ -1236,7 +1241,7 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
         {
             // Close the window if it is open
             if (_channels.TryGetValue(roomJid, out var form) && !form.IsDisposed)
-                form.Close();
+            { form.Enabled = true; form.Close(); } // enabled first, as in RemoveChannelLocally
             _channels.Remove(roomJid);
             if (_nodes.TryGetValue(roomJid, out var node))
             {

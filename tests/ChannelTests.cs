@@ -16,17 +16,19 @@ public class ChannelTests
 
     /// <summary>While the returned timer runs, each modal dialog that opens (a message box or a
     /// prompt) goes to answer with its text; answer fills it in and names the button to click
-    /// (null closes the dialog).</summary>
+    /// (null closes the dialog, "" leaves it up and asks again at the next tick).</summary>
     private static IDisposable Answer(Func<Form, string, string?> answer)
     {
         var handled = new HashSet<Form>();
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
         {
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && handled.Add(f)).ToList())
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && !handled.Contains(f)).ToList())
             {
                 string text = f.GetType().GetField("msgbox_text", Hidden)?.GetValue(f) as string ?? f.Text;
                 string? button = answer(f, text);
+                if (button == "") continue;
+                handled.Add(f);
                 if (button == null) f.Close();
                 else TestEnv.All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
             }
@@ -266,15 +268,20 @@ public class ChannelTests
             string shown = client.RoomDisplayNames.TryGetValue(roomJid, out var listed) ? listed : local;
             Assert.Equal("Kicked from Channel: You have been kicked from #" + shown + ".\n\nReason: too loud", boxes[1]);
 
-            // Back in through the list (the window is closed and opened again), then banned.
-            form.Close();
-            typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", Hidden)!.Invoke(TestEnv.Find<TreeView>(list),
+            // Back in through the list, whose double click joins again the window left open; then
+            // banned, when it shows why it cannot.
+            void OpenFromTheList() => typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", Hidden)!.Invoke(TestEnv.Find<TreeView>(list),
                 new object[] { new TreeNodeMouseClickEventArgs(Node(list, roomJid), MouseButtons.Left, 2, 5, 5) });
-            Window(name, local);
-            Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[roomJid].Contains(me)));
+            OpenFromTheList();
+            Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[roomJid].Contains(me)), "not joined again");
+            Assert.Same(form, Window(name, local));
             b.BanUser(roomJid, Jid(uin));
             Assert.True(TestEnv.WaitFor(() => boxes.Count == 3));
             Assert.Equal("Banned from Channel: You have been banned from #" + shown + ".", boxes[2]);
+            OpenFromTheList();
+            var status = TestEnv.Find<Label>(form, l => l.BackColor.R == 190);
+            Assert.True(TestEnv.WaitFor(() => status.Visible));
+            Assert.Equal("  Could not join the channel: Forbidden — you may be banned (403)", status.Text);
         }
         finally { Close(list, client, b); }
     }
@@ -405,15 +412,18 @@ public class ChannelTests
         var b = TestServer.SignIn(out _);
         var list = TestServer.SignInWindows(uin, password, out var client);
         var boxes = new List<string>();
+        string parentJid = "";
         using var answers = Answer((f, text) =>
         {
+            // The first deletion notice is left up until the parent is gone too.
+            if (f.Text == "Channel Deleted" && Node(list, parentJid) != null) return "";
             boxes.Add(f.Text);
             return f.Text == "New Sub-channel" ? Fill(f, "Games") : f.Text == "Channel Deleted" ? "OK" : "Yes";
         });
         try
         {
             string name = NewRoomName();
-            string parentJid = client.CreateRoom(name, Array.Empty<string>());
+            parentJid = client.CreateRoom(name, Array.Empty<string>());
             string local = parentJid.Split('@')[0];
             var parent = Window(name);
             var subChannels = (ToolStripMenuItem)TestEnv.Find<MenuStrip>(parent).Items[0];
@@ -448,6 +458,7 @@ public class ChannelTests
             Assert.True(TestEnv.WaitFor(() => boxes.Count(t => t == "Channel Deleted") == 2));
             Assert.Null(Node(list, parentJid));
             Assert.DoesNotContain(Application.OpenForms.OfType<ChannelForm>(), f => f.Text.StartsWith("#" + local) || f.Text == "#" + name);
+            Assert.DoesNotContain(parentJid, File.ReadAllText(Path.Combine(AppConfig.DataDir, "channels.txt")));
         }
         finally { Close(list, client, b); }
     }
