@@ -284,6 +284,8 @@ public class ChannelForm : Form
 
     private void AppendLine(string nick, string body)
     {
+        // The styles below apply at the caret, so it goes to the end first, as in ChatForm.
+        rtbHistory.Select(rtbHistory.TextLength, 0);
         rtbHistory.SelectionColor = Color.FromArgb(150, 150, 175);
         rtbHistory.SelectionFont = new Font("Tahoma", 7f);
         rtbHistory.AppendText("[" + DateTime.Now.ToString("HH:mm") + "] ");

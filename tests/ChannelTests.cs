@@ -167,7 +167,17 @@ public class ChannelTests
             Assert.True(TestEnv.WaitFor(() => toB.Contains(me + ": hello from the window")));
 
             b.SendGroupMessage(roomJid, "hello from bee");
-            Assert.True(TestEnv.WaitFor(() => TestEnv.Find<RichTextBox>(form).Text.Contains(bUin + ": hello from bee")));
+            var history = TestEnv.Find<RichTextBox>(form);
+            Assert.True(TestEnv.WaitFor(() => history.Text.Contains(bUin + ": hello from bee")));
+
+            // A new line takes its own styles, not the selected text's, and leaves that text as it was.
+            history.Select(0, history.TextLength);
+            b.SendGroupMessage(roomJid, "again");
+            Assert.True(TestEnv.WaitFor(() => history.Text.Contains(bUin + ": again")));
+            history.Select(history.Text.IndexOf("hello from bee", StringComparison.Ordinal), 14);
+            Assert.Equal((Color.FromArgb(20, 20, 40), 9f), (history.SelectionColor, history.SelectionFont.Size));
+            history.Select(history.Text.LastIndexOf(bUin + ": again", StringComparison.Ordinal) - 8, 7);
+            Assert.Equal((Color.FromArgb(150, 150, 175), 7f), (history.SelectionColor, history.SelectionFont.Size));
         }
         finally { Close(list, client, b, c); }
     }
