@@ -486,11 +486,13 @@ public class ChannelTests
             string keptName = NewRoomName(), leftName = NewRoomName();
             string kept = client.CreateRoom(keptName, Array.Empty<string>());
             string left = client.CreateRoom(leftName, Array.Empty<string>());
-            Window(leftName);
+            var leftWindow = Window(leftName);
             Window(keptName).Close();
             b.JoinRoom(kept);
             b.JoinRoom(left);
-            Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[left].Contains(me)));
+            // The program has taken Bee's join too (the list's handler runs before the window's):
+            // read after the leave, it would bring the channel's node back.
+            Assert.True(TestEnv.WaitFor(() => b.RoomParticipants[left].Contains(me) && Participants(leftWindow).Items.Contains(bUin)));
 
             Item(RightClick(list, Node(list, left)!), "Leave Channel").PerformClick();
             Assert.True(TestEnv.WaitFor(() => !b.RoomParticipants[left].Contains(me)));
