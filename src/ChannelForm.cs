@@ -71,14 +71,14 @@ public class ChannelForm : Form
             mnuSubChannels.DropDownOpening += (_, _) => _client.RequestRoomList();
             Controls.Add(new MenuStrip { Items = { mnuSubChannels } });
             _client.RoomListReceived += OnRoomList;
-            FormClosed += (_, _) => _client.RoomListReceived -= OnRoomList;
+            Disposed += (_, _) => _client.RoomListReceived -= OnRoomList;
             Load += (_, _) => _client.RequestRoomList();
         }
 
         _client.GroupMessageReceived += OnGroupMessage;
         _client.RoomPresenceChanged += OnRoomPresence;
         _client.RoomJoinError += OnJoinError;
-        FormClosed += (_, _) =>
+        Disposed += (_, _) =>
         {
             _client.GroupMessageReceived -= OnGroupMessage;
             _client.RoomPresenceChanged -= OnRoomPresence;

@@ -924,8 +924,9 @@ public class ContactListForm : Form
     /// </summary>
     private void RemoveChannelLocally(string roomJid)
     {
-        // Mono ignores Close on a window that a modal box has disabled, so it is enabled first.
-        if (_channels.TryGetValue(roomJid, out var form) && !form.IsDisposed) { form.Enabled = true; form.Close(); }
+        // Mono ignores Close while a modal box is up (the active form, or the one that disabled the
+        // window); Dispose closes the window whatever box is up, and runs no FormClosed handler.
+        if (_channels.TryGetValue(roomJid, out var form) && !form.IsDisposed) form.Dispose();
         _channels.Remove(roomJid);
         if (_nodes.TryGetValue(roomJid, out var node))
         {
@@ -1241,7 +1242,7 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
         {
             // Close the window if it is open
             if (_channels.TryGetValue(roomJid, out var form) && !form.IsDisposed)
-            { form.Enabled = true; form.Close(); } // enabled first, as in RemoveChannelLocally
+                form.Dispose(); // not Close, as in RemoveChannelLocally
             _channels.Remove(roomJid);
             if (_nodes.TryGetValue(roomJid, out var node))
             {

@@ -423,6 +423,8 @@ public class ChannelTests
         var list = TestServer.SignInWindows(uin, password, out var client);
         var boxes = new List<string>();
         string parentJid = "";
+        // Under a window manager the held notice below is the active form, as on a user's desktop.
+        var wm = TestEnv.StartWindowManager();
         using var answers = Answer((f, text) =>
         {
             // The first deletion notice is left up until the parent is gone too.
@@ -468,16 +470,17 @@ public class ChannelTests
             Assert.True(TestEnv.WaitFor(() => boxes.Count(t => t == "Channel Deleted") == 2));
             Assert.Null(Node(list, parentJid));
             Assert.DoesNotContain(Application.OpenForms.OfType<ChannelForm>(), f => f.Text.StartsWith("#" + local) || f.Text == "#" + name);
-            Assert.DoesNotContain(parentJid, File.ReadAllText(Path.Combine(AppConfig.DataDir, "channels.txt")));
+            string saved = Path.Combine(AppConfig.DataDir, "channels.txt");
+            Assert.False(File.Exists(saved) && File.ReadAllText(saved).Contains(parentJid));
         }
-        finally { Close(list, client, b); }
+        finally { Close(list, client, b); wm.Kill(); wm.WaitForExit(); }
     }
 
     [Fact]
     public void LeftChannelsStayGoneAndJoinedOnesComeBackAtTheNextSignIn()
     {
         var (uin, password) = TestServer.NewAccount();
-        var b = TestServer.SignIn(out _);
+        var b = TestServer.SignIn(out string bUin);
         var list = TestServer.SignInWindows(uin, password, out var client);
         using var answers = Answer((_, _) => "Yes");
         try

@@ -68,6 +68,24 @@ namespace Messenger.Tests
             return seen;
         }
 
+        /// <summary>Starts openbox on the tests' display, which has no window manager otherwise, so
+        /// that windows are activated as on a user's desktop (an open modal box is Form.ActiveForm).
+        /// The caller kills it.</summary>
+        public static System.Diagnostics.Process StartWindowManager()
+        {
+            var wm = System.Diagnostics.Process.Start("openbox", "--sm-disable")!;
+            bool up = WaitFor(() =>
+            {
+                var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("wmctrl", "-m")
+                    { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+                check.WaitForExit();
+                return check.ExitCode == 0;
+            });
+            if (!up) wm.Kill();
+            Assert.True(up, "openbox did not start");
+            return wm;
+        }
+
         /// <summary>Waits, on a thread of its own (not the pool's, which has few threads and which the
         /// program's downloads need), for a visible form of that type name (also Mono's dialog forms) and
         /// runs act on the form's thread.</summary>
