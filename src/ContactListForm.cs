@@ -925,7 +925,8 @@ public class ContactListForm : Form
     private void RemoveChannelLocally(string roomJid)
     {
         // Mono ignores Close while a modal box is up (the active form, or the one that disabled the
-        // window); Dispose closes the window whatever box is up, and runs no FormClosed handler.
+        // window); Dispose closes it whatever box is up, and without FormClosed, so nothing adds the
+        // room back to _joinedChannels.
         if (_channels.TryGetValue(roomJid, out var form) && !form.IsDisposed) form.Dispose();
         _channels.Remove(roomJid);
         if (_nodes.TryGetValue(roomJid, out var node))

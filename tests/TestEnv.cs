@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using ICQReborn;
 
@@ -71,12 +72,12 @@ namespace Messenger.Tests
         /// <summary>Starts openbox on the tests' display, which has no window manager otherwise, so
         /// that windows are activated as on a user's desktop (an open modal box is Form.ActiveForm).
         /// The caller kills it.</summary>
-        public static System.Diagnostics.Process StartWindowManager()
+        public static Process StartWindowManager()
         {
-            var wm = System.Diagnostics.Process.Start("openbox", "--sm-disable")!;
+            var wm = Process.Start(new ProcessStartInfo("openbox", "--sm-disable") { UseShellExecute = false })!;
             bool up = WaitFor(() =>
             {
-                var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("wmctrl", "-m")
+                var check = Process.Start(new ProcessStartInfo("wmctrl", "-m")
                     { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
                 check.WaitForExit();
                 return check.ExitCode == 0;
