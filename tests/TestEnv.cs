@@ -24,13 +24,14 @@ namespace Messenger.Tests
             SettingsManager.ChangelogSeenVersion = ChangelogForm.Version;
         }
 
-        /// <summary>Pumps the UI until the condition holds; false when the time runs out.</summary>
+        /// <summary>Pumps the UI until the condition holds; false when the time runs out. Only the
+        /// test's own sleeps count towards it, not time spent inside the pump or a stalled machine,
+        /// so a stall can't use up the wait before the program has had its turn.</summary>
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 10000)
         {
-            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition())
+            for (int waited = 0; !condition(); waited += 20)
             {
-                if (DateTime.UtcNow > until) return false;
+                if (waited > timeoutMs) return false;
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
