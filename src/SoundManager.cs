@@ -4,6 +4,7 @@ using System.IO;
 using System.Media;
 using System.Windows.Forms;
 using System.Reflection;
+using System.Threading;
 
 namespace ICQReborn;
 
@@ -118,9 +119,17 @@ public static class SoundManager
     private static void Play(ref SoundPlayer? player, string fileName)
     {
         if (player == null) player = TryLoad(fileName);
-        // SoundPlayer.Play returns immediately and plays on another thread, so the UI is not
-        // blocked.
-        try { player?.Play(); }
-        catch { /* Loaded state is invalid, ignore. */ }
+        // Plays on a pool thread, so the UI is not blocked. Mono's SoundPlayer.Play shares one
+        // sound device among a player's overlapping plays and crashes the process, so a play that
+        // comes while the same sound is still playing is skipped.
+        var p = player;
+        if (p == null) return;
+        ThreadPool.QueueUserWorkItem(_ =>
+        {
+            if (!Monitor.TryEnter(p)) return;
+            try { p.PlaySync(); }
+            catch { /* Loaded state is invalid, ignore. */ }
+            finally { Monitor.Exit(p); }
+        });
     }
 }

@@ -4,8 +4,8 @@ using ICQReborn;
 namespace Messenger.Tests;
 
 /// <summary>
-/// The jobs that rest on Windows-only calls: spell checking (28), the Help menu (19) and the
-/// links handed to the browser (stubs/xdg-open, logging to STUB_OPEN_LOG).
+/// The jobs that rest on Windows-only calls: spell checking (28), the Help menu (19), the
+/// links handed to the browser (stubs/xdg-open, logging to STUB_OPEN_LOG) and the sounds (6, 18).
 /// </summary>
 public class WindowsOnlyTests : IDisposable
 {
@@ -86,6 +86,22 @@ public class WindowsOnlyTests : IDisposable
         Assert.True(TestEnv.WaitFor(() => File.Exists(log) && File.ReadAllLines(log).Length == 2), "the links did not reach xdg-open");
         Assert.Equal(new[] { "xdg-open: https://messenger.example/api/download", "xdg-open: https://chat.example/a?b=1&c=2#top" },
             File.ReadAllLines(log).OrderBy(l => l.Contains("chat.example")));
+    }
+
+    [Fact]
+    public void SoundsThatOverlapLeaveTheProgramRunning()
+    {
+        // As when messages or presences arrive together. Mono's SoundPlayer plays each Play on its
+        // own thread through one shared ALSA device, and two at once crash the whole process.
+        SettingsManager.SoundMessageReceived = true;
+        SoundManager.Load();
+        for (int i = 0; i < 100; i++)
+        {
+            SoundManager.PlayMessageReceived();
+            SoundManager.PlayMessageReceived();
+            Thread.Sleep(5);
+        }
+        Thread.Sleep(1000);
     }
 
     /// <summary>A fresh log file for stubs/xdg-open and stubs/notepad.exe.</summary>
