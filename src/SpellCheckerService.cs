@@ -43,6 +43,10 @@ internal sealed class SpellCheckerService : IDisposable
     private interface ISpellCheckerFactory
     {
         [PreserveSig]
+        int get_SupportedLanguages(
+            [MarshalAs(UnmanagedType.Interface)] out System.Runtime.InteropServices.ComTypes.IEnumString? value);
+
+        [PreserveSig]
         int IsSupported(
             [MarshalAs(UnmanagedType.LPWStr)] string languageTag,
             [MarshalAs(UnmanagedType.Bool)] out bool value);

@@ -4,9 +4,10 @@
  * the messenger under Mono on Linux.  Mono's Activator.CreateInstance of a COM
  * type calls CoCreateInstance from "ole32" (libole32.so on LD_LIBRARY_PATH).
  *
- * The objects below follow the interfaces declared in src/SpellCheckerService.cs:
- * the first field is a vtable of QueryInterface, AddRef, Release and then that
- * interface's methods in declared order.  Strings in and out are LPWStr (UTF-16);
+ * The objects below lay out Windows' interfaces (spellcheck.h) as far as
+ * src/SpellCheckerService.cs declares them: the first field is a vtable of
+ * QueryInterface, AddRef, Release and then that interface's methods in Windows'
+ * order.  Strings in and out are LPWStr (UTF-16);
  * out strings are malloc'ed, as Mono frees them with free().  The checking is
  * done by hunspell with the dictionary <tag with '_' for '-'>.{aff,dic} from
  * $STUB_HUNSPELL_DIR (default /usr/share/hunspell).
@@ -28,6 +29,7 @@ typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 #define S_FALSE 1
 #define E_NOINTERFACE ((HRESULT)0x80004002)
 #define E_POINTER ((HRESULT)0x80004003)
+#define E_NOTIMPL ((HRESULT)0x80004001)
 #define E_OUTOFMEMORY ((HRESULT)0x8007000E)
 #define E_INVALIDARG ((HRESULT)0x80070057)
 #define CLASS_E_NOAGGREGATION ((HRESULT)0x80040110)
@@ -275,9 +277,18 @@ static HRESULT Factory_CreateSpellChecker(Obj *f, const WCHAR *tag, void **value
     return S_OK;
 }
 
+/* get_SupportedLanguages: the program never asks for the list; the slot keeps the layout. */
+static HRESULT Factory_SupportedLanguages(Obj *f, void **value)
+{
+    (void)f;
+    if (!value) return E_POINTER;
+    *value = NULL;
+    return E_NOTIMPL;
+}
+
 static const void *const FactoryVtbl[] = {
     (void *)QueryInterface, (void *)AddRef, (void *)Release,
-    (void *)Factory_IsSupported, (void *)Factory_CreateSpellChecker,
+    (void *)Factory_SupportedLanguages, (void *)Factory_IsSupported, (void *)Factory_CreateSpellChecker,
 };
 
 /* ---- ole32 exports ---- */
