@@ -523,6 +523,7 @@ namespace ICQReborn
                     if (szMatch.Success)
                         float.TryParse(szMatch.Groups[1].Value,
                             NumberStyles.Float, CultureInfo.InvariantCulture, out size);
+                    if (size <= 0) size = _fontSize;   // unparsable or zero: Font refuses it
 
                     FontStyle fs = FontStyle.Regular;
                     if (bold) fs |= FontStyle.Bold;
@@ -761,6 +762,8 @@ namespace ICQReborn
 
             popup.Controls.Add(flow);
             popup.Deactivate += (_, _) => popup.Close();
+            // A button does not dispose its image; the scaled copies go with the popup.
+            popup.FormClosed += (_, _) => { foreach (Button b in flow.Controls) b.Image?.Dispose(); };
             popup.Show(this);
         }
 
@@ -779,13 +782,14 @@ namespace ICQReborn
         private void PasteImageFromClipboard()
         {
             Image? img = null;
+            string? tmp = null;
             try
             {
                 if (IsDisposed) return;
                 Invoke(new MethodInvoker(() => { try { img = Clipboard.GetImage(); } catch { } }));
                 if (img == null) return;
 
-                string tmp = Path.Combine(Path.GetTempPath(), $"icqr_{Guid.NewGuid():N}.png");
+                tmp = Path.Combine(Path.GetTempPath(), $"icqr_{Guid.NewGuid():N}.png");
                 img.Save(tmp, System.Drawing.Imaging.ImageFormat.Png);
                 var fi = new FileInfo(tmp);
                 string fileName = $"image_{DateTime.Now:yyyyMMdd_HHmmss}.png";
@@ -805,11 +809,14 @@ namespace ICQReborn
                     AppendSystemNotice("✓ Image sent.");
                     AppendInlineImage(incoming: false, img);
                 });
-                try { File.Delete(tmp); } catch { }
             }
             catch (Exception ex)
             {
                 SafeInvoke(() => AppendSystemNotice("✗ Image send failed: " + ex.Message));
+            }
+            finally
+            {
+                if (tmp != null) try { File.Delete(tmp); } catch { }
             }
         }
 
@@ -831,10 +838,12 @@ namespace ICQReborn
             {
                 Clipboard.SetImage(display);
                 rtbHistory.SelectionStart = rtbHistory.TextLength;
+                rtbHistory.ReadOnly = false;   // a read-only rich edit refuses Paste
                 rtbHistory.Paste();
             }
             finally
             {
+                rtbHistory.ReadOnly = true;
                 try { if (savedClipboard != null) Clipboard.SetDataObject(savedClipboard); } catch { }
             }
             rtbHistory.AppendText("\n");
@@ -854,7 +863,8 @@ namespace ICQReborn
                 {
                     using var wc = new System.Net.WebClient();
                     byte[] bytes = wc.DownloadData(url);
-                    using var ms = new MemoryStream(bytes);
+                    // Not disposed: GDI+ reads the image from its stream for as long as the image lives.
+                    var ms = new MemoryStream(bytes);
                     var img = Image.FromStream(ms);
                     if (!IsDisposed) SafeInvoke(() => AppendInlineImage(incoming: true, img));
                 }
@@ -1007,9 +1017,10 @@ namespace ICQReborn
                             Alignment = StringAlignment.Center,
                             LineAlignment = StringAlignment.Center
                         })
+                        using (Font initialFont = new Font("Tahoma", 14f, FontStyle.Bold))
                         {
                             g.DrawString(initial,
-                                new Font("Tahoma", 14f, FontStyle.Bold),
+                                initialFont,
                                 Brushes.White,
                                 new RectangleF(rect.X, rect.Y, rect.Width + 1, rect.Height + 1),
                                 sf);
