@@ -120,7 +120,10 @@ namespace ICQReborn
                 Size = new Size(264, 24)
             };
             pnlUIN.Paint += (_, e) =>
-                e.Graphics.DrawRectangle(new Pen(Color.FromArgb(180, 175, 220)), 0, 0, pnlUIN.Width - 1, pnlUIN.Height - 1);
+            {
+                using var pen = new Pen(Color.FromArgb(180, 175, 220));
+                e.Graphics.DrawRectangle(pen, 0, 0, pnlUIN.Width - 1, pnlUIN.Height - 1);
+            };
 
             // When no number is known, the label shows "(unknown)" instead of an empty value.
             var lblUIN = new Label

@@ -147,12 +147,14 @@ namespace ICQReborn
         private async System.Threading.Tasks.Task DoRegisterAsync(string password, string email)
         {
             SafeInvoke(() => SetStatus("Creating your account…", false));
+            // Get New Number may replace _currentUIN while the request is out.
+            string uin = _currentUIN;
 
             try
             {
                 // Queue registration on the server
                 string body = JsonSerializer.Serialize(new
-                    { uin = _currentUIN, token = _currentToken, password, email });
+                    { uin, token = _currentToken, password, email });
 
                 using var content = new StringContent(body, Encoding.UTF8, "application/json");
                 // Sends the token from the last successful reservation. Register_Click ensures it
@@ -171,13 +173,14 @@ namespace ICQReborn
                     }
                     catch { }
 
+                    Success(uin, password);
+                    // After Success, whose "Account created" text would hide it.
                     if (queued)
                     {
                         SafeInvoke(() => SetStatus(
-                            $"✓ ICQ number {_currentUIN} reserved! We'll finish setup shortly — check back in a few minutes.",
+                            $"✓ ICQ number {uin} reserved! We'll finish setup shortly — check back in a few minutes.",
                             false));
                     }
-                    Success(_currentUIN, password);
                 }
                 else
                 {
@@ -263,6 +266,8 @@ namespace ICQReborn
             // Allow digits and Backspace only; strip any pasted non-digit characters on TextChanged
             txtUIN.KeyPress  += (_, e) => { if (!char.IsDigit(e.KeyChar) && e.KeyChar != '\b') e.Handled = true; };
             txtUIN.TextChanged += (_, _) => {
+                // The program's own writes ("…", "Checking…" while loading) are left as they are.
+                if (_fetchingUIN) return;
                 var only = new string(txtUIN.Text.Where(char.IsDigit).ToArray());
                 // KeyPress blocks typed non-digits, and this catches pasted text. Comparing first
                 // keeps the write from recursing without end, because the nested TextChanged sees
@@ -356,8 +361,9 @@ namespace ICQReborn
             using var fBig = new Font("Tahoma", 16f, FontStyle.Bold);
             e.Graphics.DrawString("Create New Account", fBig, Brushes.White, 14, 8);
             using var fSub = new Font("Tahoma", 8f, FontStyle.Italic);
+            using var subBrush = new SolidBrush(Color.FromArgb(200, 240, 215));
             e.Graphics.DrawString("Your number is ready in seconds.", fSub,
-                new SolidBrush(Color.FromArgb(200, 240, 215)), 16, 44);
+                subBrush, 16, 44);
         }
 
         // ── Register button ───────────────────────────────────────────────
@@ -406,6 +412,7 @@ namespace ICQReborn
             // ContinueWith runs on a pool thread whatever the outcome, so the reset goes through
             // SafeInvoke.
             _ = DoRegisterAsync(password, email).ContinueWith(_ => SafeInvoke(() => {
+                if (RegisteredJID.Length > 0) return;   // registered: Success keeps the button off
                 _registering        = false;
                 btnRegister.Enabled = true;
             }));

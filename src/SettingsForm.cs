@@ -77,8 +77,9 @@ namespace ICQReborn
                 using var fTitle = new Font("Tahoma", 13, FontStyle.Bold);
                 using var fSub   = new Font("Tahoma", 7.5f, FontStyle.Italic);
                 e.Graphics.DrawString("Settings", fTitle, Brushes.White, 12, 8);
+                using var subBrush = new SolidBrush(Color.FromArgb(200, 190, 240));
                 e.Graphics.DrawString("Manage your profile, chat appearance, and sounds", fSub,
-                    new SolidBrush(Color.FromArgb(200, 190, 240)), 14, 34);
+                    subBrush, 14, 34);
             };
 
             // ── Tabs ──
@@ -95,7 +96,10 @@ namespace ICQReborn
                 BackColor = Color.FromArgb(225, 225, 242)
             };
             pnlBottom.Paint += (_, e) =>
-                e.Graphics.DrawLine(new Pen(Color.FromArgb(190, 190, 210)), 0, 0, pnlBottom.Width, 0);
+            {
+                using var pen = new Pen(Color.FromArgb(190, 190, 210));
+                e.Graphics.DrawLine(pen, 0, 0, pnlBottom.Width, 0);
+            };
 
             var btnSave = new BevelButton { Text = "Save", Size = new Size(90, 28), Font = new Font("Tahoma", 8.25f, FontStyle.Bold), Cursor = Cursors.Hand };
             var btnClose = new BevelButton { Text = "Cancel", Size = new Size(80, 28), Font = new Font("Tahoma", 8.25f), Cursor = Cursors.Hand };
@@ -125,7 +129,7 @@ namespace ICQReborn
 
             // ICQ UIN display
             var pnlUIN = new Panel { BackColor = Color.FromArgb(225, 225, 245), Location = new Point(10, 14), Size = new Size(330, 26) };
-            pnlUIN.Paint += (_, e) => e.Graphics.DrawRectangle(new Pen(Color.FromArgb(180, 175, 220)), 0, 0, pnlUIN.Width - 1, pnlUIN.Height - 1);
+            pnlUIN.Paint += (_, e) => { using var pen = new Pen(Color.FromArgb(180, 175, 220)); e.Graphics.DrawRectangle(pen, 0, 0, pnlUIN.Width - 1, pnlUIN.Height - 1); };
             // A null number shows as "(unknown)".
             var lblUIN = new Label { Text = $"Your ICQ Number:  {UINManager.MyUIN ?? "(unknown)"}", Font = new Font("Tahoma", 8), ForeColor = Color.FromArgb(50, 30, 110), BackColor = Color.Transparent, Location = new Point(8, 4), AutoSize = true };
             pnlUIN.Controls.Add(lblUIN);
@@ -197,8 +201,9 @@ namespace ICQReborn
                     // the new bytes stay pending and Save will still write and publish them.
                     _pendingAvatarBytes = ms.ToArray();
 
-                    // Load preview while ms is still alive (Image.FromStream needs the stream open)
-                    using var previewMs = new System.IO.MemoryStream(_pendingAvatarBytes!);
+                    // The preview's stream is not disposed: Image.FromStream reads from it for as
+                    // long as the image lives.
+                    var previewMs = new System.IO.MemoryStream(_pendingAvatarBytes!);
                     var previewImg = Image.FromStream(previewMs);
                     // The PictureBox belongs to the UI thread, so the worker thread must go
                     // through BeginInvoke (the UI thread waits in Join until this thread ends).
@@ -307,7 +312,8 @@ namespace ICQReborn
                     // The file is read into memory, so no handle stays open on it and Save can
                     // later overwrite it.
                     var bytes = System.IO.File.ReadAllBytes(avatarPath);
-                    using var ms = new System.IO.MemoryStream(bytes);
+                    // Not disposed: the image reads from its stream for as long as it lives.
+                    var ms = new System.IO.MemoryStream(bytes);
                     _pbAvatar.Image = Image.FromStream(ms);
                 }
                 catch { }

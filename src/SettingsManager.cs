@@ -23,8 +23,9 @@ public static class SettingsManager
         lock (_lock)
         {
             if (_loaded) return;
-            // Set before the file is read, so a missing or unreadable file is never retried.
-            // Getters then return their defaults.
+            // Set before the file is read, so a missing file is not looked for again. An unreadable
+            // one is read again on the next access, so a Set never rewrites the file from
+            // settings that were not read. Getters meanwhile return their defaults.
             _loaded = true;
             
             try
@@ -46,7 +47,7 @@ public static class SettingsManager
                     }
                 }
             }
-            catch { }
+            catch { _loaded = false; }
         }
     }
 

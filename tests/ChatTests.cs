@@ -485,6 +485,24 @@ public class ChatTests : IDisposable
         }
     }
 
+    [Fact]
+    public void SettingsUnreadableAtTheFirstReadAreReadAgainBeforeTheNextSave()
+    {
+        var seen = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        SettingsManager.SetContactLastSeen(_bobJid, seen);
+        string path = Path.Combine(AppConfig.DataDir, "prefs.ini");
+        // As at a start whose first read finds the file held by another program.
+        using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            ((Dictionary<string, string>)typeof(SettingsManager).GetField("_values", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
+            typeof(SettingsManager).GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+            Assert.Null(SettingsManager.GetContactLastSeen(_bobJid));
+        }
+        SettingsManager.ChangelogSeenVersion = ChangelogForm.Version;
+        Assert.Equal(seen, SettingsManager.GetContactLastSeen(_bobJid));
+        Assert.Contains(File.ReadAllLines(path), l => l.StartsWith("LastSeen_"));
+    }
+
     // ── 27 ──────────────────────────────────────────────────────────────────
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
@@ -137,6 +138,48 @@ public class WebServicesTests : IDisposable
         TestEnv.Find<Button>(signIn, b => b.Text == "Sign In").PerformClick();
         Assert.True(TestEnv.WaitFor(() => contactList.Visible, 20000), "the new account did not sign in");
         contactList.Dispose();
+    }
+
+    /// <summary>Holds the register call back until released, so that a click can come while it is out.</summary>
+    private sealed class HeldRegister() : DelegatingHandler(new HttpClientHandler())
+    {
+        public readonly ManualResetEventSlim Released = new();
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("/register")) await Task.Run(() => Released.Wait(20000));
+            return await base.SendAsync(request, token);
+        }
+    }
+
+    [Fact]
+    public void GetNewNumberWhileRegisteringLeavesTheRegisteredNumber()
+    {
+        var http = typeof(RegisterForm).GetField("_http", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var original = http.GetValue(null);
+        var held = new HeldRegister();
+        http.SetValue(null, new HttpClient(held));
+        string? typed = null, done = null, jid = null;
+        try
+        {
+            using var register = new RegisterForm();
+            TestEnv.WithModal<RegisterForm>(() => register.ShowDialog(), form =>
+            {
+                var (box, status, button) = (Field<TextBox>(form, "txtUIN"), Field<Label>(form, "lblStatus"), Field<Button>(form, "btnRegister"));
+                TestEnv.WaitFor(() => Regex.IsMatch(box.Text, @"^\d{5,10}$") && button.Enabled);
+                typed = box.Text;
+                Field<TextBox>(form, "txtPassword").Text = Field<TextBox>(form, "txtConfirm").Text = "secret1";
+                button.PerformClick();
+                Field<Button>(form, "btnGen").PerformClick();
+                TestEnv.WaitFor(() => Regex.IsMatch(box.Text, @"^\d{5,10}$") && box.Text != typed);
+                held.Released.Set();
+                TestEnv.WaitFor(() => status.Text.StartsWith("✓"), 20000);
+                (done, jid) = (status.Text, form.RegisteredJID);
+            });
+        }
+        finally { http.SetValue(null, original); }
+        Assert.Equal("✓ Account created! Your ICQ number is " + typed, done);
+        Assert.Equal(Jid(typed!), jid);
     }
 
     // ── 5 ───────────────────────────────────────────────────────────────────
