@@ -612,6 +612,12 @@ namespace ICQReborn
             _lastSentMsgId = xhtml != null
                 ? _client.SendMessageFormatted(_contact.BareJID, text, xhtml)
                 : _client.SendMessage(_contact.BareJID, text);
+            if (_lastSentMsgId.Length == 0)
+            {
+                // Not signed in (connection lost): nothing went out, so the text stays in the input.
+                AppendSystemNotice("✗ Message not sent: not connected.");
+                return;
+            }
             SoundManager.PlayMessageSent();
 
             // XEP-0085: we were sending "composing" (no timeout) -- tell them we stopped

@@ -132,9 +132,10 @@ internal static class HistoryManager
             // Splitting on TAB is unambiguous because Esc escapes tabs inside fields.
             var parts = line.Split('\t');
             if (parts.Length < 5) return null;
-            // Timestamps are stored as UTC in round-trip format, so they load with Kind Utc.
+            // Timestamps are stored as UTC in round-trip format; they load in local time, as the
+            // program shows every other time.
             var ts = DateTime.Parse(parts[0], null,
-                System.Globalization.DateTimeStyles.RoundtripKind);
+                System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime();
             bool incoming = parts[1] == "1";
             string from = Unesc(parts[2]);
             string to   = Unesc(parts[3]);

@@ -24,8 +24,8 @@ public static class SettingsManager
         {
             if (_loaded) return;
             // Set before the file is read, so a missing file is not looked for again. An unreadable
-            // one is read again on the next access, so a Set never rewrites the file from
-            // settings that were not read. Getters meanwhile return their defaults.
+            // one is read again at the next access, so the next Set reads it before rewriting it.
+            // Getters meanwhile return their defaults.
             _loaded = true;
             
             try

@@ -166,6 +166,25 @@ public class ChatTests : IDisposable
     }
 
     [Fact]
+    public void StoredMessagesShowTheTimeOfTheMachinesZone()
+    {
+        string? zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var msg = new ChatMessage(_bobJid, _myJid, "from Tokyo", true);
+            HistoryManager.SaveMessage(msg);
+            Assert.Contains($"[{msg.Timestamp:HH:mm}] Bob: from Tokyo", History(OpenChat()).Text);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    [Fact]
     public void AnIncomingMessageOpensTheChatAndFlashesTheTrayUntilTheChatIsActive()
     {
         var tray = (NotifyIcon)typeof(ContactListForm).GetField("trayIcon", Hidden)!.GetValue(_list);
@@ -206,6 +225,17 @@ public class ChatTests : IDisposable
         Assert.Equal((Color.FromArgb(150, 150, 175), 7f), (History(chat).SelectionColor, History(chat).SelectionFont.Size));
         _bob.SendTypingState(_myJid, "paused");
         Assert.True(TestEnv.WaitFor(() => typing.Text == ""), typing.Text);
+    }
+
+    [Fact]
+    public void AMessageTypedWhileSignedOutStaysInTheInput()
+    {
+        var chat = OpenChat();
+        _me.Disconnect();
+        Assert.True(Type(chat, "still there?"));
+        Assert.Equal("still there?", Input(chat).Text);
+        Assert.DoesNotContain("Me: still there?", History(chat).Text);
+        Assert.Contains("✗ Message not sent: not connected.", History(chat).Text);
     }
 
     [Fact]
