@@ -322,8 +322,13 @@ public class WebServicesTests : IDisposable
 
         // The contact list's constructor starts EmojiManager, as at every start of the program.
         using var list = Program.Start(new XmppClient()).contactList;
-        Assert.True(TestEnv.WaitFor(() => manifest.All(f => File.Exists(Path.Combine(cache, f))
-            && File.ReadAllBytes(Path.Combine(cache, f)).SequenceEqual(File.ReadAllBytes(Path.Combine(served, f))))), "images not cached");
+        // A file the sync is still writing can't be read yet (Mono refuses the share within the process).
+        bool Cached(string f)
+        {
+            try { return File.ReadAllBytes(Path.Combine(cache, f)).SequenceEqual(File.ReadAllBytes(Path.Combine(served, f))); }
+            catch (IOException) { return false; }
+        }
+        Assert.True(TestEnv.WaitFor(() => manifest.All(f => File.Exists(Path.Combine(cache, f)) && Cached(f))), "images not cached");
         Assert.Equal(manifest, EmojiManager.Entries.Select(e => e.File));
         Assert.Equal(":)", EmojiManager.Entries[0].Codes[0]);
         Assert.All(EmojiManager.Entries, e => Assert.NotNull(EmojiManager.GetImage(e.File)));
