@@ -837,6 +837,8 @@ public class ContactListForm : Form
             ctx.Items.Add(deleteItem);
         }
 
+        // Once closed, the menu and its bold font go: later, as a clicked item's handler may run after Closed.
+        ctx.Closed += (_, _) => BeginInvoke(new Action(() => { ctx.Dispose(); openItem.Font.Dispose(); }));
         ctx.Show(screenPt);
     }
 
@@ -1251,7 +1253,11 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
                 node.Remove();
                 _nodes.Remove(roomJid);
                 if (parent != null && parent != _channelGroup && parent.Nodes.Count == 0)
+                {
                     parent.Remove();
+                    // As in RemoveChannelLocally: a later sub-channel of this parent gets a new group.
+                    if (parent.Name is not null) _channelSubGroups.Remove(parent.Name);
+                }
                 _channelGroup.Text = $"Channels ({CountChannels()})";
             }
             // Remove from persisted set
@@ -1329,8 +1335,8 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
         // Don't play sounds during initial roster load (all contacts start as offline)
         if (!_rosterLoaded) return;
 
-        // A JID missing from the snapshot yields default(PresenceStatus) as its previous status.
-        _lastStatus.TryGetValue(c.BareJID, out var prev);
+        // A JID missing from the snapshot (added since) was not seen before: it counts as offline.
+        if (!_lastStatus.TryGetValue(c.BareJID, out var prev)) prev = PresenceStatus.Offline;
         bool wasOffline = prev == PresenceStatus.Offline;
         bool nowOnline  = c.Status != PresenceStatus.Offline;
 
@@ -1583,11 +1589,11 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
             ? Color.FromArgb(238, 242, 255)   // channel rows: very faint blue-white
             : Color.FromArgb(248, 248, 252);  // normal: near-white
 
-        g.FillRectangle(new SolidBrush(bg), r);
+        using (var bgBrush = new SolidBrush(bg)) g.FillRectangle(bgBrush, r);
 
         // Subtle separator line below each node
-        g.DrawLine(new Pen(Color.FromArgb(220, 220, 228)),
-            r.Left, r.Bottom - 1, r.Right, r.Bottom - 1);
+        using (var linePen = new Pen(Color.FromArgb(220, 220, 228)))
+            g.DrawLine(linePen, r.Left, r.Bottom - 1, r.Right, r.Bottom - 1);
 
         // Draw status dot + contact info
         if (e.Node?.Tag is ContactInfo c)
@@ -1603,13 +1609,12 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
             };
 
             // Status dot - centered on top half
-            g.FillEllipse(new SolidBrush(dot), r.Left + 6, r.Top + 10, 10, 10);
+            using (var dotBrush = new SolidBrush(dot)) g.FillEllipse(dotBrush, r.Left + 6, r.Top + 10, 10, 10);
 
             bool offline = c.Status == PresenceStatus.Offline;
             using var nickFont = new Font("Tahoma", 8.25f, FontStyle.Bold);
-            g.DrawString(c.Nickname, nickFont,
-                new SolidBrush(offline ? Color.FromArgb(140, 140, 160) : Color.FromArgb(30, 30, 60)),
-                r.Left + 22, r.Top + 2);
+            using var nickBrush = new SolidBrush(offline ? Color.FromArgb(140, 140, 160) : Color.FromArgb(30, 30, 60));
+            g.DrawString(c.Nickname, nickFont, nickBrush, r.Left + 22, r.Top + 2);
 
             var uin = UINManager.GetUINFromJID(c.BareJID);
             string sub;
@@ -1626,26 +1631,23 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
                     : string.IsNullOrEmpty(c.StatusMessage) ? c.BareJID : c.StatusMessage;
             }
             using var subFont = new Font("Tahoma", 7f);
-            g.DrawString(sub, subFont,
-                new SolidBrush(Color.FromArgb(110, 110, 148)),
-                r.Left + 22, r.Top + 17);
+            using var subBrush = new SolidBrush(Color.FromArgb(110, 110, 148));
+            g.DrawString(sub, subFont, subBrush, r.Left + 22, r.Top + 17);
         }
         else if (e.Node?.Tag is string roomJid && roomJid.Contains("@conference.") && e.Node is not null)
         {
             // Channel rows: blue tint, # prefix already in node text
             using var chanFont = new Font("Tahoma", 8.25f, FontStyle.Bold);
-            g.DrawString(e.Node.Text, chanFont,
-                new SolidBrush(Color.FromArgb(50, 80, 160)),
-                r.Left + 14, r.Top + 9);
+            using var chanBrush = new SolidBrush(Color.FromArgb(50, 80, 160));
+            g.DrawString(e.Node.Text, chanFont, chanBrush, r.Left + 14, r.Top + 9);
         }
         else if (e.Node?.Tag is string groupJid && !groupJid.Contains("@conference.") && e.Node is not null)
         {
             // Group rows: bold label with expand marker
             using var grpFont = new Font("Tahoma", 8f, FontStyle.Bold);
             string prefix = e.Node.IsExpanded ? "▾ " : "▸ ";
-            g.DrawString(prefix + e.Node.Text, grpFont,
-                new SolidBrush(Color.FromArgb(60, 60, 100)),
-                r.Left + 6, r.Top + 8);
+            using var grpBrush = new SolidBrush(Color.FromArgb(60, 60, 100));
+            g.DrawString(prefix + e.Node.Text, grpFont, grpBrush, r.Left + 6, r.Top + 8);
         }
     }
 
@@ -1893,7 +1895,7 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
     }
 
     // Show a modal child form: TopMost is dropped while the dialog is open
-    // and restored afterwards.
+    // and restored afterwards; the form is disposed once closed.
     private DialogResult ShowModal(Form form)
     {
         // TopMost is dropped so the dialog is not covered by this window, and finally restores it
@@ -1901,7 +1903,7 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
         bool wasTopMost = TopMost;
         if (wasTopMost) TopMost = false;
         try   { return form.ShowDialog(this); }
-        finally { if (wasTopMost) TopMost = true; }
+        finally { if (wasTopMost) TopMost = true; form.Dispose(); }
     }
 
     private static readonly System.Net.Http.HttpClient _http =

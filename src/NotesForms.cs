@@ -436,8 +436,8 @@ namespace ICQReborn
         private readonly Button          btnCreate  = new Button();
         private readonly Button          btnCancel  = new Button();
 
-        // nickname → jid lookup built at load time
-        private readonly Dictionary<string, string> _nickToJid = new(StringComparer.OrdinalIgnoreCase);
+        // Each listed contact's JID, by the item's index (built at load time): nicknames may repeat.
+        private readonly List<string> _jidOfItem = new();
 
         public CreateChannelForm(XmppClient client)
         {
@@ -531,7 +531,7 @@ namespace ICQReborn
                 .OrderBy(c => c.Nickname, StringComparer.OrdinalIgnoreCase);
             foreach (var c in contacts)
             {
-                _nickToJid[c.Nickname] = c.JID;
+                _jidOfItem.Add(c.JID);
                 clbInvite.Items.Add(c.Nickname, false);
             }
         }
@@ -556,13 +556,11 @@ namespace ICQReborn
                     return;
                 }
 
-                // A checked nickname missing from the lookup is dropped rather than failing. The
-                // second Cast only narrows the type to non-null strings.
-                var inviteJids = clbInvite.CheckedItems
-                    .Cast<string>()
-                    .Select(nick => _nickToJid.TryGetValue(nick, out var jid) ? jid : null)
-                    .Where(jid => jid != null)
-                    .Cast<string>()
+                // Each checked item's JID, found by its index, so two contacts that share a
+                // nickname stay apart.
+                var inviteJids = clbInvite.CheckedIndices
+                    .Cast<int>()
+                    .Select(i => _jidOfItem[i])
                     .ToList();
 
                 // The event fires with the new room's JID before the dialog closes. Any exception

@@ -477,6 +477,29 @@ public class ChannelTests
     }
 
     [Fact]
+    public void ASubChannelAfterTheDeletedLastOneOfItsParentIsListed()
+    {
+        var (uin, password) = TestServer.NewAccount();
+        var b = TestServer.SignIn(out _);
+        var list = TestServer.SignInWindows(uin, password, out var client);
+        using var answers = Answer((f, text) => f.Text == "Channel Invitation" ? "Yes" : "OK");
+        try
+        {
+            string local = XmppClient.SanitizeRoomName(NewRoomName());
+            string first = b.CreateRoom(local + "__One", new[] { Jid(uin) });
+            Window(local + "__One", local + "__one");
+            Assert.True(TestEnv.WaitFor(() => Node(list, first) != null));
+            b.DestroyRoom(first);
+            Assert.True(TestEnv.WaitFor(() => Node(list, first) == null));
+
+            string second = b.CreateRoom(local + "__Two", new[] { Jid(uin) });
+            Window(local + "__Two", local + "__two");
+            Assert.True(TestEnv.WaitFor(() => Node(list, second) != null), "the sub-channel is not in the list");
+        }
+        finally { Close(list, client, b); }
+    }
+
+    [Fact]
     public void LeftChannelsStayGoneAndJoinedOnesComeBackAtTheNextSignIn()
     {
         var (uin, password) = TestServer.NewAccount();
