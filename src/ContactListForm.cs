@@ -11,7 +11,7 @@ public class ContactListForm : Form
     private readonly XmppClient _client;
     private readonly TreeView tvContacts;
     private readonly ComboBox cmbStatus, cmbStatusMsg;
-    private readonly Label lblJID, lblUIN;
+    private readonly Label lblNickname, lblUIN;
     private readonly Panel pnlHeader;
     private readonly PictureBox _pbMyAvatar;
     private readonly Panel pnlBottom;
@@ -67,7 +67,7 @@ public class ContactListForm : Form
     private TreeNode _onlineGroup = null!, _offlineGroup = null!;
     private TreeNode _channelGroup = null!;
     private string _filterText = "";
-    private static readonly string HistoryPath = System.IO.Path.Combine(AppConfig.DataDir, "statushistory.txt");
+    private static readonly string StatusHistoryPath = System.IO.Path.Combine(AppConfig.DataDir, "statushistory.txt");
     private const string Placeholder = "Set a status message...";
     private readonly Panel pnlSearch;
     private static readonly string[] StatusNames =
@@ -90,8 +90,8 @@ public class ContactListForm : Form
     {
         try
         {
-            if (!System.IO.File.Exists(HistoryPath)) return new();
-            return System.IO.File.ReadAllLines(HistoryPath)
+            if (!System.IO.File.Exists(StatusHistoryPath)) return new();
+            return System.IO.File.ReadAllLines(StatusHistoryPath)
                 .Where(l => !string.IsNullOrWhiteSpace(l))
                 .Take(10)
                 .ToList();
@@ -109,10 +109,10 @@ public class ContactListForm : Form
             // saving b gives [b, a, c]. The match is case-sensitive.
             list.Remove(message);                 // remove duplicate if already exists
             list.Insert(0, message);              // add to front
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(HistoryPath)!);
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(StatusHistoryPath)!);
             // Only the ten most recent messages are kept. LoadStatusHistory also reads no more
             // than ten.
-            System.IO.File.WriteAllLines(HistoryPath, list.Take(10));
+            System.IO.File.WriteAllLines(StatusHistoryPath, list.Take(10));
         }
         catch { }
     }
@@ -136,7 +136,7 @@ public class ContactListForm : Form
         SoundManager.Load();
 
         tvContacts = new TreeView(); cmbStatus = new(); cmbStatusMsg = new();
-        lblJID = new(); lblUIN = new(); pnlHeader = new();
+        lblNickname = new(); lblUIN = new(); pnlHeader = new();
         _pbMyAvatar = new PictureBox();
         pnlBottom = new(); trayIcon = new(); ctxContact = new();
         pnlReconnect = new Panel();
@@ -178,20 +178,20 @@ public class ContactListForm : Form
         pnlHeader.Paint += Header_Paint;
         // The header controls take the panel width minus 62 px for the avatar column, with a floor
         // of 60. A 224 px panel gives 162 px.
-        pnlHeader.Resize += (_, _) => { int hw = Math.Max(60, pnlHeader.ClientSize.Width - 62); int inputW = hw; lblJID.Width = lblUIN.Width = lblJID.Width = lblUIN.Width = cmbStatus.Width = cmbStatusMsg.Width = inputW; _pbMyAvatar.Left = pnlHeader.ClientSize.Width - 54; };
+        pnlHeader.Resize += (_, _) => { int hw = Math.Max(60, pnlHeader.ClientSize.Width - 62); lblNickname.Width = lblUIN.Width = cmbStatus.Width = cmbStatusMsg.Width = hw; _pbMyAvatar.Left = pnlHeader.ClientSize.Width - 54; };
         // Set correct widths once the form is fully laid out
-        this.Load += (_, _) => { int hw = Math.Max(60, pnlHeader.ClientSize.Width - 62); int inputW = hw; lblJID.Width = lblUIN.Width = lblJID.Width = lblUIN.Width = cmbStatus.Width = cmbStatusMsg.Width = inputW; _pbMyAvatar.Left = pnlHeader.ClientSize.Width - 54; };
+        this.Load += (_, _) => { int hw = Math.Max(60, pnlHeader.ClientSize.Width - 62); lblNickname.Width = lblUIN.Width = cmbStatus.Width = cmbStatusMsg.Width = hw; _pbMyAvatar.Left = pnlHeader.ClientSize.Width - 54; };
 
         // Check for updates in background after form is shown
         Load += (_, _) => CheckForUpdateAsync();
         Load += (_, _) => CheckForBroadcastAsync();
 
         string nick = EditProfileForm.LoadNickname();
-        lblJID.Text = nick.Length > 0 ? nick : "ICQ Reborn";
-        lblJID.Font = new Font("Tahoma", 8f, FontStyle.Bold);
-        lblJID.ForeColor = Color.FromArgb(200, 230, 255);
-        lblJID.Location = new(9, 8); lblJID.Size = new(218, 14);
-        lblJID.BackColor = Color.Transparent;
+        lblNickname.Text = nick.Length > 0 ? nick : "ICQ Reborn";
+        lblNickname.Font = new Font("Tahoma", 8f, FontStyle.Bold);
+        lblNickname.ForeColor = Color.FromArgb(200, 230, 255);
+        lblNickname.Location = new(9, 8); lblNickname.Size = new(218, 14);
+        lblNickname.BackColor = Color.Transparent;
 
         lblUIN.Text = UINFromClient();
         lblUIN.Font = new Font("Tahoma", 9f, FontStyle.Bold);
@@ -270,7 +270,7 @@ public class ContactListForm : Form
         _pbMyAvatar.Anchor   = AnchorStyles.Top | AnchorStyles.Right;
         LoadMyHeaderAvatar();
 
-        pnlHeader.Controls.AddRange(new Control[] { lblJID, lblUIN, cmbStatus, cmbStatusMsg, _pbMyAvatar });
+        pnlHeader.Controls.AddRange(new Control[] { lblNickname, lblUIN, cmbStatus, cmbStatusMsg, _pbMyAvatar });
 
         // --- Update banner ---
         pnlUpdate.Dock = DockStyle.Top; pnlUpdate.Height = 20;
@@ -397,7 +397,7 @@ public class ContactListForm : Form
             string? savePath = null;
             // The dialog runs on its own STA thread, and Join blocks the UI thread until it
             // closes. savePath is written there and read only after Join returns.
-            var staApt = new Thread(() =>
+            var dialogThread = new Thread(() =>
             {
                 using var dlg = new SaveFileDialog
                 {
@@ -407,9 +407,9 @@ public class ContactListForm : Form
                 };
                 if (dlg.ShowDialog() == DialogResult.OK) savePath = dlg.FileName;
             });
-            staApt.SetApartmentState(ApartmentState.STA);
-            staApt.Start();
-            staApt.Join();
+            dialogThread.SetApartmentState(ApartmentState.STA);
+            dialogThread.Start();
+            dialogThread.Join();
 
             if (savePath is null) return;
 
@@ -597,9 +597,9 @@ public class ContactListForm : Form
                     new ToolStripMenuItem("Send Feedback...", null, (_, _) =>
                     {
                         // Status index 0 or 1 is Online or Free For Chat.
-                        bool autoBug = cmbStatus.SelectedIndex <= 1; // Online or Free for Chat
+                        bool isOnline = cmbStatus.SelectedIndex <= 1;
                         string fromUIN = _client.FullJID.Contains('@') ? _client.FullJID.Split('@')[0] : (UINManager.MyUIN ?? "");
-                        ShowModal(new FeedbackForm(fromUIN, autoBug, ""));
+                        ShowModal(new FeedbackForm(fromUIN, isOnline, ""));
                     }),
                     new ToolStripSeparator(),
                     new ToolStripMenuItem("Change Password...", null, (_, _) =>
@@ -768,7 +768,7 @@ public class ContactListForm : Form
     private void ShowChannelContextMenu(string roomJid, System.Drawing.Point screenPt)
     {
         // Resolve display name and open state
-        string short_ = _client.RoomDisplayNames.TryGetValue(roomJid, out var dn) && !string.IsNullOrEmpty(dn)
+        string displayName = _client.RoomDisplayNames.TryGetValue(roomJid, out var dn) && !string.IsNullOrEmpty(dn)
             ? dn : (roomJid.Contains('@') ? roomJid.Split('@')[0] : roomJid);
 
         bool isOpen = _channels.TryGetValue(roomJid, out var chan) && !chan.IsDisposed;
@@ -792,9 +792,9 @@ public class ContactListForm : Form
         bool isSubChan = roomLocalPart.Contains("__", StringComparison.Ordinal);
         string leaveLabel = isSubChan ? "Remove Sub-channel" : "Leave Channel";
         string leavePrompt = isSubChan
-            ? $"Remove #{short_} from your list?" +
+            ? $"Remove #{displayName} from your list?" +
               "\n\nThe sub-channel will still exist. You can re-open it from the parent channel window."
-            : $"Leave #{short_}?" +
+            : $"Leave #{displayName}?" +
               "\n\nYou will stop receiving messages and the channel will be removed from your list." +
               " You can only re-join if someone invites you again.";
 
@@ -815,9 +815,9 @@ public class ContactListForm : Form
         {
             string deleteLabel  = isSubChan ? "Delete Sub-channel" : "Delete Channel";
             string deletePrompt = isSubChan
-                ? $"Permanently delete sub-channel #{short_}?" +
+                ? $"Permanently delete sub-channel #{displayName}?" +
                   "\n\nThis destroys it for all members and cannot be undone."
-                : $"Permanently delete #{short_}?" +
+                : $"Permanently delete #{displayName}?" +
                   "\n\nThis destroys the channel for everyone and cannot be undone.";
             var deleteItem = new System.Windows.Forms.ToolStripMenuItem(deleteLabel);
             deleteItem.ForeColor = System.Drawing.Color.DarkRed;
@@ -965,15 +965,15 @@ public class ContactListForm : Form
         // _nodes holds both contacts and rooms, keyed by JID. A room that already has a node is
         // left as is, so repeated group messages and presences add nothing.
         if (_nodes.ContainsKey(roomJid)) return;
-        string local_ = roomJid.Contains('@') ? roomJid.Split('@')[0] : roomJid;
+        string roomLocalPart = roomJid.Contains('@') ? roomJid.Split('@')[0] : roomJid;
 
         TreeNode parentNode;
         string nodeName;
 
-        if (local_.Contains("__"))
+        if (roomLocalPart.Contains("__"))
         {
             // Sub-channel: parentLocal__subLocal → group under parent
-            string parentLocal = local_.Split(new[] { "__" }, 2, StringSplitOptions.None)[0];
+            string parentLocal = roomLocalPart.Split(new[] { "__" }, 2, StringSplitOptions.None)[0];
             string parentJid   = parentLocal + "@" + (roomJid.Contains('@') ? roomJid.Split('@')[1] : "");
             string parentName  = FriendlyName(parentJid);
             string subName     = FriendlyName(roomJid);
@@ -1039,7 +1039,7 @@ public class ContactListForm : Form
     /// "&amp;" must be replaced first. Otherwise the "&amp;lt;" produced for "&lt;" would become
     /// "&amp;amp;lt;".
     /// </summary>
-    private static string HE(string s) => s
+    private static string HtmlEncode(string s) => s
         .Replace("&", "&amp;")
         .Replace("<", "&lt;")
         .Replace(">", "&gt;")
@@ -1055,7 +1055,7 @@ public class ContactListForm : Form
 <html lang='en'>
 <head>
 <meta charset='UTF-8'/>
-<title>Chat with {HE(contact.Nickname)}</title>
+<title>Chat with {HtmlEncode(contact.Nickname)}</title>
 <style>
 *{{box-sizing:border-box;margin:0;padding:0}}
 body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;color:#d4e4f4;padding:24px}}
@@ -1071,19 +1071,19 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
 </head>
 <body>
 <div class='header'>
-  <h1>Chat with {HE(contact.Nickname)} ({HE(contact.BareJID.Split('@')[0])})</h1>
+  <h1>Chat with {HtmlEncode(contact.Nickname)} ({HtmlEncode(contact.BareJID.Split('@')[0])})</h1>
   <div class='sub'>Exported {DateTime.Now:yyyy-MM-dd HH:mm} &mdash; {msgs.Count} messages</div>
 </div>
 ");
         foreach (var m in msgs)
         {
             string nickClass = m.IsIncoming ? "nick-in" : "nick-out";
-            string nickLabel = m.IsIncoming ? HE(contact.Nickname) : "Me (" + HE(myLocal) + ")";
+            string nickLabel = m.IsIncoming ? HtmlEncode(contact.Nickname) : "Me (" + HtmlEncode(myLocal) + ")";
             // Escaped values go into element text only. The class attribute receives one of two
             // fixed names.
             sb.Append($"<div class='msg'><span class='ts'>[{m.Timestamp:MM/dd HH:mm}]</span>" +
                       $"<span class='{nickClass}'>{nickLabel}:</span>" +
-                      $"<span class='body'>{HE(m.Body)}</span></div>\n");
+                      $"<span class='body'>{HtmlEncode(m.Body)}</span></div>\n");
         }
         sb.Append("</body></html>");
         System.IO.File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
@@ -1131,7 +1131,7 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
         {
             // Re-read nickname in case it was changed while logged in
             string nick = EditProfileForm.LoadNickname();
-            lblJID.Text = nick.Length > 0 ? nick : "ICQ Reborn";
+            lblNickname.Text = nick.Length > 0 ? nick : "ICQ Reborn";
             // Default MUC nick = account nickname
             if (nick.Length > 0) _client.MucNick = nick;
             lblUIN.Text = UINFromClient();
@@ -1264,11 +1264,11 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
             if (_joinedChannels.Remove(roomJid))
                 SaveSet(_joinedChannels, ChannelsPath);
             // Notify the user
-            string roomLocal = _client.RoomDisplayNames.TryGetValue(roomJid, out var dName)
+            string roomName = _client.RoomDisplayNames.TryGetValue(roomJid, out var dName)
                 && !string.IsNullOrEmpty(dName) ? dName
                 : roomJid.Contains('@') ? roomJid.Split('@')[0] : roomJid;
             MessageBox.Show(
-                $"#{roomLocal} has been deleted.",
+                $"#{roomName} has been deleted.",
                 "Channel Deleted", MessageBoxButtons.OK, MessageBoxIcon.Information);
         });
 
@@ -1298,13 +1298,13 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
 
         _client.LocalUserRemovedFromRoom += (string roomJid, string reason, string removalType) => SafeInvoke(() =>
         {
-            string roomLocal = _client.RoomDisplayNames.TryGetValue(roomJid, out var dName)
+            string roomName = _client.RoomDisplayNames.TryGetValue(roomJid, out var dName)
                 && !string.IsNullOrEmpty(dName) ? dName
                 : roomJid.Contains('@') ? roomJid.Split('@')[0] : roomJid;
 
             // Any removal type other than "ban" is reported as a kick.
             string action = removalType == "ban" ? "banned from" : "kicked from";
-            string message = $"You have been {action} #{roomLocal}.";
+            string message = $"You have been {action} #{roomName}.";
             if (!string.IsNullOrEmpty(reason)) message += $"\n\nReason: {reason}";
 
             string title = removalType == "ban" ? "Banned from Channel" : "Kicked from Channel";
@@ -1577,14 +1577,14 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
         bool hot      = (e.State & TreeNodeStates.Hot) != 0;
 
         // Background
-        bool isChannel = e.Node?.Tag is string ct && ct.Contains("@conference.");
-        bool isSubGroup = e.Node?.Tag is string ct2 && !ct2.Contains("@conference.");
+        bool isChannel = e.Node?.Tag is string channelTag && channelTag.Contains("@conference.");
+        bool isGroup = e.Node?.Tag is string groupTag && !groupTag.Contains("@conference.");
         var bg = selected
             ? Color.FromArgb(180, 210, 240)   // selection: soft blue
             : hot
             ? Color.FromArgb(220, 230, 245)   // hot: very light blue
-            : isSubGroup
-            ? Color.FromArgb(210, 215, 230)   // sub-channel group: muted blue-gray
+            : isGroup
+            ? Color.FromArgb(210, 215, 230)   // group rows: muted blue-gray
             : isChannel
             ? Color.FromArgb(238, 242, 255)   // channel rows: very faint blue-white
             : Color.FromArgb(248, 248, 252);  // normal: near-white
@@ -1641,7 +1641,7 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
             using var chanBrush = new SolidBrush(Color.FromArgb(50, 80, 160));
             g.DrawString(e.Node.Text, chanFont, chanBrush, r.Left + 14, r.Top + 9);
         }
-        else if (e.Node?.Tag is string groupJid && !groupJid.Contains("@conference.") && e.Node is not null)
+        else if (e.Node?.Tag is string tag && !tag.Contains("@conference.") && e.Node is not null)
         {
             // Group rows: bold label with expand marker
             using var grpFont = new Font("Tahoma", 8f, FontStyle.Bold);
@@ -1664,8 +1664,7 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
     // =======================================================================
     private void HandleIncomingFile(FileReceiveInfo info)
     {
-        var dlg = new IncomingFileForm(info.Nickname, info.FileName, info.FileSize, info.Url);
-        ShowModal(dlg);
+        ShowModal(new IncomingFileForm(info.Nickname, info.FileName, info.FileSize, info.Url));
     }
 
     private void SendFile()
@@ -1691,10 +1690,10 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
             {
                 // The callback fires on the client's thread. The event hands the two URLs back,
                 // and the wait gives up after 15 s with a TimeoutException.
-                _client.RequestUploadSlot(fi.Name, fi.Length, ((pu, gu) =>
+                _client.RequestUploadSlot(fi.Name, fi.Length, (pu, gu) =>
                 {
                     putUrl = pu; getUrl = gu; replied.Set();
-                }));
+                });
                 if (!replied.Wait(15_000)) throw new TimeoutException("Upload server did not respond.");
                 using var wc = new System.Net.WebClient();
                 // The file goes to the slot's PUT URL, and the contact receives only the GET URL
@@ -1827,8 +1826,8 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
         // Show nickname in the window title and taskbar, default to "ICQ Reborn"
         var nick = EditProfileForm.LoadNickname();
         Text = nick.Length > 0 ? nick + " - ICQ Reborn" : "ICQ Reborn";
-        if (lblJID.IsHandleCreated || !lblJID.IsDisposed)
-            lblJID.Text = nick.Length > 0 ? nick : "ICQ Reborn";
+        if (lblNickname.IsHandleCreated || !lblNickname.IsDisposed)
+            lblNickname.Text = nick.Length > 0 ? nick : "ICQ Reborn";
         LoadMyHeaderAvatar();
     }
 
@@ -1865,13 +1864,12 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
         g.FillRectangle(bg, 0, 0, size, size);
         // White person icon — filled circle head + shoulders arc
         using var fg = new SolidBrush(Color.FromArgb(200, 220, 240));
-        // For size 72: headR = 29, headX = 21, headY = 12. The body is 61 x 37 at (5, 45).
-        int headR = size * 22 / 54; // proportional to original 22px at 54px size
-        int headX = (size - headR) / 2;
+        // For size 72: headSize = 29, headX = 21, headY = 12. The body is 61 x 37 at (5, 45).
+        int headSize = size * 22 / 54; // a 22 px head at 54 px, scaled to size
+        int headX = (size - headSize) / 2;
         int headY = size * 9 / 54;
-        g.FillEllipse(fg, headX, headY, headR, headR);
+        g.FillEllipse(fg, headX, headY, headSize, headSize);
         // Body — rounded bottom half
-        using var fg2 = new SolidBrush(Color.FromArgb(200, 220, 240));
         int bodyW = size * 46 / 54;
         int bodyH = size * 28 / 54;
         int bodyX = (size - bodyW) / 2;
@@ -1881,7 +1879,7 @@ body{{font-family:Tahoma,Arial,sans-serif;font-size:13px;background:#0d1b2e;colo
         g.SetClip(path);
         // The body ellipse runs past the bottom edge (45 + 37 = 82 > 72), so only its upper arc is
         // drawn, which forms the shoulders.
-        g.FillEllipse(fg2, bodyX, bodyY, bodyW, bodyH);
+        g.FillEllipse(fg, bodyX, bodyY, bodyW, bodyH);
         return bmp;
     }
 
