@@ -59,7 +59,7 @@ namespace ICQReborn
         public event ContactEventHandler ContactUpdated;
 
         // Buffered handler: if no subscriber is registered when a message arrives
-        // (e.g. MessengerForm hasn't connected yet because it was waiting), the
+        // (e.g. ContactListForm hasn't connected yet because it was waiting), the
         // message is queued and replayed when the first subscriber is added.
         private event MessageEventHandler _messageReceived;
         public event MessageEventHandler MessageReceived
@@ -217,7 +217,7 @@ namespace ICQReborn
             Exception boshEx = null;
             try
             {
-                _networkStream = new XmppBoshStream("https://messenger.example/api/xmpp/bosh", _domain);
+                _networkStream = new XmppBoshStream(HttpBridgeBase + "/xmpp/bosh", _domain);
                 _writer = new StreamWriter(_networkStream, new UTF8Encoding(false));
                 _writer.AutoFlush = true;
                 SendOpenStream(true); // session bootstrap: XmppBoshStream opens the BOSH session, or throws
@@ -309,7 +309,7 @@ namespace ICQReborn
         private void PingTimerCallback(object state)
         {
             if (!_running || !_authenticated) return;
-            Send("<iq type='get' id='keepalive' to='" + _domain + "'><ping xmlns='urn:xmpp:ping'/></iq>");
+            Send("<iq type='get' id='keepalive' to='" + _domain + "'><ping xmlns='" + PingNamespace + "'/></iq>");
         }
 
         private void SendOpenStream(bool throwOnError = false)
@@ -419,22 +419,21 @@ namespace ICQReborn
                     break;
 
                 string closeTag = "</" + firstTag + ">";
-                int stAbs = firstIdx;
-                int selfClose = remaining.IndexOf(">", stAbs);
-                if (selfClose >= 0 && selfClose > stAbs && remaining[selfClose - 1] == '/')
+                int tagEnd = remaining.IndexOf(">", firstIdx);
+                if (tagEnd >= 0 && tagEnd > firstIdx && remaining[tagEnd - 1] == '/')
                 {
-                    string stanza = remaining.Substring(stAbs, selfClose - stAbs + 1);
+                    string stanza = remaining.Substring(firstIdx, tagEnd - firstIdx + 1);
                     ProcessStanza(stanza);
-                    pos += stAbs + stanza.Length;
+                    pos += firstIdx + stanza.Length;
                     continue;
                 }
 
-                int endIdx = remaining.IndexOf(closeTag, stAbs);
+                int endIdx = remaining.IndexOf(closeTag, firstIdx);
                 if (endIdx < 0) break;
 
-                string fullStanza = remaining.Substring(stAbs, endIdx - stAbs + closeTag.Length);
+                string fullStanza = remaining.Substring(firstIdx, endIdx - firstIdx + closeTag.Length);
                 ProcessStanza(fullStanza);
-                pos += stAbs + fullStanza.Length;
+                pos += firstIdx + fullStanza.Length;
             }
 
             if (pos > 0)
@@ -712,10 +711,9 @@ namespace ICQReborn
                 XmlNode pingChild = FindChild(iq, "ping");
                 if (pingChild != null && GetAttr(pingChild, "xmlns") == PingNamespace)
                 {
-                    string iqId = GetAttr(iq, "id");
                     string from = GetAttr(iq, "from");
                     string to = string.IsNullOrEmpty(from) ? _server : from;
-                    Send("<iq type='result' to='" + XmlEscape(to) + "' id='" + XmlEscape(iqId) + "'/>");
+                    Send("<iq type='result' to='" + XmlEscape(to) + "' id='" + XmlEscape(id) + "'/>");
                     return;
                 }
             }
@@ -869,7 +867,7 @@ namespace ICQReborn
             //   • contacts with subscription="both" — already fully subscribed
             string selfBare = FullJID.Contains('@')
                 ? FullJID.Split('/')[0] : FullJID;
-            foreach (var kvp in System.Linq.Enumerable.ToList(Roster))
+            foreach (var kvp in Roster.ToList())
             {
                 if (string.Equals(kvp.Key, selfBare, StringComparison.OrdinalIgnoreCase)) continue;
                 var contact = kvp.Value;
@@ -881,7 +879,7 @@ namespace ICQReborn
             SendPresence(PresenceStatus.Online, "");
 
             // Query last-activity time for each contact (XEP-0012)
-            foreach (var kvp in System.Linq.Enumerable.ToList(Roster))
+            foreach (var kvp in Roster.ToList())
             {
                 string safeKey = kvp.Key.Replace("@", "_at_").Replace(".", "_");
                 Send("<iq type='get' to='" + XmlEscape(kvp.Key) + "' id='last_" + safeKey + "'>" +
@@ -1022,8 +1020,8 @@ namespace ICQReborn
                 return;
             }
 
-            XmlNode body2 = FindChild(message, "body");
-            if (body2 == null || string.IsNullOrEmpty(body2.InnerText))
+            XmlNode bodyNode = FindChild(message, "body");
+            if (bodyNode == null || string.IsNullOrEmpty(bodyNode.InnerText))
             {
                 // No body — check for bare chat state notification
                 string stateName = null;
@@ -1069,7 +1067,7 @@ namespace ICQReborn
                 }
             }
 
-            var chatMsg = new ChatMessage(bareJid, FullJID, body2.InnerText, true);
+            var chatMsg = new ChatMessage(bareJid, FullJID, bodyNode.InnerText, true);
 
             // Extract XHTML body if present so ChatForm can render formatting
             XmlNode htmlNode = FindChild(message, "html");
@@ -1127,7 +1125,7 @@ namespace ICQReborn
                 // case-insensitively.
                 string local = bareJid.Split('@')[0];
                 bool known = Roster.ContainsKey(bareJid) ||
-                    System.Linq.Enumerable.Any(Roster.Keys, k =>
+                    Roster.Keys.Any(k =>
                         k.Split('@')[0].Equals(local, StringComparison.OrdinalIgnoreCase));
                 if (known)
                 {
@@ -1166,8 +1164,7 @@ namespace ICQReborn
             {
                 // Not in roster under this exact JID — try to match by the local part
                 string local = bareJid.Split('@')[0];
-                string found = System.Linq.Enumerable.FirstOrDefault(
-                    Roster.Keys,
+                string found = Roster.Keys.FirstOrDefault(
                     k => k.Split('@')[0].Equals(local, StringComparison.OrdinalIgnoreCase));
                 if (found == null) return;
                 bareJid = found;
@@ -1218,9 +1215,7 @@ namespace ICQReborn
                 XmlNode file = FindChild(si, "file");
                 if (file == null) return;
                 string fileName = GetAttr(file, "name");
-                string sizeStr = GetAttr(file, "size");
-                long size = 0;
-                long.TryParse(sizeStr, out size);
+                long.TryParse(GetAttr(file, "size"), out long size);
 
                 string bareJid = BareJID(from);
                 var offer = new FileTransferOffer
@@ -1350,9 +1345,9 @@ namespace ICQReborn
             {
                 try
                 {
-                    string nickAvatarPath = System.IO.Path.Combine(AppConfig.DataDir, "my_avatar.jpg");
-                    if (System.IO.File.Exists(nickAvatarPath))
-                        photoBytes = System.IO.File.ReadAllBytes(nickAvatarPath);
+                    string avatarPath = System.IO.Path.Combine(AppConfig.DataDir, "my_avatar.jpg");
+                    if (System.IO.File.Exists(avatarPath))
+                        photoBytes = System.IO.File.ReadAllBytes(avatarPath);
                 }
                 catch { }
             }
@@ -1487,17 +1482,15 @@ namespace ICQReborn
                 string ns = !string.IsNullOrEmpty(child.NamespaceURI) ? child.NamespaceURI : GetAttr(child, "xmlns");
                 if (child.LocalName == "delay" && ns == "urn:xmpp:delay")
                 {
-                    DateTime dt;
-                    if (DateTime.TryParse(GetAttr(child, "stamp"), null, System.Globalization.DateTimeStyles.RoundtripKind, out dt))
+                    if (DateTime.TryParse(GetAttr(child, "stamp"), null, System.Globalization.DateTimeStyles.RoundtripKind, out DateTime dt))
                         return dt.ToLocalTime();  // XEP-0203 times are always UTC; show in local time
                 }
                 if (child.LocalName == "x" && ns == "jabber:x:delay")
                 {
                     string stamp = GetAttr(child, "stamp"); // yyyyMMddTHH:mm:ss (UTC, no 'Z')
-                    DateTime dt2;
                     if (DateTime.TryParseExact(stamp, "yyyyMMddTHH:mm:ss", null,
-                        System.Globalization.DateTimeStyles.AssumeUniversal, out dt2))
-                        return dt2.ToLocalTime();
+                        System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime dt))
+                        return dt.ToLocalTime();
                 }
             }
             return null;
@@ -1918,7 +1911,7 @@ namespace ICQReborn
                 _messageReceived(this, msg);
             else
             {
-                // No subscriber yet (e.g. MessengerForm waiting to subscribe).
+                // No subscriber yet (e.g. ContactListForm waiting to subscribe).
                 // Buffer it — the first subscriber will replay the queue.
                 lock (_pendingMessages) _pendingMessages.Add(msg);
             }
