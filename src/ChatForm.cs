@@ -221,7 +221,6 @@ namespace ICQReborn
             var pnlToolbar = new Panel { Dock = DockStyle.Bottom, Height = 28, BackColor = Color.FromArgb(228, 228, 242) };
             var btnSend = new BevelButton { Text = "Send", Size = new Size(70, 22), Font = new Font("Tahoma", 8f, FontStyle.Bold), Anchor = AnchorStyles.Right | AnchorStyles.Top };
             btnSend.Location = new Point(pnlToolbar.Width - 78, 3);
-            btnSend.Anchor = AnchorStyles.Right | AnchorStyles.Top;
             btnSend.Click += (_, _) => SendMessage();
             pnlToolbar.Resize += (_, _) => btnSend.Location = new Point(pnlToolbar.Width - 78, 3);
 
@@ -678,8 +677,8 @@ namespace ICQReborn
         private void ShowEmojiPicker(object? sender, EventArgs e)
         {
             var entries = EmojiManager.Entries;
-            bool fancy = entries.Count > 0;
-            int rows = (int)Math.Ceiling((fancy ? entries.Count : 12) / (double)EmojiCols);
+            bool hasEmojiEntries = entries.Count > 0;
+            int rows = (int)Math.Ceiling((hasEmojiEntries ? entries.Count : 12) / (double)EmojiCols);
             int popupHeight = Math.Min(rows * EmojiBtnSize + 10, 180);
             int popupWidth = EmojiCols * EmojiBtnSize + 8;
 
@@ -693,8 +692,7 @@ namespace ICQReborn
                 TopMost = true,
                 AutoScroll = false
             };
-            Point loc = PointToScreen(new Point(pnlInput.Left, pnlInput.Top - popupHeight));
-            popup.Location = loc;
+            popup.Location = PointToScreen(new Point(pnlInput.Left, pnlInput.Top - popupHeight));
 
             FlowLayoutPanel flow = new FlowLayoutPanel
             {
@@ -703,7 +701,7 @@ namespace ICQReborn
                 AutoScroll = rows * EmojiBtnSize > popupHeight
             };
 
-            if (fancy)
+            if (hasEmojiEntries)
             {
                 foreach (EmojiEntry entry in entries)
                 {
@@ -721,8 +719,7 @@ namespace ICQReborn
                     if (art != null)
                     {
                         // Scale down to drawn size
-                        var scaled = new Bitmap(art, new Size(EmojiImgSize, EmojiImgSize));
-                        btn.Image = scaled;
+                        btn.Image = new Bitmap(art, new Size(EmojiImgSize, EmojiImgSize));
                     }
                     else
                     {
@@ -838,7 +835,7 @@ namespace ICQReborn
             }
 
             rtbHistory.SuspendLayout();
-            var savedClipboard = (IDataObject?)null;
+            IDataObject? savedClipboard = null;
             try { savedClipboard = Clipboard.GetDataObject(); } catch { }
             try
             {
@@ -900,23 +897,21 @@ namespace ICQReborn
                 if (wasTopMost) TopMost = true;
             }
             if (chosenPath == null) return;
+            var fi = new FileInfo(chosenPath);
+            AppendSystemNotice($"Uploading {fi.Name} ({FormatFileSize(fi.Length)})...");
+            _ = Task.Run(async () =>
             {
-                var fi = new FileInfo(chosenPath);
-                AppendSystemNotice($"Uploading {fi.Name} ({FormatFileSize(fi.Length)})...");
-                _ = Task.Run(async () =>
+                try
                 {
-                    try
-                    {
-                        string url = await UploadFileToApi(chosenPath, fi.Name);
-                        _client.SendFileMessage(_contact.BareJID, fi.Name, fi.Length, url);
-                        SafeInvoke(() => AppendSystemNotice($"✓ {fi.Name} sent."));
-                    }
-                    catch (Exception ex)
-                    {
-                        SafeInvoke(() => AppendSystemNotice("✗ File send failed: " + ex.Message));
-                    }
-                });
-            }
+                    string url = await UploadFileToApi(chosenPath, fi.Name);
+                    _client.SendFileMessage(_contact.BareJID, fi.Name, fi.Length, url);
+                    SafeInvoke(() => AppendSystemNotice($"✓ {fi.Name} sent."));
+                }
+                catch (Exception ex)
+                {
+                    SafeInvoke(() => AppendSystemNotice("✗ File send failed: " + ex.Message));
+                }
+            });
         }
 
         private static async Task<string> UploadFileToApi(string filePath, string fileName)
