@@ -11,7 +11,7 @@ public class ChannelForm : Form
     private readonly Action? _onActivity;
     private readonly Action? _onStopActivity;
     private readonly Func<string, bool>? _isSenderBlocked;
-    private readonly Action<string>? _onSubChannelCreated;
+    private readonly Action<string>? _openSubChannel;
     private bool _hasUnread;
 
     private readonly RichTextBox rtbHistory = new() { Dock = DockStyle.Fill, ReadOnly = true, BackColor = Color.White, BorderStyle = BorderStyle.None, Font = new Font("Tahoma", 9f) };
@@ -30,14 +30,14 @@ public class ChannelForm : Form
     private static readonly List<System.Threading.Timer> UnbanTimers = new();
 
     public ChannelForm(XmppClient client, string roomJid, Action onActivity, Action onStopActivity,
-        Func<string, bool> isSenderBlocked, Action<string> onSubChannelCreated)
+        Func<string, bool> isSenderBlocked, Action<string> openSubChannel)
     {
         _client = client;
         _roomJid = roomJid;
         _onActivity = onActivity;
         _onStopActivity = onStopActivity;
         _isSenderBlocked = isSenderBlocked;
-        _onSubChannelCreated = onSubChannelCreated;
+        _openSubChannel = openSubChannel;
 
         string name = client.RoomDisplayNames.TryGetValue(roomJid, out var dn) && !string.IsNullOrEmpty(dn)
             ? dn : roomJid.Split('@')[0];
@@ -65,7 +65,7 @@ public class ChannelForm : Form
             {
                 string? sub = Prompt("New Sub-channel", "Sub-channel name:", "");
                 if (!string.IsNullOrEmpty(sub) && XmppClient.SanitizeRoomName(sub).Length > 0)
-                    _onSubChannelCreated?.Invoke(_client.CreateRoom(local + "__" + sub, Array.Empty<string>()));
+                    _openSubChannel?.Invoke(_client.CreateRoom(local + "__" + sub, Array.Empty<string>()));
             });
             mnuSubChannels.DropDownItems.Add(new ToolStripSeparator());
             mnuSubChannels.DropDownOpening += (_, _) => _client.RequestRoomList();
@@ -143,9 +143,8 @@ public class ChannelForm : Form
             while (mnuSubChannels.DropDownItems.Count > 2) mnuSubChannels.DropDownItems.RemoveAt(2);
             foreach (var (jid, name) in rooms.Where(r => r.jid.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
             {
-                string subJid = jid;
                 string text = name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? name.Substring(prefix.Length) : name;
-                mnuSubChannels.DropDownItems.Add("#" + text, null, (_, _) => _onSubChannelCreated?.Invoke(subJid));
+                mnuSubChannels.DropDownItems.Add("#" + text, null, (_, _) => _openSubChannel?.Invoke(jid));
             }
         });
     }

@@ -710,7 +710,7 @@ public class ContactListForm : Form
             onActivity:           () => SafeInvoke(StartTrayFlash),
             onStopActivity:       () => SafeInvoke(StopTrayFlash),
             isSenderBlocked:      nick => _blockedJIDs.Contains(nick + "@" + serverDomain),
-            onSubChannelCreated:  jid =>
+            openSubChannel:       jid =>
                 SafeInvoke(() => { AddChannelNode(jid); OpenChannel(jid); }));
         _channels[roomJid] = form;
         form.FormClosed += (_, _) =>
