@@ -106,8 +106,7 @@ namespace ICQReborn
         {
             // jid can contain characters that aren't valid in filenames — strip them.
             char[] invalid = Path.GetInvalidFileNameChars();
-            string safe = new string(System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Select(jid, c => Array.IndexOf(invalid, c) >= 0 ? '_' : c)));
+            string safe = new string(jid.Select(c => Array.IndexOf(invalid, c) >= 0 ? '_' : c).ToArray());
             return Path.Combine(NotesDir, safe + ".txt");
         }
 

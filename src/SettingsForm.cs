@@ -139,7 +139,7 @@ namespace ICQReborn
             txtNickname.Location = new Point(10, 68); txtNickname.Size = new Size(330, 22);
             txtNickname.Font = new Font("Tahoma", 8.25f); txtNickname.MaxLength = 40;
 
-            var lblNick2 = new Label { Text = "This name is visible to your contacts when they fetch your vCard.", Location = new Point(10, 96), Size = new Size(330, 26), Font = new Font("Tahoma", 7f), ForeColor = Color.FromArgb(110, 110, 140) };
+            var lblNickHint = new Label { Text = "This name is visible to your contacts when they fetch your vCard.", Location = new Point(10, 96), Size = new Size(330, 26), Font = new Font("Tahoma", 7f), ForeColor = Color.FromArgb(110, 110, 140) };
 
             // Photo
             var lblPhoto = new Label { Text = "Profile Photo", Location = new Point(10, 134), AutoSize = true, Font = new Font("Tahoma", 8f, FontStyle.Bold), ForeColor = Color.FromArgb(50, 30, 110) };
@@ -150,7 +150,7 @@ namespace ICQReborn
             btnSetPhoto.Click += BtnSetPhoto_Click;
             var lblPhotoHint = new Label { Text = "Click the photo or the button to change. Saved to your vCard.", Location = new Point(10, 276), Size = new Size(330, 26), Font = new Font("Tahoma", 7f), ForeColor = Color.FromArgb(110, 110, 140) };
 
-            tab.Controls.AddRange(new Control[] { pnlUIN, lblNick, txtNickname, lblNick2, lblPhoto, _pbAvatar, btnSetPhoto, lblPhotoHint });
+            tab.Controls.AddRange(new Control[] { pnlUIN, lblNick, txtNickname, lblNickHint, lblPhoto, _pbAvatar, btnSetPhoto, lblPhotoHint });
             return tab;
         }
 
