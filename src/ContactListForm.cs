@@ -768,7 +768,7 @@ public class ContactListForm : Form
     private void ShowChannelContextMenu(string roomJid, System.Drawing.Point screenPt)
     {
         // Resolve display name and open state
-        string displayName = _client.RoomDisplayNames.TryGetValue(roomJid, out var dn) && !string.IsNullOrEmpty(dn)
+        string roomName = _client.RoomDisplayNames.TryGetValue(roomJid, out var dn) && !string.IsNullOrEmpty(dn)
             ? dn : (roomJid.Contains('@') ? roomJid.Split('@')[0] : roomJid);
 
         bool isOpen = _channels.TryGetValue(roomJid, out var chan) && !chan.IsDisposed;
@@ -792,9 +792,9 @@ public class ContactListForm : Form
         bool isSubChan = roomLocalPart.Contains("__", StringComparison.Ordinal);
         string leaveLabel = isSubChan ? "Remove Sub-channel" : "Leave Channel";
         string leavePrompt = isSubChan
-            ? $"Remove #{displayName} from your list?" +
+            ? $"Remove #{roomName} from your list?" +
               "\n\nThe sub-channel will still exist. You can re-open it from the parent channel window."
-            : $"Leave #{displayName}?" +
+            : $"Leave #{roomName}?" +
               "\n\nYou will stop receiving messages and the channel will be removed from your list." +
               " You can only re-join if someone invites you again.";
 
@@ -815,9 +815,9 @@ public class ContactListForm : Form
         {
             string deleteLabel  = isSubChan ? "Delete Sub-channel" : "Delete Channel";
             string deletePrompt = isSubChan
-                ? $"Permanently delete sub-channel #{displayName}?" +
+                ? $"Permanently delete sub-channel #{roomName}?" +
                   "\n\nThis destroys it for all members and cannot be undone."
-                : $"Permanently delete #{displayName}?" +
+                : $"Permanently delete #{roomName}?" +
                   "\n\nThis destroys the channel for everyone and cannot be undone.";
             var deleteItem = new System.Windows.Forms.ToolStripMenuItem(deleteLabel);
             deleteItem.ForeColor = System.Drawing.Color.DarkRed;
