@@ -1316,9 +1316,9 @@ namespace ICQReborn
                   "<item jid='" + XmlEscape(jid) + "' name='" + XmlEscape(nickname) + "'>" +
                   "<group>" + XmlEscape(group) + "</group></item></query></iq>");
             // Subscribe — other side will respond or we get their roster push
+            // (no probe here: before they approve, the server answers one "unsubscribed" and drops
+            // the pending request; their "subscribed" brings the probe)
             Send("<presence to='" + XmlEscape(jid) + "' type='subscribe'/>");
-            // Also probe for their current presence (they may respond immediately with online status)
-            Send("<presence to='" + XmlEscape(jid) + "' type='probe'/>");
             // Fetch vCard for nickname/avatar
             RequestVCard(jid);
         }

@@ -193,17 +193,27 @@ public class ContactListTests : IDisposable
         string? asked = null;
         friend.SubscribeRequested += (_, jid) => { asked = jid; friend.AcceptSubscribe(jid); };
 
-        TestEnv.WithModal<AddContactForm>(() => TestEnv.Find<Button>(form, b => b.Text == "+ Add Contact").PerformClick(), add =>
+        void Add(string number, string nick) => TestEnv.WithModal<AddContactForm>(() => TestEnv.Find<Button>(form, b => b.Text == "+ Add Contact").PerformClick(), add =>
         {
             var fields = TestEnv.All(add).OfType<TextBox>().ToList();
-            fields[0].Text = uin;
-            fields[1].Text = "Pal";
+            fields[0].Text = number;
+            fields[1].Text = nick;
             TestEnv.Find<Button>(add, b => b.Text == "Add").PerformClick();
         });
+        Add(uin, "Pal");
         Assert.True(TestEnv.WaitFor(() => Node(form, uin)?.Parent == Group(form, "Online")), "the contact did not come online");
         Assert.Equal(Jid(myUin), asked);
         Assert.Equal("Online (1/1)", Group(form, "Online").Text);
         Assert.True(TestEnv.WaitFor(() => friend.Roster.TryGetValue(Jid(myUin), out var c) && c.Status == PresenceStatus.Online));
+
+        // A contact who is signed out when added is asked once they sign in.
+        var (later, password) = TestServer.NewAccount();
+        Add(later, "Later");
+        asked = null;
+        TestServer.SignIn(later, password, c => c.SubscribeRequested += (_, jid) => { asked = jid; c.AcceptSubscribe(jid); });
+        Assert.True(TestEnv.WaitFor(() => asked != null), "the contact added while signed out was not asked");
+        Assert.Equal(Jid(myUin), asked);
+        Assert.True(TestEnv.WaitFor(() => Node(form, later)?.Parent == Group(form, "Online")), "the contact did not come online");
     }
 
     [Fact]

@@ -45,10 +45,12 @@ internal static class TestServer
         return SignIn(uin, password);
     }
 
-    public static XmppClient SignIn(string uin, string password)
+    /// <summary>beforeConnect wires handlers for what the server sends at sign-in.</summary>
+    public static XmppClient SignIn(string uin, string password, Action<XmppClient>? beforeConnect = null)
     {
         var client = new XmppClient();
         lock (Clients) Clients.Add(client);
+        beforeConnect?.Invoke(client);
         bool roster = false;
         string? error = null;
         client.RosterReceived += (_, _) => roster = true;
