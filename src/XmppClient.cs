@@ -360,7 +360,10 @@ namespace ICQReborn
             }
 
             if (_running && _readThread == Thread.CurrentThread)
+            {
+                _authenticated = false; // nothing more goes out until Reconnect signs in again
                 OnDisconnected("Connection lost");
+            }
         }
 
         private void ProcessRawData(StringBuilder rawBuffer)

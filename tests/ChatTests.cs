@@ -231,6 +231,21 @@ public class ChatTests : IDisposable
     public void AMessageTypedWhileSignedOutStaysInTheInput()
     {
         var chat = OpenChat();
+        // The connection drops as a network would: until the reconnect nothing is sent, then Enter sends.
+        var got = new List<ChatMessage>();
+        _bob.MessageReceived += (_, m) => got.Add(m);
+        var banner = (Panel)typeof(ContactListForm).GetField("pnlReconnect", Hidden)!.GetValue(_list)!;
+        ((System.Net.Sockets.TcpClient)typeof(XmppClient).GetField("_tcpClient", Hidden)!.GetValue(_me)!)
+            .Client.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+        Assert.True(TestEnv.WaitFor(() => banner.Visible), "no banner");
+        Assert.True(Type(chat, "are you there?"));
+        Assert.Equal("are you there?", Input(chat).Text);
+        Assert.DoesNotContain("Me: are you there?", History(chat).Text);
+        Assert.Contains("✗ Message not sent: not connected.", History(chat).Text);
+        Assert.True(TestEnv.WaitFor(() => !banner.Visible && Try(() => _bob.Roster[_myJid].Status == PresenceStatus.Online), 15000), "no reconnect");
+        Assert.True(Type(chat, Input(chat).Text));
+        Assert.True(TestEnv.WaitFor(() => got.Any(m => m.Body == "are you there?")), "not sent after the reconnect");
+
         _me.Disconnect();
         Assert.True(Type(chat, "still there?"));
         Assert.Equal("still there?", Input(chat).Text);
