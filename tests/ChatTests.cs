@@ -235,8 +235,7 @@ public class ChatTests : IDisposable
         var got = new List<ChatMessage>();
         _bob.MessageReceived += (_, m) => got.Add(m);
         var banner = (Panel)typeof(ContactListForm).GetField("pnlReconnect", Hidden)!.GetValue(_list)!;
-        ((System.Net.Sockets.TcpClient)typeof(XmppClient).GetField("_tcpClient", Hidden)!.GetValue(_me)!)
-            .Client.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+        TestServer.Cut(_me);
         Assert.True(TestEnv.WaitFor(() => banner.Visible), "no banner");
         Assert.True(Type(chat, "are you there?"));
         Assert.Equal("are you there?", Input(chat).Text);

@@ -364,7 +364,7 @@ public class ContactListTests : IDisposable
         var friend = Befriend(me, myUin, out string uin);
         var banner = Field<Panel>(form, "pnlReconnect");
         var button = TestEnv.Find<Button>(banner);
-        void Cut() => Field<System.Net.Sockets.TcpClient>(me, "_tcpClient").Client.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+        void Cut() => TestServer.Cut(me);
         bool Online() => Node(form, uin)?.Parent == Group(form, "Online") && friend.Roster[Jid(myUin)].Status == PresenceStatus.Online;
 
         Cut();

@@ -74,6 +74,11 @@ internal static class TestServer
         Assert.True(TestEnv.WaitFor(() => answered), "no answer from the server");
     }
 
+    /// <summary>Drops the client's connection as a network would, with no sign-out.</summary>
+    public static void Cut(XmppClient client) =>
+        ((System.Net.Sockets.TcpClient)typeof(XmppClient).GetField("_tcpClient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .GetValue(client)!).Client.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+
     /// <summary>The program's windows, signed in through the sign-in window.</summary>
     public static ContactListForm SignInWindows(string uin, string password, out XmppClient client)
     {
